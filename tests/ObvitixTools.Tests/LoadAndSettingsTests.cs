@@ -153,6 +153,27 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void QuickToolbarShowsTheGroupsOfQuickRuiAndTheToolbarPageFollows()
+        {
+            Host.Open(null);
+            string said = Host.Script("_-QuickToolbar Move=On All=On Tabs=Off _Enter");
+            Assert.DoesNotContain("QuickToolbar:", said);
+            var rui = Assert.Single(RhinoApp.ToolbarFiles);
+            string Shown() => string.Join(",", Enumerable.Range(0, rui.GroupCount).Select(rui.GetGroup).Where(g => g.Visible).Select(g => g.Name));
+            Assert.Equal(12, rui.GroupCount);
+            Assert.Equal("(Quick) All,(Quick) Move", Shown());
+            Host.Script("_-QuickSettings Toolbar");
+            var w = Open<QuickSettingsWindow>();
+            var ticks = Controls(w).OfType<CheckBox>().ToArray();
+            Assert.Equal(new[] { false, true, true, false }, ticks.Take(4).Select(t => t.Checked == true));
+            Host.Run(() => ticks[0].Checked = true);
+            Assert.Equal("(Quick),(Quick) All,(Quick) Move", Shown());
+            Click(w, "Close");
+            Host.Script("_-QuickToolbar Defaults _Enter");
+            Assert.Equal("(Quick)", Shown());
+        }
+
+        [Fact]
         public void SettingsCommandsOpenTheirPageInteractivelyAndSaveTheirOptionsScripted()
         {
             Host.Load();
