@@ -158,6 +158,23 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void LegendNamesKeepTheirHeightAndTheNextColumnStartsPastTheLongestName()
+        {
+            var ids = new List<Guid>();
+            var doc = Host.Open(f =>
+            {
+                foreach (var n in new[] { "Outer wall long", "Roof", "Slab" }) f.AllLayers.Add(new Layer { Name = n, Color = System.Drawing.Color.Red });
+                for (int i = 0; i < 3; i++) ids.Add(f.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(2 * i, 0, 0, 2 * i + 1, 1, 1)), new ObjectAttributes { LayerIndex = i }));
+            });
+            Assert.Contains("Legend: 3 layer(s) in 2 column(s)", Host.Script($"_-Legend {string.Join(" ", ids)} _Enter Size=10 Columns=2 0,50,0"));
+            var texts = On(doc, "○Legend").Select(o => o.Geometry).OfType<TextEntity>().ToList();
+            Assert.All(texts, t => Assert.Equal(6, t.TextHeight, 6));
+            double nameEnd = texts.Where(t => t.Plane.Origin.X < 20).Max(t => Box(t.CreateCurves(null, false)).Max.X);
+            double column2 = On(doc, "○Legend").Where(o => o.Geometry is Curve).Max(o => o.Geometry.GetBoundingBox(true).Min.X);
+            Assert.True(column2 > nameEnd, $"column 2 at {column2}, names end at {nameEnd}");
+        }
+
+        [Fact]
         public void ScaleBarSpansTheClicksInItsDivisions()
         {
             var doc = Host.Open(null);

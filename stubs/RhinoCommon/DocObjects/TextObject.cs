@@ -12,7 +12,8 @@ namespace Rhino.DocObjects
         {
             if (!(Geometry is TextEntity t)) return null;
             var plane = t.Plane;
-            var box = t.GetBoundingBox(Transform.PlaneToPlane(plane, Plane.WorldXY));
+            var box = BoundingBox.Empty;
+            foreach (var c in t.CreateCurves(null, false)) box.Union(c.GetBoundingBox(Transform.PlaneToPlane(plane, Plane.WorldXY)));
             if (!box.IsValid) return null;
             return new[]
             {
