@@ -129,7 +129,7 @@ namespace Obvitix.Tools.Rhino
                 return dot.Point.Z;
             return LevelText.Parse((obj as global::Rhino.DocObjects.AnnotationObjectBase)?.DisplayText,
                                    bare,
-                                   RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters));
+                                   RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem));
         }
     }
 }

@@ -49,6 +49,15 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void LiftReadsALevelTextWithItsUnitInTheMmModel()
+        {
+            Guid a = default, t = default;
+            var doc = Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); t = f.Objects.AddText("FL+3.5m", Plane.WorldXY, 2.5, "Arial", false, false); });
+            Assert.Contains("Lift (Top): 1 -> Z=3500", Host.Script($"_-Lift {a} _Enter Base=Top {t}"));
+            Assert.Equal(3500, Box(doc, a).Max.Z, 6);
+        }
+
+        [Fact]
         public void LiftVTakesTheLevelFromAClickedPoint()
         {
             Guid a = default;
