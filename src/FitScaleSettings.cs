@@ -33,7 +33,7 @@ namespace Obvitix.Tools.Rhino
 		{
 			if ( !Trial.Allow(doc) ) return Result.Cancel;
 			var set = FitScaleSettings.Current;
-			var picked = Mover.Pick(Lang.T("拡縮するオブジェクトを選択", "Objects to scale"), false, out _, "FitScale", mode);
+			var picked = Mover.Pick(Lang.T("拡縮するオブジェクトを選択", "Objects to scale"), false, out _, "Fit", mode);
 			if ( picked == null ) return Result.Cancel;
 			// IndexOf gives -1 for a value not in the list. Clamping to 0 falls back to the first
 			// slot, so the indexing below cannot go out of range.

@@ -326,7 +326,7 @@ namespace ObvitixTools.Tests
         [InlineData("MoveX", "Move"), InlineData("MoveTap", "Move"), InlineData("MoveToClick", "Move"), InlineData("Far", "Far"),
          InlineData("CopyToPoints", "CopyToPoints"), InlineData("Gather", "Gather"), InlineData("Stack", "Stack"),
          InlineData("Home", "Home"), InlineData("Pin", "Pin"), InlineData("CenterPoint", "CenterPoint"), InlineData("Hang", "Hang"),
-         InlineData("Cascade", "Cascade"), InlineData("Clone", "Clone"), InlineData("Plop", "Plop")]
+         InlineData("Cascade", "Cascade"), InlineData("Clone", "Clone"), InlineData("Plop", "Plop"), InlineData("FitScaleX", "Fit")]
         public void EachScriptedSettingsOptionNamesAPageThatOpens(string command, string page)
         {
             Host.Open(f => Host.Box(f, 0, 0, 0, 10, 10, 10));
