@@ -27,7 +27,7 @@ namespace Obvitix.Tools.Rhino
         readonly Button sample = new Button { Text = "Open Sample" };
         readonly Label result = Note("");
 
-        public override string Title { get { return T("", Name); } }
+        public override string Title { get { return T("ライセンス", Name); } }
 
         protected override Control Create()
         {

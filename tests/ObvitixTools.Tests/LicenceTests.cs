@@ -67,6 +67,23 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void TheLicencePageHeadingIsItsNameInJapanese()
+        {
+            Host.Load();
+            string was = Obvitix.Kit.Lang.Choice;
+            foreach (var w in Application.Instance.Windows.OfType<QuickSettingsWindow>().ToList()) Host.Run(w.Close);
+            Host.Script("_-QuickSettings Licence");
+            var en = Application.Instance.Windows.OfType<QuickSettingsWindow>().Single(w => w.Visible);
+            var heading = en.Children.OfType<Label>().Single(l => l.Text == "Licence");
+            Host.Run(() => en.Children.OfType<DropDown>().Single(d => d.Items.Any(i => i.Key == "auto")).SelectedKey = "ja");
+            var ja = Application.Instance.Windows.OfType<QuickSettingsWindow>().Single(w => w.Visible);
+            string title = ja.Children.OfType<Label>().ElementAt(en.Children.OfType<Label>().ToList().IndexOf(heading)).Text;
+            Host.Run(() => ja.Children.OfType<DropDown>().Single(d => d.Items.Any(i => i.Key == "auto")).SelectedKey = was);
+            foreach (var w in Application.Instance.Windows.OfType<QuickSettingsWindow>().ToList()) Host.Run(w.Close);
+            Assert.Equal("ライセンス", title);
+        }
+
+        [Fact]
         public void OnlyKeysOfTheDocumentedFormAreSentToTheServer()
         {
             Assert.Equal("OBVITIX-2345-6789-ABCD-EFGH", Obvitix.Kit.Licence.NormKey(" obvitix 2345 6789-abcd efgh "));
