@@ -241,9 +241,6 @@ namespace Obvitix.Tools.Rhino
                         if (!face.IsSurface && face.IsPointOnFace(u, v) == PointFaceRelation.Exterior) continue;
                         var p = face.PointAt(u, v);
                         var n = face.NormalAt(u, v);
-                        // The surface normal is flipped for reversed faces, so that Out points
-                        // away from the brep's outer side.
-                        if (face.OrientationIsReversed) n = -n;   // 表裏で外を外に保つ
                         // A zero normal, as at a singular point, cannot be unitized, so no line is
                         // made there.
                         if (!n.Unitize()) continue;

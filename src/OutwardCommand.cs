@@ -167,11 +167,10 @@ namespace Obvitix.Tools.Rhino
             return fixedCount > 0 ? Result.Success : Result.Nothing;
         }
 
-        // A face's normal, flipped when the face is reversed against its surface.
+        // A face's normal; NormalAt already applies the face's orientation.
         internal static Vector3d FaceNormal(BrepFace f, double u, double v)
         {
             Vector3d n = f.NormalAt(u, v);
-            if (f.OrientationIsReversed) n.Reverse();
             return n;
         }
 

@@ -354,7 +354,6 @@ public sealed class TileCommand : Command
 		readonly BrepFace face;
 		readonly double[] lo, size, cell;
 		readonly double zScale;
-		readonly bool flip;
 		public CellMorph(BrepFace face, BoundingBox box, double[] cell, double zScale)
 		{
 			this.face = face;
@@ -362,9 +361,6 @@ public sealed class TileCommand : Command
 			this.zScale = zScale;
 			lo = new[] { box.Min.X, box.Min.Y, box.Min.Z };
 			size = new[] { box.Max.X - box.Min.X, box.Max.Y - box.Min.Y, box.Max.Z - box.Min.Z };
-			// Read once, so the normal points out of the face as trimmed, not along the raw
-			// surface normal.
-			flip = face.OrientationIsReversed;
 		}
 		public override Point3d MorphPoint(Point3d p)
 		{
@@ -372,8 +368,6 @@ public sealed class TileCommand : Command
 			double u = FieldCore.Lerp(cell[0], cell[1], uvw[0]);
 			double v = FieldCore.Lerp(cell[2], cell[3], uvw[1]);
 			var n = face.NormalAt(u, v);
-			if (flip)
-				n = -n;
 			// Height above the box bottom, times zScale, is laid along the normal; points at the
 			// box bottom land on the face.
 			return face.PointAt(u, v) + n * ((p.Z - lo[2]) * zScale);

@@ -139,5 +139,15 @@ namespace ObvitixTools.Tests
             Assert.True(((Brep)doc.Objects.FindId(id).Geometry).Faces[0].OrientationIsReversed);
             Assert.False(((Brep)doc.Objects.FindId(up).Geometry).Faces[0].OrientationIsReversed);
         }
+
+        [Fact]
+        public void OutwardLeavesASurfaceItTurnedUpAsItIsOnTheNextRun()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = f.Objects.AddSurface(new PlaneSurface(new Plane(Point3d.Origin, Vector3d.XAxis, -Vector3d.YAxis), new Interval(0, 10), new Interval(0, 10))));
+            Host.Script($"_-Outward Mode=Out Center=Up {id} _Enter");
+            Assert.Contains("Outward: 0 flipped, 1 already right", Host.Script($"_SelNone _-Outward Mode=Out Center=Up {id} _Enter"));
+            Assert.True(((Brep)doc.Objects.FindId(id).Geometry).Faces[0].OrientationIsReversed);
+        }
     }
 }

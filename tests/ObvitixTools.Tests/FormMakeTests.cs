@@ -144,6 +144,23 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void BristleAndTileGoOutOfAReversedFace()
+        {
+            Guid m = default, s = default;
+            var doc = Host.Open(f =>
+            {
+                m = Host.Box(f, 0, 0, 0, 10, 10, 5);
+                var b = Brep.CreateFromSurface(new PlaneSurface(new Plane(new Point3d(100, 0, 0), Vector3d.XAxis, Vector3d.YAxis), new Interval(0, 40), new Interval(0, 20)));
+                b.Flip();
+                s = f.Objects.AddBrep(b);
+            });
+            Host.Script($"_-Bristle U=1 V=1 Length=4 Side=Out {s} _Enter");
+            Assert.Equal(-4, ((Curve)doc.Objects.GetSelectedObjects(false, false).Single().Geometry).PointAtEnd.Z, 6);
+            Host.Script($"_SelNone _-Tile {m} _Enter {s} U=4 V=2 Height=0 _Enter");
+            Assert.Equal(8, doc.Objects.GetSelectedObjects(false, false).Count(o => Math.Abs(o.Geometry.GetBoundingBox(true).Min.Z + 5) < 1e-6));
+        }
+
+        [Fact]
         public void VeilCoversTheTerrainPiecesWithOneSurfaceAndDeletesThem()
         {
             Guid a = default, b = default;
