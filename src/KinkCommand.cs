@@ -239,7 +239,7 @@ public sealed class KinkCommand : Command
             }
             else
             {
-                // A kink already sits on the seam: the seam itself is no cut.
+                // A kink already sits on the seam: the seam is passed as a cut below.
                 cuts = cuts.Where(t => System.Math.Abs(t - dom0.Min) >= 2.3283064365386963E-10 && System.Math.Abs(t - dom0.Max) >= 2.3283064365386963E-10).ToList();
             }
             if (cuts.Count == 0) return null;
@@ -248,6 +248,8 @@ public sealed class KinkCommand : Command
         // Endpoints and duplicates are not cuts.
         cuts = cuts.Where(t => t > dom.Min + 2.3283064365386963E-10 && t < dom.Max - 2.3283064365386963E-10).Distinct().OrderBy(t => t).ToList();
         if (cuts.Count == 0) return null;
+        // Split joins a closed curve's pieces across the seam unless the seam is among the cuts.
+        if (work.IsClosed) cuts.Insert(0, dom.Min);
         Curve[] pieces = work.Split(cuts);
         // One invalid piece, or one no longer than the tolerance, rejects the whole split; the
         // curve is then left whole.

@@ -159,6 +159,17 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void KinkSplitsAClosedRectangleAtAllFourCorners()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = Poly(f, 10, 0, 20, 0, 20, 10, 0, 10, 0, 0, 10, 0));
+            string said = Host.Script($"_-Kink Angle=1 Split=Yes {id} _Enter");
+            Host.Script("_-Kink Split=No _Escape");
+            Assert.Contains("1 curve(s) split into 4 piece(s)", said);
+            Assert.Equal(new[] { 10.0, 10, 20, 20 }, doc.Objects.Select(o => o.Geometry).OfType<Curve>().Select(c => Math.Round(c.GetLength(), 6)).OrderBy(l => l));
+        }
+
+        [Fact]
         public void BalanceStandsOnTheGroundAndTipsOverAnEdgeSupport()
         {
             Guid body = default, support = default;
