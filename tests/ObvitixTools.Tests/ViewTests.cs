@@ -68,6 +68,16 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void SightInsideACircleStopsAtItsEdgeAtEveryCorner()
+        {
+            Guid c = default;
+            var doc = Host.Open(f => c = f.Objects.AddCurve(new ArcCurve(new Circle(new Point3d(40, 0, 2), 5))));
+            Host.Script($"_-Sight {c} _Enter 40,0,2 _Enter");
+            var d = On(doc, "○Sight").Single().Geometry.GetBoundingBox(true).Diagonal;
+            Assert.Equal((10.0, 10.0), (Math.Round(d.X, 3), Math.Round(d.Y, 3)));
+        }
+
+        [Fact]
         public void QuickToolbarScriptedTogglesAGenreBarAndKeepsIt()
         {
             Host.Open(null);

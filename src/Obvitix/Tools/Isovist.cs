@@ -99,8 +99,8 @@ namespace Obvitix.Tools
                     continue;
                 var u = (sxk * dy - syk * dx) / den;
                 // u is the position along the wall from start (0) to end (1). The ends are
-                // included, so a ray aimed at a corner stops on it.
-                if (u < 0 || u > 1)
+                // included, within rounding, so a ray aimed at a corner stops on it.
+                if (u < -1e-9 || u > 1 + 1e-9)
                     continue;
                 best = t;
             }
