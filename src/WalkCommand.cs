@@ -25,9 +25,9 @@ namespace Obvitix.Tools.Rhino
         {
             if (!Trial.Allow(doc)) return Result.Cancel;
             WalkSettings set = WalkSettings.Current;
-            // Scale from metres to model units; a model in millimetres gives 1000, so EyeHeight
-            // (in metres) times this is in model units.
-            double mm = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
+            // Scale from millimetres to model units; a model in metres gives 0.001, so EyeHeight
+            // (in mm) times this is in model units.
+            double mm = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
 
             // Selection at entry, restored on exit if the session changed it.
             var preSelected = doc.Objects.GetSelectedObjects(false, false)
