@@ -135,7 +135,7 @@ namespace Obvitix.Tools.Rhino {
 
       running = true;
       body.Enabled = true; mouse.Enabled = true;
-      var tid = GetCurrentThreadId();
+      uint tid = 0; Try(() => tid = GetCurrentThreadId());
       // Hooks are bound to this thread id, so only messages for Rhino's own windows pass through
       // them.
       Try(() => keyHook = SetWindowsHookEx(WH_KEYBOARD, keyProc, IntPtr.Zero, tid));

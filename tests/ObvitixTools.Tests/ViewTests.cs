@@ -78,6 +78,20 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void WalkSavesAViewAtTheEyeAndEndsWithTheCameraAsItWas()
+        {
+            Guid g = default;
+            var doc = Host.Open(f => g = Host.Box(f, -20, -20, -1, 80, 60, 0));
+            var vp = doc.Views.ActiveView.ActiveViewport;
+            var (loc, dir) = (vp.CameraLocation, vp.CameraDirection);
+            Assert.Contains("Walk: View saved: Walk 01", Host.Script($"_-Walk {g} _Enter 10,10,0 20,10,0 SaveView _Enter"));
+            var saved = Assert.Single(doc.NamedViews).Viewport;
+            Assert.True(saved.CameraLocation.EpsilonEquals(new Point3d(10, 10, 1750), 1e-6), saved.CameraLocation.ToString());
+            Assert.Equal(0, Vector3d.VectorAngle(saved.CameraDirection, Vector3d.XAxis), 9);
+            Assert.Equal((loc, dir), (vp.CameraLocation, vp.CameraDirection));
+        }
+
+        [Fact]
         public void QuickToolbarScriptedTogglesAGenreBarAndKeepsIt()
         {
             Host.Open(null);
