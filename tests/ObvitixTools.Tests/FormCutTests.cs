@@ -74,6 +74,21 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void ChipLeavesClosedSolids()
+        {
+            Guid a = default, b = default;
+            var doc = Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); b = Host.Box(f, 20, 0, 0, 30, 5, 20); });
+            string said = Host.Script($"_-Chip {a} {b} _Enter Size=1.5 Variation=0 Count=1 Seed=5 Keep=No _Enter");
+            Assert.Contains("Chip: 2 solid(s)", said);
+            foreach (var id in new[] { a, b })
+            {
+                var r = (Brep)doc.Objects.FindId(id).Geometry;
+                Assert.True(r.IsSolid);
+                Assert.InRange(Volume(r), 990, 1000 - 1e-3);
+            }
+        }
+
+        [Fact]
         public void ShaveCutsAwayWhatIsAboveTheLevel()
         {
             Guid id = default, high = default;

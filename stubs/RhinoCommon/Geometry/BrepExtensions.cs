@@ -449,14 +449,33 @@ namespace Rhino.Geometry
             int nx = axes[0].Length - 1, ny = axes[1].Length - 1, nz = axes[2].Length - 1;
             if (nx < 1 || ny < 1 || nz < 1) return Array.Empty<Brep>();
             var cell = new bool[nx, ny, nz];
+            var inA = new bool[nx, ny, nz];
             bool any = false;
             for (int i = 0; i < nx; i++) for (int j = 0; j < ny; j++) for (int k = 0; k < nz; k++)
             {
                 var c = new Point3d(0.5 * (axes[0][i] + axes[0][i + 1]), 0.5 * (axes[1][j] + axes[1][j + 1]), 0.5 * (axes[2][k] + axes[2][k + 1]));
-                cell[i, j, k] = keep(ma.Any(m => GeometryKit.Inside(m, c, 0, true)), mb.Any(m => GeometryKit.Inside(m, c, 0, true)));
+                cell[i, j, k] = keep(inA[i, j, k] = ma.Any(m => GeometryKit.Inside(m, c, 0, true)), mb.Any(m => GeometryKit.Inside(m, c, 0, true)));
                 any |= cell[i, j, k];
             }
             if (!any) return Array.Empty<Brep>();
+            // Kept cells that meet only along an edge (both other cells there empty) would make a non-manifold edge:
+            // one of the two empty cells is kept too (one inside the first set when there is one), until none is left.
+            int[][] step = { new[] { 1, 0, 0 }, new[] { 0, 1, 0 }, new[] { 0, 0, 1 } };
+            for (bool again = true; again;)
+            {
+                again = false;
+                for (int i = 0; i < nx; i++) for (int j = 0; j < ny; j++) for (int k = 0; k < nz; k++) for (int p = 0; p < 3; p++)
+                {
+                    int[] u = step[p], v = step[(p + 1) % 3];
+                    var q = new[] { (i, j, k), (i + u[0], j + u[1], k + u[2]), (i + u[0] + v[0], j + u[1] + v[1], k + u[2] + v[2]), (i + v[0], j + v[1], k + v[2]) };
+                    if (q[2].Item1 >= nx || q[2].Item2 >= ny || q[2].Item3 >= nz) continue;
+                    bool[] on = q.Select(c => cell[c.Item1, c.Item2, c.Item3]).ToArray();
+                    if (on[0] != on[2] || on[1] != on[3] || on[0] == on[1]) continue;
+                    var (e0, e1) = on[0] ? (q[1], q[3]) : (q[0], q[2]);
+                    var f = inA[e0.Item1, e0.Item2, e0.Item3] || !inA[e1.Item1, e1.Item2, e1.Item3] ? e0 : e1;
+                    cell[f.Item1, f.Item2, f.Item3] = again = true;
+                }
+            }
             // Face-connected runs of kept cells are one solid each; a solid keeps its inner shells (cavities) with it.
             var label = new int[nx, ny, nz];
             int parts = 0;
