@@ -102,6 +102,19 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void ShaveWithASlopedSurfaceKeepsTheClosedPartBelowIt()
+        {
+            Guid id = default, cutter = default;
+            var slope = new Plane(new Point3d(0, 0, 2), new Vector3d(1, 0, 0.25), Vector3d.YAxis);
+            var doc = Host.Open(f => { id = Host.Box(f, 0, 0, 0, 10, 10, 10); cutter = f.Objects.AddSurface(new PlaneSurface(slope, new Interval(-5, 15), new Interval(-5, 15))); });
+            string said = Host.Script($"_-Shave Side=Above {id} _Enter Surface {cutter}");
+            Assert.Contains("Shave: 1 cut", said);
+            var b = (Brep)doc.Objects.FindId(id).Geometry;
+            Assert.True(b.IsSolid);
+            Assert.Equal(100 * (2 + 4.5) / 2, Volume(b), 3);
+        }
+
+        [Fact]
         public void ShatterBreaksABoxIntoShardsOfTheSameVolume()
         {
             Guid id = default;
