@@ -126,5 +126,17 @@ namespace ObvitixTools.Tests
             Assert.Equal(4, shards.Length);
             Assert.Equal(1000, shards.Sum(Volume), 3);
         }
+
+        [Fact]
+        public void ShatterMakesEveryShardAskedForInsideTheBox()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = Host.Box(f, 0, 0, 0, 10, 10, 10));
+            string said = Host.Script($"_-Shatter Pieces=8 Cuts=Any Spread=0 Seed=3 Keep=No {id} _Enter _Enter");
+            Assert.Contains("Shatter: 1 solid(s) into 8 shards", said);
+            var shards = Breps(doc);
+            Assert.All(shards, b => Assert.True(new BoundingBox(-1e-6, -1e-6, -1e-6, 10 + 1e-6, 10 + 1e-6, 10 + 1e-6).Contains(b.GetBoundingBox(true), true)));
+            Assert.Equal(1000, shards.Sum(Volume), 3);
+        }
     }
 }

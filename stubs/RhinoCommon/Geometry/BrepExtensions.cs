@@ -315,7 +315,7 @@ namespace Rhino.Geometry
                 var m = GeometryKit.Join(list.Select(GeometryKit.ToMesh));
                 var w = GeometryKit.Weld(m, Math.Max(tolerance, 1e-9));
                 GeometryKit.UnifyWinding(w);
-                var b = GeometryKit.Finish(Brep.CreateFromMesh(w, true));
+                var b = GeometryKit.Finish(Brep.CreateFromMesh(w, false));
                 if (b == null) return null;
                 if (b.IsSolid && b.SolidOrientation == BrepSolidOrientation.Inward) b.Flip();
                 return Components(b);

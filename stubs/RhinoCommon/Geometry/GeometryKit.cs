@@ -301,7 +301,7 @@ namespace Rhino.Geometry
             var loops = UvLoops(f);
             var outer = f.OuterLoop?.To2dCurve();
             var outerUv = outer != null ? Loop(outer).Select(p => new Point2d(p.X, p.Y)).ToList() : null;
-            if (f.IsPlanar(1e-9) && outerUv != null && outerUv.Count >= 3)
+            if (f.IsPlanar(RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 1e-9) && outerUv != null && outerUv.Count >= 3)
             {
                 var holes = loops.Where(l => l.Count >= 3 && !l.SequenceEqual(outerUv)).ToList();
                 var tris = Triangulate(outerUv, holes, out var all);
@@ -479,12 +479,13 @@ namespace Rhino.Geometry
             return r;
         }
 
+        // Untrimmed faces: a triangle's surface is the triangle itself (a trimmed one spans a parallelogram), so the brep's box is its faces' box.
         internal static Brep MeshToBrep(Mesh m, double tol = 1e-6)
         {
             if (m == null || m.Faces.Count == 0) return null;
             var w = Weld(m, tol);
             if (w.Faces.Count == 0) return null;
-            return Finish(Brep.CreateFromMesh(w, true));
+            return Finish(Brep.CreateFromMesh(w, false));
         }
 
         [System.Runtime.InteropServices.DllImport("librhino3dm_native")]
