@@ -48,6 +48,21 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void MarkFramePipedAroundCornersEndsInRoundTubes()
+        {
+            Guid a = default;
+            var doc = Host.Open(f => a = Host.Box(f, 0, 0, 0, 10, 10, 10));
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            string said = Host.Script($"_-MarkFrame Shape=Ring Offset=2 Each=No {Common} Pipe=Yes Radius=0.2 {a} _Enter _Enter");
+            Assert.InRange(clock.Elapsed.TotalSeconds, 0, 10);
+            Assert.Contains("MarkFrame: 1 frame(s) on ○Mark (piped)", said);
+            var tubes = On(doc, "○Mark").Select(o => (Brep)o.Geometry).ToList();
+            Assert.All(tubes, t => Assert.True(t.IsSolid));
+            // Four sides of 14 (the ring at -2..12), each a tube of radius 0.2.
+            Assert.InRange(tubes.Sum(t => VolumeMassProperties.Compute(t).Volume), 0.97 * 4 * 14 * Math.PI * 0.04, 4 * 14 * Math.PI * 0.04);
+        }
+
+        [Fact]
         public void MarkCloudClosesBumpsAroundTheBoxOutsideTheOffset()
         {
             Guid a = default;

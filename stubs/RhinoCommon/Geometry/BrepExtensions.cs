@@ -201,7 +201,7 @@ namespace Rhino.Geometry
             {
                 var a = breps?.Where(b => b != null).ToList();
                 if (a == null || a.Count == 0 || a.Any(x => !x.IsSolid)) return Array.Empty<Brep>();
-                return CellBoolean(a, new List<Brep>(), (x, y) => x);
+                return CellBoolean(a, new List<Brep>(), (x, y) => x, true);
             }
 
             // Faces moved along their normals by the distance (vertices solved against their faces' planes).
@@ -447,7 +447,8 @@ namespace Rhino.Geometry
 
         // Boolean on cells: the space cut at every vertex coordinate of the inputs (uniform cells when there are too many),
         // each cell kept by testing its centre; the kept cells' outer faces make the result. Exact for axis-aligned boxes.
-        static Brep[] CellBoolean(IList<Brep> a, IList<Brep> b, Func<bool, bool, bool> keep)
+        // With exactOnly (the union) an even grid is not used: it fails as Rhino's union fails, since the grid turns curved solids to blocks, slowly.
+        static Brep[] CellBoolean(IList<Brep> a, IList<Brep> b, Func<bool, bool, bool> keep, bool exactOnly = false)
         {
             var ma = a.Select(GeometryKit.ToMesh).Where(m => m != null).ToList();
             var mb = b.Select(GeometryKit.ToMesh).Where(m => m != null).ToList();
@@ -462,6 +463,7 @@ namespace Rhino.Geometry
                 foreach (var x in vals) if (d.Count == 0 || x - d[^1] > 1e-7) d.Add(x);
                 if (d.Count > 41)
                 {
+                    if (exactOnly) return Array.Empty<Brep>();
                     // An even grid, keeping the first set's own planes when it has few (a box stays exact).
                     double lo = d[0], hi = d[^1];
                     var own = ma.SelectMany(m => m.Vertices.ToPoint3dArray()).Select(p => k == 0 ? p.X : k == 1 ? p.Y : p.Z).Distinct().ToList();
