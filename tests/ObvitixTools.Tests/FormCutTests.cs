@@ -74,6 +74,21 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void ChipLeavesClosedSolids()
+        {
+            Guid a = default, b = default;
+            var doc = Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); b = Host.Box(f, 20, 0, 0, 30, 5, 20); });
+            string said = Host.Script($"_-Chip {a} {b} _Enter Size=1.5 Variation=0 Count=1 Seed=5 Keep=No _Enter");
+            Assert.Contains("Chip: 2 solid(s)", said);
+            foreach (var id in new[] { a, b })
+            {
+                var r = (Brep)doc.Objects.FindId(id).Geometry;
+                Assert.True(r.IsSolid);
+                Assert.InRange(Volume(r), 990, 1000 - 1e-3);
+            }
+        }
+
+        [Fact]
         public void ShaveCutsAwayWhatIsAboveTheLevel()
         {
             Guid id = default, high = default;
@@ -87,6 +102,19 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void ShaveWithASlopedSurfaceKeepsTheClosedPartBelowIt()
+        {
+            Guid id = default, cutter = default;
+            var slope = new Plane(new Point3d(0, 0, 2), new Vector3d(1, 0, 0.25), Vector3d.YAxis);
+            var doc = Host.Open(f => { id = Host.Box(f, 0, 0, 0, 10, 10, 10); cutter = f.Objects.AddSurface(new PlaneSurface(slope, new Interval(-5, 15), new Interval(-5, 15))); });
+            string said = Host.Script($"_-Shave Side=Above {id} _Enter Surface {cutter}");
+            Assert.Contains("Shave: 1 cut", said);
+            var b = (Brep)doc.Objects.FindId(id).Geometry;
+            Assert.True(b.IsSolid);
+            Assert.Equal(100 * (2 + 4.5) / 2, Volume(b), 3);
+        }
+
+        [Fact]
         public void ShatterBreaksABoxIntoShardsOfTheSameVolume()
         {
             Guid id = default;
@@ -96,6 +124,18 @@ namespace ObvitixTools.Tests
             Assert.Null(doc.Objects.FindId(id));
             var shards = Breps(doc);
             Assert.Equal(4, shards.Length);
+            Assert.Equal(1000, shards.Sum(Volume), 3);
+        }
+
+        [Fact]
+        public void ShatterMakesEveryShardAskedForInsideTheBox()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = Host.Box(f, 0, 0, 0, 10, 10, 10));
+            string said = Host.Script($"_-Shatter Pieces=8 Cuts=Any Spread=0 Seed=3 Keep=No {id} _Enter _Enter");
+            Assert.Contains("Shatter: 1 solid(s) into 8 shards", said);
+            var shards = Breps(doc);
+            Assert.All(shards, b => Assert.True(new BoundingBox(-1e-6, -1e-6, -1e-6, 10 + 1e-6, 10 + 1e-6, 10 + 1e-6).Contains(b.GetBoundingBox(true), true)));
             Assert.Equal(1000, shards.Sum(Volume), 3);
         }
     }
