@@ -61,30 +61,18 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
-        public void ChipCutsChipsOffTheEdges()
-        {
-            Guid id = default;
-            var doc = Host.Open(f => id = Host.Box(f, 0, 0, 0, 10, 10, 10));
-            string said = Host.Script($"_-Chip {id} _Enter Size=1 Variation=0 Count=1 Seed=7 Keep=No _Enter");
-            Assert.Contains("Chip: 1 solid(s)", said);
-            Assert.Contains("seed 7", said);
-            var b = Assert.Single(Breps(doc));
-            Assert.InRange(Volume(b), 900, 1000 - 1e-3);
-            Assert.Equal(new BoundingBox(0, 0, 0, 10, 10, 10), b.GetBoundingBox(true));
-        }
-
-        [Fact]
         public void ChipLeavesClosedSolids()
         {
             Guid a = default, b = default;
             var doc = Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); b = Host.Box(f, 20, 0, 0, 30, 5, 20); });
             string said = Host.Script($"_-Chip {a} {b} _Enter Size=1.5 Variation=0 Count=1 Seed=5 Keep=No _Enter");
-            Assert.Contains("Chip: 2 solid(s)", said);
-            foreach (var id in new[] { a, b })
+            Assert.Contains("Chip: 2 solid(s), 24 chip(s), seed 5", said);
+            foreach (var (id, box) in new[] { (a, new BoundingBox(0, 0, 0, 10, 10, 10)), (b, new BoundingBox(20, 0, 0, 30, 5, 20)) })
             {
                 var r = (Brep)doc.Objects.FindId(id).Geometry;
                 Assert.True(r.IsSolid);
                 Assert.InRange(Volume(r), 990, 1000 - 1e-3);
+                Assert.Equal(box, r.GetBoundingBox(true));
             }
         }
 

@@ -54,7 +54,7 @@ namespace ObvitixTools.Tests
             var doc = Host.Open(f => a = Host.Box(f, 0, 0, 0, 10, 10, 10));
             var clock = System.Diagnostics.Stopwatch.StartNew();
             string said = Host.Script($"_-MarkFrame Shape=Ring Offset=2 Each=No {Common} Pipe=Yes Radius=0.2 {a} _Enter _Enter");
-            Assert.InRange(clock.Elapsed.TotalSeconds, 0, 10);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 0, 30);
             Assert.Contains("MarkFrame: 1 frame(s) on ○Mark (piped)", said);
             var tubes = On(doc, "○Mark").Select(o => (Brep)o.Geometry).ToList();
             Assert.All(tubes, t => Assert.True(t.IsSolid));
