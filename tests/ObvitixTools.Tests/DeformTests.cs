@@ -94,6 +94,19 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void WaveBendsTheFlatFacesOfABox()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = Host.Box(f, 0, 0, 0, 10, 10, 10));
+            string said = Host.Script($"_-Wave Amplitude=2 Length=10 Direction=X Along=Z Phase=0 {id} _Enter");
+            Assert.Contains("Wave: 1 object(s) waved", said);
+            var b = (Brep)doc.Objects.FindId(id).Geometry;
+            Assert.True(b.IsSolid);
+            Assert.Equal(-2, b.GetBoundingBox(true).Min.Z, 6);
+            Assert.Equal(12, b.GetBoundingBox(true).Max.Z, 6);
+        }
+
+        [Fact]
         public void PuffDomesAFilmOverACircle()
         {
             Guid id = default;
