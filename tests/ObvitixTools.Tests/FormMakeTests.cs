@@ -50,6 +50,19 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void BarAroundAClosedRectangleIsAClosedMiteredRing()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = f.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 10, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 0) })));
+            string said = Host.Script($"_-Bar Width=2 Height=4 Align=Bottom {id} _Enter");
+            var ring = (Brep)doc.Objects.GetSelectedObjects(false, false).Single().Geometry;
+            Assert.Contains("Bar: 1 bar(s) of 2 x 4", said);
+            Assert.True(ring.IsSolid);
+            Assert.Equal(60 * 2 * 4, ring.GetVolume(), 3);
+            Assert.Equal(0, (ring.GetBoundingBox(true).Diagonal - new Vector3d(22, 12, 4)).Length, 6);
+        }
+
+        [Fact]
         public void VoxelRebuildsABoxFromEqualCubes()
         {
             Guid id = default;

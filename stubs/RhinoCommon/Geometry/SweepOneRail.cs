@@ -1,6 +1,7 @@
 // Stand-in for RhinoCommon (Rhino 8): Rhino.Geometry.SweepOneRail. Plain, in-memory; only the members the plug-in calls.
 // The shape is carried along the rail's polyline form: frames follow the rail tangent with the world Z kept up (road-like) or
-// turned from station to station; consecutive shapes are joined by quads and the piece handed back as a brep.
+// turned from station to station, mitered at corners; consecutive shapes (the last back to the first on a closed sweep) are joined
+// by quads and the piece handed back as a brep.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,11 +22,22 @@ namespace Rhino.Geometry
         {
             if (rail == null || crossSection == null) return Array.Empty<Brep>();
             var stations = GeometryKit.Sample(rail, out _, 16);
+            // a closed sweep joins its last section back to the first: the repeated end station goes and the stations wrap round
+            bool ring = ClosedSweep && rail.IsClosed;
+            if (ring) stations.RemoveAt(stations.Count - 1);
             if (stations.Count < 2) return Array.Empty<Brep>();
             var shape = GeometryKit.Sample(crossSection, out _, 16);
+            Vector3d Dir(int i, int j)
+            {
+                int c = stations.Count;
+                var d = ring ? stations[(j + c) % c] - stations[(i + c) % c] : stations[Math.Clamp(j, 0, c - 1)] - stations[Math.Clamp(i, 0, c - 1)];
+                d.Unitize();
+                return d;
+            }
             Plane Frame(int i, Vector3d prevX)
             {
-                var t = stations[Math.Min(i + 1, stations.Count - 1)] - stations[Math.Max(i - 1, 0)]; t.Unitize();
+                // the tangent halves the turn at a station, so a section at a corner lies in its miter plane
+                var t = Dir(i - 1, i) + Dir(i, i + 1); t.Unitize();
                 Vector3d x;
                 if (roadlikeTop && Math.Abs(t * Vector3d.ZAxis) < 0.999) x = Vector3d.CrossProduct(Vector3d.ZAxis, t);
                 else if (prevX.IsValid) x = prevX - (prevX * t) * t;
@@ -35,13 +47,21 @@ namespace Rhino.Geometry
             }
             var frames = new List<Plane>();
             for (int i = 0; i < stations.Count; i++) frames.Add(Frame(i, i > 0 ? frames[i - 1].XAxis : Vector3d.Unset));
-            // the shape is taken as drawn at the rail start: its points are measured in the first frame
-            var local = shape.Select(p => { frames[0].RemapToPlaneSpace(p, out Point3d q); return q; }).ToList();
+            // the shape is taken as drawn at the rail start, square to the rail's first piece: its points are measured in that frame
+            Vector3d t0 = Dir(0, 1), x0 = frames[0].XAxis - (frames[0].XAxis * t0) * t0; x0.Unitize();
+            var start = new Plane(stations[0], x0, Vector3d.CrossProduct(t0, x0));
+            var local = shape.Select(p => { start.RemapToPlaneSpace(p, out Point3d q); return q; }).ToList();
             var m = new Mesh();
             int n = local.Count;
-            foreach (var f in frames) foreach (var q in local) m.Vertices.Add(f.PointAt(q.X, q.Y, q.Z));
-            for (int i = 0; i + 1 < frames.Count; i++)
-                for (int k = 0; k + 1 < n; k++) { int a = i * n + k, b = (i + 1) * n + k; m.Faces.AddFace(a, a + 1, b + 1, b); }
+            for (int i = 0; i < frames.Count; i++)
+            {
+                // a mitered section is stretched across the turn by 1 / cos(half the turn), so the pieces on both sides keep their size
+                Vector3d a = Dir(i - 1, i), b = Dir(i, i + 1), d = b - a;
+                double k = MiterType != 0 && d.Unitize() ? 1 / Math.Max(frames[i].ZAxis * a, frames[i].ZAxis * b) - 1 : 0;
+                foreach (var q in local) { var p = frames[i].PointAt(q.X, q.Y, q.Z); m.Vertices.Add(p + d * ((p - stations[i]) * d * k)); }
+            }
+            for (int i = 0; i < (ring ? frames.Count : frames.Count - 1); i++)
+                for (int k = 0; k + 1 < n; k++) { int a = i * n + k, b = (i + 1) % frames.Count * n + k; m.Faces.AddFace(a, a + 1, b + 1, b); }
             var br = GeometryKit.MeshToBrep(m, Math.Max(SweepTolerance, 1e-9));
             return br == null ? Array.Empty<Brep>() : new[] { br };
         }
