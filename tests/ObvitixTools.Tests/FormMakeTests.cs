@@ -171,6 +171,16 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void VeilCoversTwoPilesApart()
+        {
+            Guid a = default, b = default;
+            var doc = Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); b = Host.Box(f, 20, 0, 0, 30, 5, 20); });
+            string said = Host.Script($"_-Veil Spacing=1 Stiffness=1 Output=Surface Originals=Keep Mark=No {a} {b} _Enter");
+            Assert.Contains("Veil: one surface from 2 piece(s)", said);
+            Assert.Contains("off the pieces max 0,", said);
+        }
+
+        [Fact]
         public void ReskinRebuildsAMeshAsNurbsAndReplacesIt()
         {
             Guid id = default;

@@ -150,6 +150,10 @@ namespace Rhino.Geometry
                 if (!pl.IsValid) { var bb = new BoundingBox(pts); pl = new Plane(bb.Center, Vector3d.ZAxis); }
                 var flat = pts.Select(p => pl.ClosestPoint(p)).ToList();
                 var loop = closed != null ? GeometryKit.Loop(closed).Select(pl.ClosestPoint).ToList() : null;
+                // the loop bounds the patch only when every given point lies within it; pieces apart from it are covered together
+                Point2d Uv(Point3d p) { pl.ClosestParameter(p, out double u, out double v); return new Point2d(u, v); }
+                var ring = loop?.Select(Uv).ToList();
+                if (ring != null && flat.Any(p => !GeometryKit.InPolygon(ring, Uv(p)) && GeometryKit.DistToPolygon(ring, Uv(p)) > Math.Max(tolerance, 1e-6))) loop = null;
                 var mesh = Mesh.CreateFromTessellation(flat, loop != null ? new[] { loop } : null, pl, false);
                 if (mesh == null) return null;
                 // lift the flat sheet back to the given points (nearest given point in the plane)
