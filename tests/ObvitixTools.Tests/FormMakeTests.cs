@@ -50,6 +50,19 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void BarAroundAClosedRectangleIsAClosedMiteredRing()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = f.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 10, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 0) })));
+            string said = Host.Script($"_-Bar Width=2 Height=4 Align=Bottom {id} _Enter");
+            var ring = (Brep)doc.Objects.GetSelectedObjects(false, false).Single().Geometry;
+            Assert.Contains("Bar: 1 bar(s) of 2 x 4", said);
+            Assert.True(ring.IsSolid);
+            Assert.Equal(60 * 2 * 4, ring.GetVolume(), 3);
+            Assert.Equal(0, (ring.GetBoundingBox(true).Diagonal - new Vector3d(22, 12, 4)).Length, 6);
+        }
+
+        [Fact]
         public void VoxelRebuildsABoxFromEqualCubes()
         {
             Guid id = default;
@@ -172,6 +185,16 @@ namespace ObvitixTools.Tests
             Assert.Null(doc.Objects.FindId(a));
             Assert.Equal(20, bb.Diagonal.X, 1);
             Assert.Equal(0, bb.Max.Z, 3);
+        }
+
+        [Fact]
+        public void VeilCoversTwoPilesApart()
+        {
+            Guid a = default, b = default;
+            var doc = Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); b = Host.Box(f, 20, 0, 0, 30, 5, 20); });
+            string said = Host.Script($"_-Veil Spacing=1 Stiffness=1 Output=Surface Originals=Keep Mark=No {a} {b} _Enter");
+            Assert.Contains("Veil: one surface from 2 piece(s)", said);
+            Assert.Contains("off the pieces max 0,", said);
         }
 
         [Fact]
