@@ -139,5 +139,17 @@ namespace ObvitixTools.Tests
             Assert.True(((Brep)doc.Objects.FindId(id).Geometry).Faces[0].OrientationIsReversed);
             Assert.False(((Brep)doc.Objects.FindId(up).Geometry).Faces[0].OrientationIsReversed);
         }
+
+        [Fact]
+        public void OutwardTurnsAnInsideOutMeshBoxOutByItsVolume()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => { var m = Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 10, 10, 10), 1, 1, 1); m.Flip(true, true, true); id = f.Objects.AddMesh(m); });
+            string said = Host.Script($"_-Outward Mode=Out Center=Up {id} _Enter");
+            var m = (Mesh)doc.Objects.FindId(id).Geometry;
+            m.FaceNormals.ComputeFaceNormals();
+            Assert.Contains("Outward: 1 flipped, 0 already right", said);
+            Assert.All(Enumerable.Range(0, m.Faces.Count), i => Assert.True(new Vector3d(m.FaceNormals[i]) * (m.Faces.GetFaceCenter(i) - new Point3d(5, 5, 5)) > 0));
+        }
     }
 }

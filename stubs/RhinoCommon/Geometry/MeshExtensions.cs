@@ -7,6 +7,9 @@ namespace Rhino.Geometry
 {
     public static class MeshExtensions
     {
+        [System.Runtime.InteropServices.DllImport("librhino3dm_native", EntryPoint = "_ZN7ON_Mesh19SetSolidOrientationEi")]
+        static extern void ON_Mesh_SetSolidOrientation(IntPtr mesh, int orientation);
+
         extension(Mesh mesh)
         {
             // No remesher here: the mesh with its triangle pairs turned into quads.
@@ -137,6 +140,10 @@ namespace Rhino.Geometry
                 int n = GeometryKit.UnifyWinding(mesh);
                 mesh.FaceNormals.ComputeFaceNormals();
                 mesh.Normals.ComputeNormals();
+                // Rhino3dm's SolidOrientation() answers 0 for every closed mesh (its kernel does not measure it): once one-sided,
+                // a closed mesh is told its side here from the sign of its enclosed volume (+1 out, -1 in).
+                double v = mesh.IsClosed ? GeometryKit.MeshVolumeSigned(mesh) : 0;
+                if (Math.Abs(v) > 1e-12) ON_Mesh_SetSolidOrientation(Rhino.Runtime.Interop.NativeGeometryNonConstPointer(mesh), v > 0 ? 1 : -1);
                 return n;
             }
 
