@@ -116,6 +116,36 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void FacetReducesAMeshCubeToTheFaceCountKeepingItClosed()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = f.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 10, 10, 10), 2, 2, 2)));
+            string said = Host.Script($"_-Facet Faces=20 Output=Mesh Keep=No {id} _Enter");
+            var m = doc.Objects.Select(o => o.Geometry).OfType<Mesh>().Single();
+            Assert.Contains("Facet: 1 faceted (20 faces, mesh)", said);
+            Assert.True(m.IsClosed);
+            Assert.Equal(1000, m.Volume(), 3);
+        }
+
+        [Fact]
+        public void FacetGivesValidPolysurfacesWithCoplanarFacetsMerged()
+        {
+            Guid box = default, tet = default;
+            var doc = Host.Open(f =>
+            {
+                box = Host.Box(f, 0, 0, 0, 10, 10, 10);
+                var m = new Mesh(); m.Vertices.Add(20, 0, 0); m.Vertices.Add(30, 0, 0); m.Vertices.Add(20, 10, 0); m.Vertices.Add(20, 0, 10);
+                m.Faces.AddFace(0, 2, 1); m.Faces.AddFace(0, 1, 3); m.Faces.AddFace(1, 2, 3); m.Faces.AddFace(2, 0, 3);
+                tet = f.Objects.AddMesh(m);
+            });
+            string said = Host.Script($"_-Facet Faces=20 Output=Polysurface Keep=No {box} {tet} _Enter");
+            var breps = doc.Objects.Select(o => o.Geometry).OfType<Brep>().ToList();
+            Assert.Contains("Facet: 2 faceted (10 faces, polysurface)", said);
+            Assert.Equal(2, breps.Count);
+            Assert.All(breps, b => Assert.True(b.IsValid && b.IsSolid));
+        }
+
+        [Fact]
         public void SolidifyClosesAnOpenBox()
         {
             Guid id = default;

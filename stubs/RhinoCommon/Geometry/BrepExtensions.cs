@@ -9,6 +9,12 @@ namespace Rhino.Geometry
 {
     public static class BrepExtensions
     {
+        [System.Runtime.InteropServices.DllImport("librhino3dm_native", EntryPoint = "_ZNK7ON_Mesh8TopologyEv")]
+        static extern IntPtr ON_Mesh_Topology(IntPtr mesh);
+        [System.Runtime.InteropServices.DllImport("librhino3dm_native", EntryPoint = "_Z24ON_BrepFromMeshWithNgonsRK15ON_MeshTopologybbdP7ON_Brep")]
+        static extern IntPtr ON_BrepFromMeshWithNgons(IntPtr topology, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool trimmedTriangles,
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool useNgons, double tolerance, IntPtr brep);
+
         extension(Brep brep)
         {
             public Rhino.Geometry.Brep CapPlanarHoles(double tolerance)
@@ -79,9 +85,20 @@ namespace Rhino.Geometry
             public bool IsPointInside(Rhino.Geometry.Point3d point, double tolerance, bool strictlyIn) =>
                 brep.IsSolid && GeometryKit.Inside(GeometryKit.ToMesh(brep), point, tolerance, strictlyIn);
 
-            // Faces are left as they are (nothing merged).
-            public bool MergeCoplanarFaces(double tolerance) => false;
-            public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => false;
+            public bool MergeCoplanarFaces(double tolerance) => brep.MergeCoplanarFaces(tolerance, Math.PI / 180);
+
+            // Planar-faced breps only: neighbouring faces in one plane (within tolerance) become one face, the brep rebuilt in place
+            // from its faceted form with each group of coplanar facets as one polygon; breps with curved faces are left as they are.
+            public bool MergeCoplanarFaces(double tolerance, double angleTolerance)
+            {
+                if (brep.Faces.Any(f => !f.IsPlanar(Math.Max(tolerance, 1e-9)))) return false;
+                var m = GeometryKit.Weld(GeometryKit.ToMesh(brep), Math.Max(tolerance, 1e-9));
+                if (m.Ngons.AddPlanarNgons(Math.Max(tolerance, 1e-9)) >= brep.Faces.Count) return false;
+                ON_BrepFromMeshWithNgons(ON_Mesh_Topology(Rhino.Runtime.Interop.NativeGeometryConstPointer(m)), true, true, tolerance, Rhino.Runtime.Interop.NativeGeometryNonConstPointer(brep));
+                brep.Faces.ShrinkFaces();
+                GeometryKit.Finish(brep);
+                return true;
+            }
 
             public bool Repair(double tolerance) => brep.IsValid;
 
@@ -93,7 +110,7 @@ namespace Rhino.Geometry
         extension(Brep)
         {
             // Name as RhinoCommon spells it (Rhino3dm calls it trimmedTriangles).
-            public static Rhino.Geometry.Brep CreateFromMesh(Rhino.Geometry.Mesh mesh, bool trimmed) => Brep.CreateFromMesh(mesh, trimmedTriangles: trimmed);
+            public static Rhino.Geometry.Brep CreateFromMesh(Rhino.Geometry.Mesh mesh, bool trimmed) => GeometryKit.Finish(Brep.CreateFromMesh(mesh, trimmedTriangles: trimmed));
 
             // Plane through straight edge loops of three or four edges, or bilinear patch when not flat.
             public static Rhino.Geometry.Brep CreateEdgeSurface(IEnumerable<Rhino.Geometry.Curve> curves)

@@ -130,8 +130,13 @@ namespace Rhino.Geometry
 
             public bool IsPointInside(Rhino.Geometry.Point3d point, double tolerance, bool strictlyIn) => GeometryKit.Inside(mesh, point, tolerance, strictlyIn);
 
-            // No decimation here: succeeds only when the mesh already has no more polygons than asked for.
-            public bool Reduce(Rhino.Geometry.ReduceMeshParameters parameters, bool threaded) => parameters != null && mesh.Faces.Count <= parameters.DesiredPolygonCount;
+            // Triangulated and decimated by edge collapse down to about the polygon count asked for (see Decimate).
+            public bool Reduce(Rhino.Geometry.ReduceMeshParameters parameters, bool threaded)
+            {
+                if (parameters == null) return false;
+                if (mesh.Faces.Count > parameters.DesiredPolygonCount) mesh.CopyFrom(Decimate(mesh, parameters.DesiredPolygonCount));
+                return true;
+            }
 
             public double Volume() => GeometryKit.MeshVolume(mesh, out _);
 
@@ -323,6 +328,103 @@ namespace Rhino.Geometry
             var r = new Mesh();
             foreach (var p in p3) r.Vertices.Add(p);
             foreach (var t in tris) r.Faces.AddFace(t[0], t[1], t[2]);
+            r.Normals.ComputeNormals();
+            return r;
+        }
+
+        // Collapses, cheapest first, the edge whose end point (or middle) lies nearest the planes of the faces around both ends
+        // (squared distances summed; an open edge also keeps to the plane standing on it), until no more than target triangles are
+        // left. A collapse that would pinch the surface (ends sharing other neighbours), join two borders or turn a face over
+        // is skipped, so a closed mesh stays closed and flat regions are emptied before any corner moves.
+        static Mesh Decimate(Mesh src, int target)
+        {
+            var m = src.DuplicateMesh(); m.Faces.ConvertQuadsToTriangles();
+            var p = m.Vertices.ToPoint3dArray();
+            var tri = m.Faces.Select(f => new[] { f.A, f.B, f.C }).ToArray();
+            var around = p.Select(_ => new HashSet<int>()).ToArray();
+            for (int i = 0; i < tri.Length; i++) foreach (int v in tri[i]) around[v].Add(i);
+            var q = p.Select(_ => new double[10]).ToArray();
+            void AddPlane(int v, Vector3d n, Point3d at)
+            {
+                double[] e = { n.X, n.Y, n.Z, -(n * new Vector3d(at)) };
+                for (int i = 0, k = 0; i < 4; i++) for (int j = i; j < 4; j++) q[v][k++] += e[i] * e[j];
+            }
+            double Err(double[] a, double[] b, Point3d x)
+            {
+                double[] e = { x.X, x.Y, x.Z, 1 }; double s = 0;
+                for (int i = 0, k = 0; i < 4; i++) for (int j = i; j < 4; j++, k++) s += (a[k] + b[k]) * e[i] * e[j] * (i == j ? 1 : 2);
+                return s;
+            }
+            Vector3d Normal(int[] t, int u, int v, Point3d x)
+            {
+                Point3d P(int i) => i == u || i == v ? x : p[i];
+                return Vector3d.CrossProduct(P(t[1]) - P(t[0]), P(t[2]) - P(t[0]));
+            }
+            IEnumerable<int> Ring(int v) => around[v].SelectMany(f => tri[f]).Where(w => w != v).Distinct();
+            int Shared(int u, int v) => around[u].Count(f => around[v].Contains(f));
+            bool Border(int v) => Ring(v).Any(w => Shared(v, w) == 1);
+            foreach (var t in tri)
+            {
+                var n = Normal(t, -1, -1, Point3d.Origin);
+                if (!n.Unitize()) continue;
+                for (int k = 0; k < 3; k++) AddPlane(t[k], n, p[t[k]]);
+                for (int k = 0; k < 3; k++)
+                {
+                    int a = t[k], b = t[(k + 1) % 3];
+                    if (Shared(a, b) != 1) continue;
+                    var side = Vector3d.CrossProduct(p[b] - p[a], n);
+                    if (side.Unitize()) { AddPlane(a, side, p[a]); AddPlane(b, side, p[a]); }
+                }
+            }
+            double scale = m.GetBoundingBox(true).Diagonal.Length;
+            var best = new Dictionary<(int, int), (double Cost, Point3d At)>();
+            var queue = new SortedSet<(double Cost, int U, int V)>();
+            void Rate(int u, int v)
+            {
+                var key = (Math.Min(u, v), Math.Max(u, v));
+                (double, Point3d) pick = (double.MaxValue, Point3d.Unset);
+                foreach (var x in new[] { p[key.Item1], p[key.Item2], 0.5 * (p[u] + p[v]) }) { double e = Err(q[u], q[v], x); if (e < pick.Item1 - 1e-12 * scale * scale) pick = (e, x); }
+                best[key] = pick; queue.Add((pick.Item1, key.Item1, key.Item2));
+            }
+            void Unrate(int u, int v)
+            {
+                var key = (Math.Min(u, v), Math.Max(u, v));
+                if (best.Remove(key, out var c)) queue.Remove((c.Cost, key.Item1, key.Item2));
+            }
+            bool Allowed(int u, int v, Point3d x)
+            {
+                int s = Shared(u, v);
+                if (s < 1 || s > 2 || Ring(u).Intersect(Ring(v)).Count() != s || (s == 2 && Border(u) && Border(v))) return false;
+                foreach (int f in around[u].Union(around[v]))
+                {
+                    if (around[u].Contains(f) && around[v].Contains(f)) continue;
+                    Vector3d was = Normal(tri[f], -1, -1, Point3d.Origin), now = Normal(tri[f], u, v, x);
+                    if (now.Length <= 1e-12 * scale * scale || was * now <= 0) return false;
+                }
+                return true;
+            }
+            for (int v = 0; v < p.Length; v++) foreach (int w in Ring(v)) if (v < w) Rate(v, w);
+            int alive = tri.Length;
+            while (alive > target)
+            {
+                var e = queue.FirstOrDefault(c => Allowed(c.U, c.V, best[(c.U, c.V)].At));
+                if (!best.ContainsKey((e.U, e.V))) break;
+                int u = e.U, v = e.V; var at = best[(u, v)].At;
+                foreach (int w in Ring(u).ToList()) Unrate(u, w);
+                foreach (int w in Ring(v).ToList()) Unrate(v, w);
+                foreach (int f in around[u].ToList())
+                {
+                    if (around[v].Contains(f)) { foreach (int w in tri[f]) around[w].Remove(f); alive--; continue; }
+                    tri[f] = tri[f].Select(w => w == u ? v : w).ToArray(); around[v].Add(f);
+                }
+                around[u].Clear();
+                p[v] = at;
+                for (int k = 0; k < 10; k++) q[v][k] += q[u][k];
+                foreach (int w in Ring(v).ToList()) { Unrate(v, w); Rate(v, w); }
+            }
+            var r = new Mesh(); var map = new int[p.Length];
+            for (int v = 0; v < p.Length; v++) map[v] = around[v].Count > 0 ? r.Vertices.Add(p[v]) : -1;
+            for (int f = 0; f < tri.Length; f++) if (tri[f].All(w => around[w].Contains(f))) r.Faces.AddFace(map[tri[f][0]], map[tri[f][1]], map[tri[f][2]]);
             r.Normals.ComputeNormals();
             return r;
         }
