@@ -200,6 +200,18 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void ReskinMeetsTheQuadCountAndPassesThroughTheMeshVertices()
+        {
+            Guid id = default;
+            Host.Open(f => id = f.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 10, 10, 10), 1, 1, 1)));
+            string said = Host.Script($"_-Reskin Quads=50 HardEdges=No KeepMesh=No Output=NURBS {id} _Enter");
+            Host.Script("_-Reskin HardEdges=Yes _Enter"); // the default back: the saved setting outlives the test
+            var dev = System.Text.RegularExpressions.Regex.Match(said, @"\(54 quads\), deviation max ([0-9.]+)");
+            Assert.True(dev.Success, said);
+            Assert.InRange(double.Parse(dev.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 0, 0.1);
+        }
+
+        [Fact]
         public void RibCutsAPlatePerSpacingInEachDirectionOntoTheRibLayer()
         {
             Guid id = default;

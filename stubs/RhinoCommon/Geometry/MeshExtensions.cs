@@ -12,13 +12,15 @@ namespace Rhino.Geometry
 
         extension(Mesh mesh)
         {
-            // No remesher here: the mesh with its triangle pairs turned into quads.
+            // No remesher here: the mesh with its triangle pairs turned into quads, then, when the target quad count asks for more,
+            // every face cut into a k×k grid of quads (a triangle first into three quads) with k brought nearest to the target.
             public Rhino.Geometry.Mesh QuadRemesh(Rhino.Geometry.QuadRemeshParameters parameters)
             {
                 if (mesh == null || mesh.Faces.Count == 0) return null;
                 var q = mesh.DuplicateMesh();
                 q.Faces.ConvertTrianglesToQuads(Math.PI / 90, 0.875);
-                return q;
+                int k = (int)Math.Round(Math.Sqrt(parameters.TargetQuadCount / (double)(q.Faces.QuadCount + 3 * q.Faces.TriangleCount)));
+                return k < 2 ? q : Grid(q, k);
             }
 
             // maximumDistance 0 = no limit.
@@ -330,6 +332,31 @@ namespace Rhino.Geometry
             foreach (var t in tris) r.Faces.AddFace(t[0], t[1], t[2]);
             r.Normals.ComputeNormals();
             return r;
+        }
+
+        // Each quad cut into k×k quads, each triangle into three quads (corner, edge middles, centre) cut so.
+        static Mesh Grid(Mesh m, int k)
+        {
+            var r = new Mesh();
+            void Cut(Point3d a, Point3d b, Point3d c, Point3d d)
+            {
+                int b0 = r.Vertices.Count;
+                for (int j = 0; j <= k; j++)
+                    for (int i = 0; i <= k; i++)
+                    {
+                        double s = (double)i / k, t = (double)j / k;
+                        r.Vertices.Add(new Point3d((1 - t) * ((1 - s) * new Vector3d(a) + s * new Vector3d(b)) + t * ((1 - s) * new Vector3d(d) + s * new Vector3d(c))));
+                    }
+                for (int j = 0; j < k; j++) for (int i = 0; i < k; i++) { int n = b0 + j * (k + 1) + i; r.Faces.AddFace(n, n + 1, n + k + 2, n + k + 1); }
+            }
+            foreach (var f in m.Faces)
+            {
+                Point3d a = m.Vertices[f.A], b = m.Vertices[f.B], c = m.Vertices[f.C];
+                if (f.IsQuad) { Cut(a, b, c, m.Vertices[f.D]); continue; }
+                Point3d o = (a + b + c) / 3;
+                Cut(a, 0.5 * (a + b), o, 0.5 * (c + a)); Cut(b, 0.5 * (b + c), o, 0.5 * (a + b)); Cut(c, 0.5 * (c + a), o, 0.5 * (b + c));
+            }
+            return GeometryKit.Weld(r, 1e-9 * Math.Max(1, m.GetBoundingBox(true).Diagonal.Length));
         }
 
         // Collapses, cheapest first, the edge whose end point (or middle) lies nearest the planes of the faces around both ends

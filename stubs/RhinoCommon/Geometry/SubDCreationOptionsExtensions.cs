@@ -11,7 +11,7 @@ namespace Rhino.Geometry
 
         extension(SubDCreationOptions subDCreationOptions)
         {
-            // Kept beside the options (Rhino3dm's options have no such field); SubD.CreateFromMesh uses the mesh as the control net either way.
+            // Kept beside the options (Rhino3dm's options have no such field); read by SubD.CreateFromMesh.
             public bool InterpolateMeshVertices
             {
                 get => interpolate.TryGetValue(subDCreationOptions, out var b) && b.Value;

@@ -17,7 +17,9 @@ namespace Rhino.Geometry
         {
             public static Rhino.Geometry.SubD CreateFromMesh(Rhino.Geometry.Mesh mesh) => SubD.CreateFromMesh(mesh, null);
 
-            // The mesh's welded faces become the control net.
+            // The mesh's welded faces become the control net (with interior creases asked for, edges where faces meet at more than
+            // 30° are creases); to interpolate the mesh vertices, the net points are then moved
+            // until the limit surface passes through them (each net point shifted by what its limit point misses, repeated).
             public static Rhino.Geometry.SubD CreateFromMesh(Rhino.Geometry.Mesh mesh, Rhino.Geometry.SubDCreationOptions options)
             {
                 if (mesh == null || mesh.Faces.Count == 0) return null;
@@ -27,6 +29,15 @@ namespace Rhino.Geometry
                 var d = new SubD();
                 var vs = m.Vertices.Select(p => d.Vertices.Add(SubDVertexTag.Smooth, p)).ToArray();
                 var edges = new Dictionary<(int, int), SubDEdge>();
+                m.FaceNormals.ComputeFaceNormals();
+                var te = m.TopologyEdges; var tv = m.TopologyVertices;
+                var hard = new HashSet<(int, int)>();
+                for (int i = 0; options != null && options.InteriorCreaseTest != SubDCreationOptions.InteriorCreaseOption.None && i < te.Count; i++)
+                {
+                    var fs = te.GetConnectedFaces(i); var ends = te.GetTopologyVertices(i);
+                    int a = tv.MeshVertexIndices(ends.I)[0], b = tv.MeshVertexIndices(ends.J)[0];
+                    if (fs.Length == 2 && Vector3d.VectorAngle(m.FaceNormals[fs[0]], m.FaceNormals[fs[1]]) > Math.PI / 6) hard.Add((Math.Min(a, b), Math.Max(a, b)));
+                }
                 foreach (var f in m.Faces)
                 {
                     var ids = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
@@ -35,12 +46,18 @@ namespace Rhino.Geometry
                     {
                         int a = ids[k], b = ids[(k + 1) % ids.Length];
                         var key = (Math.Min(a, b), Math.Max(a, b));
-                        if (!edges.TryGetValue(key, out var e)) edges[key] = e = d.Edges.Add(SubDEdgeTag.Smooth, vs[key.Item1], vs[key.Item2]);
+                        if (!edges.TryGetValue(key, out var e)) edges[key] = e = d.Edges.Add(hard.Contains(key) ? SubDEdgeTag.Crease : SubDEdgeTag.Smooth, vs[key.Item1], vs[key.Item2]);
                         es[k] = e; dirs[k] = a > b;
                     }
                     addFace.Invoke(d.Faces, new object[] { es, dirs });
                 }
                 d.UpdateAllTagsAndSectorCoefficients();
+                for (int pass = 0; options != null && options.InterpolateMeshVertices && pass < 50; pass++)
+                {
+                    var miss = vs.Select((v, i) => (Point3d)m.Vertices[i] - v.SurfacePoint()).ToArray();
+                    for (int i = 0; i < vs.Length; i++) vs[i].SetControlNetPoint(vs[i].ControlNetPoint + miss[i], true);
+                    d.ClearEvaluationCache();
+                }
                 return d.IsValid ? d : null;
             }
 
