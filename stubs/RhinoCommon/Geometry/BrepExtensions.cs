@@ -92,9 +92,10 @@ namespace Rhino.Geometry
             // from its faceted form with each group of coplanar facets as one polygon; breps with curved faces are left as they are.
             public bool MergeCoplanarFaces(double tolerance, double angleTolerance)
             {
-                if (brep.Faces.Any(f => !f.IsPlanar(Math.Max(tolerance, 1e-9)))) return false;
-                var m = GeometryKit.Weld(GeometryKit.ToMesh(brep), Math.Max(tolerance, 1e-9));
-                if (m.Ngons.AddPlanarNgons(Math.Max(tolerance, 1e-9)) >= brep.Faces.Count) return false;
+                double tol = Math.Max(tolerance, 1e-9);
+                if (brep.Faces.Any(f => !f.IsPlanar(tol))) return false;
+                var m = GeometryKit.Weld(GeometryKit.ToMesh(brep), tol);
+                if (m.Ngons.AddPlanarNgons(tol) >= brep.Faces.Count) return false;
                 ON_BrepFromMeshWithNgons(ON_Mesh_Topology(Rhino.Runtime.Interop.NativeGeometryConstPointer(m)), true, true, tolerance, Rhino.Runtime.Interop.NativeGeometryNonConstPointer(brep));
                 brep.Faces.ShrinkFaces();
                 GeometryKit.Finish(brep);
@@ -336,7 +337,7 @@ namespace Rhino.Geometry
                 var m = GeometryKit.Join(list.Select(GeometryKit.ToMesh));
                 var w = GeometryKit.Weld(m, Math.Max(tolerance, 1e-9));
                 GeometryKit.UnifyWinding(w);
-                var b = GeometryKit.Finish(Brep.CreateFromMesh(w, false));
+                var b = GeometryKit.MeshToBrep(w, Math.Max(tolerance, 1e-9));
                 if (b == null) return null;
                 if (b.IsSolid && b.SolidOrientation == BrepSolidOrientation.Inward) b.Flip();
                 return Components(b);
