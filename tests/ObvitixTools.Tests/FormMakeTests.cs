@@ -232,9 +232,12 @@ namespace ObvitixTools.Tests
         {
             Guid id = default;
             var doc = Host.Open(f => id = f.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 10, 10, 10), 2, 2, 2)));
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             string said = Host.Script($"_-Reskin Quads=0 KeepMesh=No Output=NURBS {id} _Enter");
             var b = doc.Objects.Select(o => o.Geometry).OfType<Brep>().Single();
+            Assert.InRange(clock.Elapsed.TotalSeconds, 0, 30); // the Auto count of about 1250 quads ran for minutes
             Assert.Contains("Reskin: 1 done, inputs replaced", said);
+            Assert.True(b.IsSolid);
             Assert.Null(doc.Objects.FindId(id));
             Assert.Equal(10, b.GetBoundingBox(true).Diagonal.X, 1);
         }
@@ -249,6 +252,19 @@ namespace ObvitixTools.Tests
             var dev = System.Text.RegularExpressions.Regex.Match(said, @"\(54 quads\), deviation max ([0-9.]+)");
             Assert.True(dev.Success, said);
             Assert.InRange(double.Parse(dev.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 0, 0.1);
+        }
+
+        [Fact]
+        public void ReskinCutsEveryTriangleIntoQuadsWhenTheCountAsksForFewer()
+        {
+            Guid id = default;
+            var m = new Mesh();
+            foreach (var p in new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 10) }) m.Vertices.Add(p);
+            foreach (var t in new[] { (0, 2, 1), (0, 1, 3), (1, 2, 3), (0, 3, 2) }) m.Faces.AddFace(t.Item1, t.Item2, t.Item3);
+            Host.Open(f => id = f.Objects.AddMesh(m));
+            string said = Host.Script($"_-Reskin Quads=1 KeepMesh=No Output=SubD {id} _Enter");
+            Host.Script("_-Reskin Quads=0 Output=NURBS _Enter");
+            Assert.Contains("Reskin: mesh -> 12 face(s) (12 quads)", said);
         }
 
         [Fact]

@@ -274,7 +274,7 @@ namespace Rhino.Geometry
         internal static Mesh Join(IEnumerable<Mesh> parts)
         {
             var m = new Mesh();
-            foreach (var p in parts) if (p != null) m.Append(p);
+            m.Append(parts.Where(p => p != null));
             m.Normals.ComputeNormals();
             return m;
         }
@@ -296,7 +296,7 @@ namespace Rhino.Geometry
         internal static Mesh FaceMesh(BrepFace f)
         {
             var cached = f.GetMesh(MeshType.Any);
-            if (cached != null && cached.Faces.Count > 0) return cached.DuplicateMesh();
+            if (cached != null && cached.Faces.Count > 0) return cached;
             var m = new Mesh();
             var loops = UvLoops(f);
             var outer = f.OuterLoop?.To2dCurve();
@@ -331,6 +331,8 @@ namespace Rhino.Geometry
             }
             if (f.OrientationIsReversed) m.Flip(true, true, true);
             m.Normals.ComputeNormals();
+            // Kept on the face as its render mesh, as Rhino keeps one (moved and flipped with the brep), so the next call reads it back.
+            f.SetMesh(MeshType.Render, m);
             return m;
         }
 

@@ -13,14 +13,14 @@ namespace Rhino.Geometry
         extension(Mesh mesh)
         {
             // No remesher here: the mesh with its triangle pairs turned into quads, then, when the target quad count asks for more,
-            // every face cut into a k×k grid of quads (a triangle first into three quads) with k brought nearest to the target.
+            // every face cut into a k×k grid of quads (a triangle first into three quads) with k brought nearest to the target (at least 1).
             public Rhino.Geometry.Mesh QuadRemesh(Rhino.Geometry.QuadRemeshParameters parameters)
             {
                 if (mesh == null || mesh.Faces.Count == 0) return null;
                 var q = mesh.DuplicateMesh();
                 q.Faces.ConvertTrianglesToQuads(Math.PI / 90, 0.875);
                 int k = (int)Math.Round(Math.Sqrt(parameters.TargetQuadCount / (double)(q.Faces.QuadCount + 3 * q.Faces.TriangleCount)));
-                return k < 2 ? q : Grid(q, k);
+                return Grid(q, Math.Max(1, k));
             }
 
             // maximumDistance 0 = no limit.

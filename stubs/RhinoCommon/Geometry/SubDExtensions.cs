@@ -10,8 +10,17 @@ namespace Rhino.Geometry
     {
         extension(SubD subD)
         {
-            // The faceted limit shape (control net subdivided twice) as a brep.
-            public Rhino.Geometry.Brep ToBrep(Rhino.Geometry.SubDToBrepOptions options) => GeometryKit.MeshToBrep(GeometryKit.SubDMesh(subD, 2));
+            // The faceted limit shape as a brep: the control net subdivided once, its points moved onto the limit surface.
+            public Rhino.Geometry.Brep ToBrep(Rhino.Geometry.SubDToBrepOptions options)
+            {
+                var d = (SubD)subD.Duplicate();
+                d.Subdivide(1);
+                var vs = new List<SubDVertex>();
+                for (var v = d.Vertices.First; v != null; v = v.Next) vs.Add(v);
+                var limit = vs.Select(v => v.SurfacePoint()).ToArray();
+                for (int i = 0; i < vs.Count; i++) vs[i].SetControlNetPoint(limit[i], false);
+                return GeometryKit.MeshToBrep(Mesh.CreateFromSubDControlNet(d));
+            }
         }
         extension(SubD)
         {
