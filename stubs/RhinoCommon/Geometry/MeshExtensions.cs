@@ -184,18 +184,7 @@ namespace Rhino.Geometry
                 var m = new Mesh();
                 var c = box.GetCorners();
                 // faces: bottom, top, front, back, left, right (outward)
-                void Quad(Point3d a, Point3d b, Point3d cc, Point3d d, int nu, int nv)
-                {
-                    nu = Math.Max(1, nu); nv = Math.Max(1, nv);
-                    int b0 = m.Vertices.Count;
-                    for (int j = 0; j <= nv; j++)
-                        for (int i = 0; i <= nu; i++)
-                        {
-                            double s = (double)i / nu, t = (double)j / nv;
-                            m.Vertices.Add(new Point3d((1 - t) * ((1 - s) * new Vector3d(a) + s * new Vector3d(b)) + t * ((1 - s) * new Vector3d(d) + s * new Vector3d(cc))));
-                        }
-                    for (int j = 0; j < nv; j++) for (int i = 0; i < nu; i++) { int k = b0 + j * (nu + 1) + i; m.Faces.AddFace(k, k + 1, k + nu + 2, k + nu + 1); }
-                }
+                void Quad(Point3d a, Point3d b, Point3d cc, Point3d d, int nu, int nv) => AddGrid(m, a, b, cc, d, Math.Max(1, nu), Math.Max(1, nv));
                 Quad(c[0], c[3], c[2], c[1], yCount, xCount);
                 Quad(c[4], c[5], c[6], c[7], xCount, yCount);
                 Quad(c[0], c[1], c[5], c[4], xCount, zCount);
@@ -334,21 +323,24 @@ namespace Rhino.Geometry
             return r;
         }
 
+        // The bilinear patch a-b-c-d added to m as nu×nv quads.
+        static void AddGrid(Mesh m, Point3d a, Point3d b, Point3d c, Point3d d, int nu, int nv)
+        {
+            int b0 = m.Vertices.Count;
+            for (int j = 0; j <= nv; j++)
+                for (int i = 0; i <= nu; i++)
+                {
+                    double s = (double)i / nu, t = (double)j / nv;
+                    m.Vertices.Add(new Point3d((1 - t) * ((1 - s) * new Vector3d(a) + s * new Vector3d(b)) + t * ((1 - s) * new Vector3d(d) + s * new Vector3d(c))));
+                }
+            for (int j = 0; j < nv; j++) for (int i = 0; i < nu; i++) { int k = b0 + j * (nu + 1) + i; m.Faces.AddFace(k, k + 1, k + nu + 2, k + nu + 1); }
+        }
+
         // Each quad cut into k×k quads, each triangle into three quads (corner, edge middles, centre) cut so.
         static Mesh Grid(Mesh m, int k)
         {
             var r = new Mesh();
-            void Cut(Point3d a, Point3d b, Point3d c, Point3d d)
-            {
-                int b0 = r.Vertices.Count;
-                for (int j = 0; j <= k; j++)
-                    for (int i = 0; i <= k; i++)
-                    {
-                        double s = (double)i / k, t = (double)j / k;
-                        r.Vertices.Add(new Point3d((1 - t) * ((1 - s) * new Vector3d(a) + s * new Vector3d(b)) + t * ((1 - s) * new Vector3d(d) + s * new Vector3d(c))));
-                    }
-                for (int j = 0; j < k; j++) for (int i = 0; i < k; i++) { int n = b0 + j * (k + 1) + i; r.Faces.AddFace(n, n + 1, n + k + 2, n + k + 1); }
-            }
+            void Cut(Point3d a, Point3d b, Point3d c, Point3d d) => AddGrid(r, a, b, c, d, k, k);
             foreach (var f in m.Faces)
             {
                 Point3d a = m.Vertices[f.A], b = m.Vertices[f.B], c = m.Vertices[f.C];
