@@ -194,7 +194,7 @@ public sealed class QuickSideTabs : Drawable {
       active |= grow[k] != to;
     }
     // Once every block has arrived, the hold is released and later paints clamp the offset again.
-    if (!active) { anim.Stop(); anchor = -1; }
+    if (!active) { anim.Stop(); anchor = -1; loose = false; }
     Invalidate();
   }
 
