@@ -209,7 +209,7 @@ namespace Obvitix.Tools.Rhino
                 var task = Task.Run(() => HiddenLineDrawing.Compute(p, true, rep, token));
                 // This polls every 30 ms. The loop only ends when Compute returns, so a cancel
                 // takes effect once the token is observed.
-                while (!task.Wait(30))
+                while (!((IAsyncResult)task).AsyncWaitHandle.WaitOne(30))
                 {
                     double v = rep.Value;
                     // A value above 1 is taken as a percentage, so 45 becomes 0.45. The result is
