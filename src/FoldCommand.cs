@@ -433,9 +433,18 @@ namespace Obvitix.Tools.Rhino
             Plane rightPlane = new Plane(cut.Origin, -cut.ZAxis);
             Brep[] left = b.Trim(rightPlane, tol);
             Brep[] right = b.Trim(cut, tol);
-            // If either half is missing, the object is reported as failed instead of being added
-            // unchanged.
-            if (left == null || left.Length == 0 || right == null || right.Length == 0) return null;
+            // If neither trim yields a piece, the brep does not cross the line and goes whole to
+            // the side of its point nearest the box centre; it is reported as failed when that
+            // point lies on the line. If only one half is missing, the object is reported as failed.
+            if ((left == null || left.Length == 0) && (right == null || right.Length == 0))
+            {
+                Point3d near = b.ClosestPoint(b.GetBoundingBox(true).Center);
+                double d = near.IsValid ? cut.DistanceTo(near) : 0;
+                if (Math.Abs(d) <= tol) return null;
+                left = d > 0 ? new[] { b } : new Brep[0];
+                right = d > 0 ? new Brep[0] : new[] { b };
+            }
+            else if (left == null || left.Length == 0 || right == null || right.Length == 0) return null;
 
             List<Brep> rh = new List<Brep>();
             foreach (Brep p in Close(left, solid, tol))

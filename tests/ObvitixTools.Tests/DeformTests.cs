@@ -64,6 +64,24 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void FoldTurnsABodyWhoseBoxStraddlesTheLineButNotItself()
+        {
+            // A cube turned 45° about Z: its box reaches past the line y = x - 2, the cube does not.
+            var cube = Brep.CreateFromBox(new BoundingBox(0, 0, 0, 10, 10, 10));
+            cube.Rotate(Math.PI / 4, Vector3d.ZAxis, Point3d.Origin);
+            Guid id = default;
+            var doc = Host.Open(f => id = f.Objects.AddBrep(cube));
+            string said = Host.Script($"_-Fold Copy=No {id} _Enter 2,0,0 12,10,0 0,5,0 90");
+            Assert.Contains("Fold: 0 turned whole, 1 cut at the line, 0 on the fixed side", said);
+            Assert.DoesNotContain("failed", said);
+            var b = Assert.Single(All<Brep>(doc));
+            Assert.True(b.IsSolid);
+            Assert.Equal(1000, Math.Abs(b.GetVolume()), 3);
+            var bb = b.GetBoundingBox(true);
+            Assert.Equal(10 + Math.Sqrt(2), Math.Max(bb.Max.Z, -bb.Min.Z), 3);
+        }
+
+        [Fact]
         public void FitStretchesOneAxisToTheSize()
         {
             Guid id = default;
