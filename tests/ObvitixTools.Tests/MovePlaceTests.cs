@@ -1,6 +1,7 @@
 using Eto.Forms;
 using Obvitix.Tools.Rhino;
 using Rhino;
+using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Xunit;
@@ -149,6 +150,29 @@ namespace ObvitixTools.Tests
             Assert.Equal(20, Box(doc, a).Min.X, 6);
             Assert.Equal(20, Box(doc, b).Min.X, 6);
             Assert.Equal(100, GatherSettings.Current.Amount);
+        }
+
+        [Fact]
+        public void GatherMovesANestedGroupAsOne()
+        {
+            Guid a = default, c = default, d = default;
+            var doc = Host.Open(f =>
+            {
+                int inner = f.AllGroups.AddGroup(), outer = f.AllGroups.AddGroup();
+                var both = new ObjectAttributes();
+                both.AddToGroup(inner);
+                both.AddToGroup(outer);
+                var only = new ObjectAttributes();
+                only.AddToGroup(outer);
+                a = f.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 10, 10, 10)), both);
+                f.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(20, 0, 0, 30, 10, 10)), both);
+                c = f.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(100, 0, 0, 110, 10, 10)), only);
+                d = Host.Box(f, 300, 0, 0, 310, 10, 10);
+            });
+            Host.Run(() => MoveSettings.Current.Groups = true);
+            Host.Script($"_-Gather Amount=50 Center=Common KeepZ=No Direction=In {a} {d} _Enter");
+            Assert.NotEqual(0, Box(doc, a).Min.X, 6);
+            Assert.Equal(100, Box(doc, c).Min.X - Box(doc, a).Min.X, 6);
         }
 
         [Fact]
