@@ -121,6 +121,16 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void HullRingsAVerticalLineWithTheMargin()
+        {
+            Guid id = default;
+            var doc = Host.Open(f => id = f.Objects.AddPolyline(new Polyline(new[] { new Point3d(5, 5, 0), new Point3d(5, 5, 4), new Point3d(5, 5, 10) })));
+            Assert.Contains("Hull: 1 hull(s) from 1 object(s), margin 2", Host.Script($"_-Hull Margin=2 Each=No {id} _Enter"));
+            var c = Assert.Single(CurvesOn(doc, "○Hull"));
+            Assert.Equal(new BoundingBox(3, 3, 0, 7, 7, 0), c.GetBoundingBox(true));
+        }
+
+        [Fact]
         public void SpineRunsDownTheMiddleOfALongRectangle()
         {
             Guid id = default;

@@ -28,9 +28,9 @@ namespace Obvitix.Tools
 
             var p0 = new List<double[]>(n);
             foreach (var key in keys) p0.Add(all[key.I]);
-            // With fewer than three points, only copies next to each other in sort order are
-            // dropped. That is enough because equal points sort together.
-            if (p0.Count < 3)
+            // With fewer than three points, or when all are one point, only copies next to each
+            // other in sort order are dropped. That is enough because equal points sort together.
+            if (p0.Count < 3 || (p0[0][0] == p0[n - 1][0] && p0[0][1] == p0[n - 1][1]))
             {
                 // One point is itself. Several can be one point, and any "around them"
                 // drawn through copies of the same point is no shape at all.
