@@ -55,6 +55,11 @@ namespace ObvitixTools.Tests
             var doc = Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); t = f.Objects.AddText("FL+3.5m", Plane.WorldXY, 2.5, "Arial", false, false); });
             Assert.Contains("Lift (Top): 1 -> Z=3500", Host.Script($"_-Lift {a} _Enter Base=Top {t}"));
             Assert.Equal(3500, Box(doc, a).Max.Z, 6);
+            // A word after the number is no unit, whatever letter it starts with; a unit may be in capitals.
+            Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); t = f.Objects.AddText("2400 main", Plane.WorldXY, 2.5, "Arial", false, false); });
+            Assert.Contains("Lift (Top): 1 -> Z=2400\n", Host.Script($"_-Lift {a} _Enter Base=Top {t}"));
+            Host.Open(f => { a = Host.Box(f, 0, 0, 0, 10, 10, 10); t = f.Objects.AddText("FL+3M", Plane.WorldXY, 2.5, "Arial", false, false); });
+            Assert.Contains("Lift (Top): 1 -> Z=3000", Host.Script($"_-Lift {a} _Enter Base=Top {t}"));
         }
 
         [Fact]

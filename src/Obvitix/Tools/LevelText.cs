@@ -20,8 +20,8 @@ namespace Obvitix.Tools
         /// The unit is optional. A number with no unit is handled through Bare.
         /// </summary>
         static readonly Regex Number = new Regex(
-            @"([-+]?\d*\.?\d+(?:[eE][-+]?\d+)?)(?:\s*)(mm|cm|m)?",
-            RegexOptions.CultureInvariant);
+            @"([-+]?\d*\.?\d+(?:[eE][-+]?\d+)?)(?:\s*)(?:(mm|cm|m)(?![A-Za-z]))?",
+            RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         // mm, the model's native unit; keeps existing callers unchanged
         public static double? ParseMm(string text) => Parse(text, Bare.Auto, 1);
