@@ -68,21 +68,15 @@ static class PlanWork
     return new[] { nx, ny, xx, xy };
   }
 
-  /* Whether two segments cross or touch. */
+  /* Whether two segments cross properly: touching or collinear contact does not count. */
   static bool Cross(double[] a, double[] b, double[] c, double[] d)
   {
     double o1 = Orient(c, d, a), o2 = Orient(c, d, b), o3 = Orient(a, b, c), o4 = Orient(a, b, d);
     // Strict sign changes on both segments mean a proper crossing.
-    if ((o1 > 0 && o2 < 0 || o1 < 0 && o2 > 0) && (o3 > 0 && o4 < 0 || o3 < 0 && o4 > 0)) return true;
-    // A zero orientation is collinear; a point within the other segment's extent then counts as
-    // touching, so a shared endpoint returns true.
-    if (o1 == 0 && On(c, d, a) || o2 == 0 && On(c, d, b) || o3 == 0 && On(a, b, c) || o4 == 0 && On(a, b, d)) return true;
-    return false;
+    return (o1 > 0 && o2 < 0 || o1 < 0 && o2 > 0) && (o3 > 0 && o4 < 0 || o3 < 0 && o4 > 0);
   }
   static double Orient(double[] a, double[] b, double[] c)
   { return (b[0] - a[0]) * (c[1] - a[1]) - (b[1] - a[1]) * (c[0] - a[0]); }
-  static bool On(double[] a, double[] b, double[] p)
-  { return Math.Min(a[0], b[0]) <= p[0] && p[0] <= Math.Max(a[0], b[0]) && Math.Min(a[1], b[1]) <= p[1] && p[1] <= Math.Max(a[1], b[1]); }
 
   // Whether poly (maybe closed: last == first) is entirely inside the
   // closed `ring` -- not just that its points are: a concave mass (an
