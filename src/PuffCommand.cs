@@ -118,6 +118,7 @@ public sealed class PuffCommand : Command
                 // the command line reports something else.
                 if (Knobs.Escaped(knobs))
                     return Result.Cancel;     // an Esc that arrived as the command line's own answer
+                if (g == GetResult.Nothing && film == null) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
                 if (g == GetResult.Nothing) break; // Enter: accept the film on screen
                 if (g != GetResult.Option) return Result.Cancel;
 
