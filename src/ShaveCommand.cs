@@ -101,15 +101,17 @@ namespace Obvitix.Tools.Rhino
                     var lvl = Plane.Value.OriginZ;
                     // The tolerance lets a box that only touches the plane count as wholly on one
                     // side, so no sliver is trimmed off.
+                    if (bb.Min.Z >= lvl - tol && bb.Max.Z <= lvl + tol) return -1;   // 平面の上にある
                     if (bb.Min.Z >= lvl - tol) return sgn > 0 ? 1 : -1;   // 全部が平面の上
                     if (bb.Max.Z <= lvl + tol) return sgn > 0 ? -1 : 1;   // 全部が平面の下
                     return 0;
                 }
                 // For a cutter only its Z extent is compared, which is a coarse test: anything
-                // overlapping that extent is sent on to the real trim.
+                // overlapping that extent, or lying wholly on the deleted side, is sent on to the
+                // real trim.
                 var cb = CutterMesh.GetBoundingBox(true);
-                if (bb.Min.Z > cb.Max.Z + tol) return sgn > 0 ? 1 : -1;  // 全部がカッターの上
-                if (bb.Max.Z < cb.Min.Z - tol) return sgn > 0 ? -1 : 1;  // 全部がカッターの下
+                if (bb.Min.Z > cb.Max.Z + tol) return sgn > 0 ? 0 : -1;  // 全部がカッターの上
+                if (bb.Max.Z < cb.Min.Z - tol) return sgn > 0 ? -1 : 0;  // 全部がカッターの下
                 return 0;
             }
         }

@@ -90,6 +90,19 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void ShaveKeepsWhatLiesOnTheLevelOrOutsideTheCutter()
+        {
+            Guid id = default, cutter = default;
+            var doc = Host.Open(f => id = f.Objects.AddSurface(new PlaneSurface(new Plane(new Point3d(0, 0, 4), Vector3d.ZAxis), new Interval(0, 10), new Interval(0, 10))));
+            Assert.Contains("Shave: 0 cut, 0 deleted (wholly above), 1 untouched", Host.Script($"_-Shave Side=Above {id} _Enter 4"));
+            Assert.NotNull(doc.Objects.FindId(id));
+            // A box higher than a small cutter but beside it is not under the cutter.
+            doc = Host.Open(f => { id = Host.Box(f, 20, 0, 5, 30, 10, 8); cutter = f.Objects.AddSurface(new PlaneSurface(new Plane(new Point3d(0, 0, 2), Vector3d.ZAxis), new Interval(0, 10), new Interval(0, 10))); });
+            Assert.Contains("Shave: 0 cut, 0 deleted (wholly above), 1 untouched", Host.Script($"_-Shave Side=Above {id} _Enter Surface {cutter}"));
+            Assert.NotNull(doc.Objects.FindId(id));
+        }
+
+        [Fact]
         public void ShaveWithASlopedSurfaceKeepsTheClosedPartBelowIt()
         {
             Guid id = default, cutter = default;
