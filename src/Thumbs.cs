@@ -545,10 +545,10 @@ namespace Obvitix.Tools.Rhino
             for (int k = 1; k <= 2; k++)
                 foreach (int s in new[] { 1, -1 })
                 {
-                    // Side 0 draws only the inward rings (s < 0), side 1 only the outward ones,
-                    // and side 2 both.
-                    if (side == 0 && s > 0) continue;
-                    if (side == 1 && s < 0) continue;
+                    // Side 0 (Out) draws only the outward rings (s > 0), side 1 (In) only the inward
+                    // ones, and side 2 both.
+                    if (side == 0 && s < 0) continue;
+                    if (side == 1 && s > 0) continue;
 
                     float du = s * k * 4.5f;
                     var ring = RectangleF.Inflate(core, du, du);
