@@ -82,7 +82,7 @@ public sealed class VoxelCommand : Command
         var bb = BoundingBox.Empty;
         foreach (var m in srcs!) bb.Union(m.GetBoundingBox(true));
         // Preview size: longest side of the union box of all picks over 20, e.g. a 400 × 100 × 50
-        // box gives 20. The final pass instead takes the first usable object's box.
+        // box gives 20. The final pass uses the same size.
         double auto = bb.IsValid ? Math.Max(bb.Diagonal.X, Math.Max(bb.Diagonal.Y, bb.Diagonal.Z)) / 20.0 : 0;
         if (auto > RhinoMath.ZeroTolerance)
         {
@@ -124,9 +124,9 @@ public sealed class VoxelCommand : Command
             set.Save();
         }
 
-        // When Size is 0, the first object that yields a size fixes it for every later object, so
-        // all results share one lattice.
-        double size = set.Size; // Size 0 = 自動
+        // When Size is 0, the union-based auto size fixes it for every object, so all results
+        // share one lattice.
+        double size = set.Size > 0 ? set.Size : (auto > RhinoMath.ZeroTolerance ? auto : 0); // Size 0 = 自動
         var ids = new List<System.Guid>();
         int ok = 0, skipped = 0, cells = 0;
         var done = new List<(RhinoObject src, List<Cell> cells, Mesh? mesh)>();

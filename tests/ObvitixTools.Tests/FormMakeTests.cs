@@ -76,6 +76,15 @@ namespace ObvitixTools.Tests
         }
 
         [Fact]
+        public void VoxelSizesEveryBodyByTheBoxOfAllThePicks()
+        {
+            // Size 0: the longest side of the box around both picks (50) over 20, as the preview shows.
+            Guid a = default, b = default;
+            Host.Open(f => { a = Host.Box(f, 0, 0, 0, 20, 10, 10); b = Host.Box(f, 40, 0, 0, 50, 5, 5); });
+            Assert.Contains("Voxel: 2 object(s) into 144 cube(s) of 2.5", Host.Script($"_-Voxel Size=0 Output=Mesh Keep=No {a} {b} _Enter"));
+        }
+
+        [Fact]
         public void SeamDrawsTheLineWhereTwoSurfacesCross()
         {
             Guid a = default, b = default;
