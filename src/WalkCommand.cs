@@ -68,6 +68,7 @@ namespace Obvitix.Tools.Rhino
             var chosen = new List<RhinoObject>();
             GetObject gs;
             GetResult gr;
+            bool preSelect = true;
             for (; ; )
             {
                 gs = new GetObject();
@@ -78,7 +79,7 @@ namespace Obvitix.Tools.Rhino
                                   | ObjectType.Mesh | ObjectType.SubD | ObjectType.InstanceReference;
                 gs.SubObjectSelect = false;
                 gs.GroupSelect = true;
-                gs.EnablePreSelect(true, true);
+                gs.EnablePreSelect(preSelect, true);
 
                 gs.DeselectAllBeforePostSelect = false;
                 int iMode = gs.AddOptionList("Mode", WalkSettings.Modes, set.Mode);
@@ -102,6 +103,7 @@ namespace Obvitix.Tools.Rhino
                 set.Save();
                 SettingsOption.Picked(gs, page, mode);
                 gs.EnablePreSelect(false, true);
+                preSelect = false;
             }
             // Cancel, Escape or an empty pick all end here without a walk.
             if (gr != GetResult.Object) return Result.Cancel;
