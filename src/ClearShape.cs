@@ -86,7 +86,7 @@ sealed class ClearShape
 					return null;
 				s.Brep = brep;
 				s.Closed = brep.IsSolid;
-				s.Edges = brep.Edges.Select(e => (Curve)e.DuplicateCurve()).Where(e => e != null).ToArray();
+				s.Edges = brep.Edges.Select(e => e.DuplicateCurve()).Where(e => e != null).ToArray();
 				// The faces are sampled as well as the edges, so two faced surfaces
 				// are not measured by their wireframes alone.
 				var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);

@@ -125,7 +125,7 @@ namespace Obvitix.Tools.Rhino
         /// </summary>
         private static Curve Grown(Curve c, double dS, double dE, CurveExtensionStyle style)
         {
-            var g = (Curve)c;
+            var g = c;
             // The null-conditional call carries a failed Extend forward as null.
             if (dS > 0) g = g?.Extend(CurveEnd.Start, dS, style);
             if (dE > 0) g = g?.Extend(CurveEnd.End, dE, style);
