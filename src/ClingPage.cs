@@ -24,8 +24,7 @@ public sealed class ClingPage : SettingsPage
                     "the bottom center of its box (a block: its insertion point) touches"),
                 T("箱の中心を面に付ける", "the center of its box touches") }, 0);
         // The pictures follow the same order as the choices, so index 0 is Bottom and 1 is Center.
-        var pivot = Thumbs.Draft.Pivots(new[] { Ck.Anchor.Bottom, Ck.Anchor.Center });
-        basePick.Pictures(pivot, 0);
+        basePick.Pictures(Thumbs.Draft.Pivots(new[] { Ck.Anchor.Bottom, Ck.Anchor.Center }), 0);
         offset = Number(new[] { 0.0 }, min: -1e12, max: 1e12);
         var t = Body();
         t.Rows.Add(new TableRow(Caption(T("向き", "Orient")),
