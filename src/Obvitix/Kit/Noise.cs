@@ -45,11 +45,11 @@ namespace Obvitix.Kit
         public SplitMix64(ulong seed) { s = seed; }
         public ulong Next()
         {
-            s += 0x9E3779B97F4A7C15UL;                 // the SplitMix64 increment
+            s += Noise.Gold;                           // the SplitMix64 increment
             return Noise.Mix(s);                       // the SplitMix64 finaliser
         }
         // 53 random bits, in [0, 1).
-        public double Uniform() { return (Next() >> 11) * (1.0 / (1UL << 53)); }
+        public double Uniform() { return (Next() >> 11) * Noise.Inv53; }
         /// <summary>
         /// Range [-1, 1).
         /// </summary>
