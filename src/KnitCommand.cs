@@ -139,10 +139,10 @@ namespace Obvitix.Tools.Rhino
                 // skipped. A level's height is the mean of the two ends, and a curve joins the
                 // first level within 0.1 of it. Example: ends at Z 3.00 and 3.06 give 3.03, which
                 // goes into an existing level at 3.10.
-                if (Math.Abs(ps.Z - pe.Z) > 0.1)
+                if (Math.Abs(ps.Z - pe.Z) > KnitSettings.ZTol)
                 { skipped++; continue; }
                 double z = 0.5 * (ps.Z + pe.Z);
-                int j = zs.FindIndex(gz => Math.Abs(gz - z) <= 0.1);
+                int j = zs.FindIndex(gz => Math.Abs(gz - z) <= KnitSettings.ZTol);
                 if (j < 0) { levels.Add(new List<int>()); zs.Add(z); j = levels.Count - 1; }
                 levels[j].Add(i);
             }
