@@ -108,7 +108,7 @@ public sealed class EraseCommand : Command
             while (true)
             {
                 // Rebuilt each pass from the current settings.
-                var optionSize = new OptionInteger(set.Size, 2, 400);
+                var optionSize = new OptionInteger(set.Size, EraseSettings.MinSize, EraseSettings.MaxSize);
                 var optionWhole = new OptionToggle(set.Whole, "No", "Yes");
                 var optionAll = new OptionToggle(set.All, "Curves", "All");
                 get.SetCommandPrompt(set.All

@@ -16,7 +16,7 @@ namespace Obvitix.Tools.Rhino
 		{
 			// The preset widths are 10, 20, 40 and 80. The 2 and 400 are passed as the bounds for
 			// the typed width.
-			size = Number(new double[] { 10, 20, 40, 80 }, null, 2, 400, true, 70);
+			size = Number(new double[] { 10, 20, 40, 80 }, null, EraseSettings.MinSize, EraseSettings.MaxSize, true, 70);
 
 			TableLayout t = Body();
 
