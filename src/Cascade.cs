@@ -81,7 +81,7 @@ namespace Obvitix.Tools.Rhino
             {
                 // The option bounds are rebuilt from the saved values on each pass, so a value
                 // changed on the settings page through the Settings option shows up here.
-                var count = new OptionInteger(set.Count, 1, 10000);
+                var count = new OptionInteger(set.Count, 1, CascadeSettings.MaxCount);
                 var angle = new OptionDouble(set.Angle, -360, 360);
                 var scale = new OptionDouble(set.Scale, 1, 1000);
                 go.ClearCommandOptions();
@@ -243,7 +243,7 @@ namespace Obvitix.Tools.Rhino
 
         protected override Control Create()
         {
-            count = Number(new double[] { 5, 10, 20, 50 }, null, 1, 10000, true, 70);
+            count = Number(new double[] { 5, 10, 20, 50 }, null, 1, CascadeSettings.MaxCount, true, 70);
             angle = Number(new double[] { 0, 10, 15, 30 }, null, -360, 360, false, 70);
             // The picker bounds match the command option bounds, so a value set here is accepted
             // there.
