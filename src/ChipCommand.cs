@@ -73,7 +73,7 @@ namespace Obvitix.Tools.Rhino
 
             var oSize = new OptionDouble(autoSize, true, tol);
             var oVar = new OptionDouble(set.Variation, 0, 100);
-            var oCnt = new OptionInteger(set.Count, 1, 100);
+            var oCnt = new OptionInteger(set.Count, 1, ChipSettings.MaxCount);
             var oSeed = new OptionInteger(set.Seed, 0, int.MaxValue);
             var oKeep = new OptionToggle(set.Keep, "No", "Yes");
             GetResult r;
@@ -124,7 +124,7 @@ namespace Obvitix.Tools.Rhino
                     .Slider(Lang.T("ばらつき ±%", "Variation ±%"), 0, 100, false,
                         () => set.Variation, x => set.Variation = x,
                         x => x.ToString("0"))
-                    .Slider(Lang.T("辺ごとの数", "Count per edge"), 1, Math.Min(100, 20), false,
+                    .Slider(Lang.T("辺ごとの数", "Count per edge"), 1, Math.Min(ChipSettings.MaxCount, 20), false,
                         () => set.Count, x => set.Count = (int)Math.Round(x),
                         x => ((int)Math.Round(x)).ToString())
                     .Slider(Lang.T("シード", "Seed"), 0, Math.Max(999, set.Seed), false,

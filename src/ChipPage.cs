@@ -23,7 +23,7 @@ public sealed class ChipPage : SettingsPage
         // Size 0 is shown as Auto, the 2 % of the box diagonal noted below.
         size = Number(new double[] { 0 }, new[] { "Auto" }, 0, 1e12, false);
         vary = Number(new double[] { 0, 25, 50, 75, 100 }, null, 0, 100, false);
-        count = Number(new double[] { 1, 2, 3, 5, 10 }, null, 1, 100, true);
+        count = Number(new double[] { 1, 2, 3, 5, 10 }, null, 1, ChipSettings.MaxCount, true);
         // Seed 0 is shown as Random; the upper bound is the largest int, so IntValue cannot
         // overflow.
         seed = Number(new double[] { 0 }, new[] { "Random" }, 0, 2147483647, true, 90);
