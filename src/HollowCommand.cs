@@ -56,7 +56,7 @@ namespace Obvitix.Tools.Rhino
       var newIds = new List<Guid>();
       var selected = new List<RhinoObject>();
       int issues = 0;                                                                            // 平らな開口面が作れなかったソリッドの数
-      var done = new List<(RhinoObject SRc, Brep[] Rs)>();
+      var done = new List<(RhinoObject Src, Brep[] Rs)>();
       using (var progress = Progress.Start("Hollow", picks.Count, true))
         foreach (var (src, brep) in picks)
         {
