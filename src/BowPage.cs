@@ -5,7 +5,7 @@ using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
-using ERDC = Eto.Drawing.Color;
+using EtoColor = Eto.Drawing.Color;
 
 namespace Obvitix.Tools.Rhino
 {
