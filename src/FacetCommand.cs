@@ -44,17 +44,17 @@ public sealed class FacetCommand : Command
             // saved after the last option click.
             got.ClearCommandOptions();
             var p_faces  = new OptionInteger(set.Faces, 4, 100000);
-            var p_output = new OptionToggle(set.Keep, "No", "Yes");
+            var p_keep = new OptionToggle(set.Keep, "No", "Yes");
             got.AddOptionInteger("Faces", ref p_faces,
                 Lang.T("1オブジェクトあたりの目標三角形数", "target triangles per object"));
             int idx_output = got.AddOptionList("Output", FacetSettings.Outputs, set.Output);
-            got.AddOptionToggle("Keep", ref p_output);
+            got.AddOptionToggle("Keep", ref p_keep);
             SettingsOption.Add(got);
             res = got.GetMultiple(1, 0);
             // Faces and Keep are read back after every GetMultiple, whatever it returned, so a
             // value typed just before picking objects is still kept.
             set.Faces   = p_faces.CurrentValue;
-            set.Keep    = p_output.CurrentValue;
+            set.Keep    = p_keep.CurrentValue;
             if (res != GetResult.Option) break;
             if (got.OptionIndex() == idx_output) set.Output = got.Option().CurrentListOptionIndex;
             set.Clean();
