@@ -44,11 +44,11 @@ public sealed class FingerCommand : Command
         while (true)
         {
             g.ClearCommandOptions();
-            var oBy = new OptionInteger(set.Count, 3, MaxFingers);
+            var oCount = new OptionInteger(set.Count, 3, MaxFingers);
             var oWd = new OptionDouble(set.Width, 1e-6, double.MaxValue);
             var oCl = new OptionDouble(set.Clearance);
             int opBy = g.AddOptionList("By", FingerSettings.ByNames, System.Math.Max(0, Array.IndexOf(FingerSettings.Bys, set.By)));
-            g.AddOptionInteger("Count", ref oBy, Obvitix.Kit.Lang.T("指の数 (奇数)", "Number of fingers (odd)"));
+            g.AddOptionInteger("Count", ref oCount, Obvitix.Kit.Lang.T("指の数 (奇数)", "Number of fingers (odd)"));
             g.AddOptionDouble("Width", ref oWd, Obvitix.Kit.Lang.T("指の目標幅", "Target finger width"));
             g.AddOptionDouble("Clearance", ref oCl, Obvitix.Kit.Lang.T("切欠きの片側クリアランス (負 = きつく)", "Notch clearance per side (negative = tighter)"));
             SettingsOption.Add(g);
@@ -58,7 +58,7 @@ public sealed class FingerCommand : Command
             {
                 // Every option value is read back after any option click, because the option
                 // objects are rebuilt on each loop pass from the saved settings.
-                set.Count = oBy.CurrentValue; set.Width = oWd.CurrentValue; set.Clearance = oCl.CurrentValue;
+                set.Count = oCount.CurrentValue; set.Width = oWd.CurrentValue; set.Clearance = oCl.CurrentValue;
                 if (g.Option().Index == opBy) set.By = FingerSettings.Bys[g.Option().CurrentListOptionIndex];
                 set.Clamp(); set.Save();
                 SettingsOption.Picked(g, EnglishName, mode);
