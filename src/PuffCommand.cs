@@ -67,7 +67,7 @@ public sealed class PuffCommand : Command
         var conduit = new PuffPreview();
 
         // rebuild the film when the density changes, relax from the fresh net
-        Func<bool> dsc = () =>
+        Func<bool> refresh = () =>
         {
             // filmDensity starts at -1, so the first call always builds. Later calls rebuild only
             // when density changed and otherwise relax again from the stored flat net.
@@ -87,9 +87,9 @@ public sealed class PuffCommand : Command
         var knobs = (Knobs)null;
         try
         {
-            if (!dsc()) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
+            if (!refresh()) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
 
-            knobs = Knobs.Make("Puff", () => { set.Clamp(); dsc(); })
+            knobs = Knobs.Make("Puff", () => { set.Clamp(); refresh(); })
                   .Slider(Lang.T("ふくらみ", "Pressure"), -3, 3, false, () => set.Pressure, x => set.Pressure = Math.Round(x, 2), x => x.ToString("0.00"))
                   .Slider(Lang.T("なめらか", "Smooth"), 0, 100, false, () => set.Smooth, x => set.Smooth = (int)Math.Round(x), x => Math.Round(x) + "%")
                   .Whole(Lang.T("密度", "Density"), 4, 60, () => set.Density, x => set.Density = x)
@@ -101,19 +101,19 @@ public sealed class PuffCommand : Command
             {
                 // Created anew on every pass, so the option defaults show the values the slider
                 // window may have changed.
-                var od = new GetOption();
-                od.SetCommandPrompt(Lang.T("Puff (Enter で確定)", "Puff (Enter to accept)"));
-                od.AcceptNothing(true);
+                var gopt = new GetOption();
+                gopt.SetCommandPrompt(Lang.T("Puff (Enter で確定)", "Puff (Enter to accept)"));
+                gopt.AcceptNothing(true);
                 var pressure = new OptionDouble(set.Pressure, -3.0, 3.0);
                 var density = new OptionInteger(set.Density, 4, 60);
                 var smooth = new OptionInteger(set.Smooth, 0, 100);
-                int iP = od.AddOptionDouble("Pressure", ref pressure, Lang.T("圧力 (0 = 石けん膜、1 = 完全なドーム、3 まで = より高く)", "Pressure (0 = soap film, 1 = full dome, up to 3 = taller)"));
-                int iD = od.AddOptionInteger("Density", ref density, Lang.T("横断方向の三角形数", "Triangles across"));
-                int iS = od.AddOptionInteger("Smooth", ref smooth, Lang.T("スムーズ % (三角形を均等に)", "Smooth % (even triangles)"));
-                int iO = od.AddOptionList("Output", PuffSettings.OutputNames, Math.Max(0, Array.IndexOf(PuffSettings.Outputs, set.Output)));
-                SettingsOption.Add(od);
+                int iP = gopt.AddOptionDouble("Pressure", ref pressure, Lang.T("圧力 (0 = 石けん膜、1 = 完全なドーム、3 まで = より高く)", "Pressure (0 = soap film, 1 = full dome, up to 3 = taller)"));
+                int iD = gopt.AddOptionInteger("Density", ref density, Lang.T("横断方向の三角形数", "Triangles across"));
+                int iS = gopt.AddOptionInteger("Smooth", ref smooth, Lang.T("スムーズ % (三角形を均等に)", "Smooth % (even triangles)"));
+                int iO = gopt.AddOptionList("Output", PuffSettings.OutputNames, Math.Max(0, Array.IndexOf(PuffSettings.Outputs, set.Output)));
+                SettingsOption.Add(gopt);
 
-                var g = od.Get();
+                var g = gopt.Get();
                 // Checked before the result, so an Esc from the slider window cancels even when
                 // the command line reports something else.
                 if (Knobs.Escaped(knobs))
@@ -124,23 +124,23 @@ public sealed class PuffCommand : Command
 
                 // A settings option replaces the settings wholesale, so they are clamped and the
                 // film rebuilt without reading the individual options.
-                if (SettingsOption.Picked(od, EnglishName, mode))
+                if (SettingsOption.Picked(gopt, EnglishName, mode))
                 {
                     set.Clamp();
-                    if (!dsc()) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
+                    if (!refresh()) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
                     knobs?.Sync();
                     continue;
                 }
 
-                int idx = od.Option().Index;
+                int idx = gopt.Option().Index;
                 if (idx == iP) set.Pressure = pressure.CurrentValue;
                 else if (idx == iD) set.Density = density.CurrentValue;
                 else if (idx == iS) set.Smooth = smooth.CurrentValue;
-                else if (idx == iO) set.Output = PuffSettings.Outputs[od.Option().CurrentListOptionIndex];
+                else if (idx == iO) set.Output = PuffSettings.Outputs[gopt.Option().CurrentListOptionIndex];
                 set.Clamp();
                 set.Save();
 
-                if (!dsc()) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
+                if (!refresh()) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
                 knobs?.Sync();
             }
         }
@@ -222,8 +222,8 @@ public sealed class PuffCommand : Command
 
             // Patch grid density is half the film density, held between 20 and 30. Density 60
             // gives 30, and density 10 gives 20.
-            int qd = Math.Max(20, Math.Min(30, density / 2));
-            var b = Brep.CreatePatch(pts, null, qd, qd, true, false, 0, 1000, 1, new bool[4], tol);
+            int spans = Math.Max(20, Math.Min(30, density / 2));
+            var b = Brep.CreatePatch(pts, null, spans, spans, true, false, 0, 1000, 1, new bool[4], tol);
             if (b == null) return null;
 
             // accept only when the patch hugs the relaxed mesh to within a fraction of the radius
@@ -365,25 +365,25 @@ public sealed class PuffCommand : Command
         // 4) fill: one hex grid over the bounding box, kept inside the even-odd region (holes skipped)
         var bb = BoundingBox.Empty;
         foreach (var c in proj) bb.Union(c.GetBoundingBox(plane));
-        double rim2 = h;            // target spacing: the rim samples
+        double spacing = h;            // target spacing: the rim samples
         // Row spacing of an equilateral lattice. Odd rows are shifted by half a step, so h = 0.5
         // gives rows about 0.433 apart.
-        double dy = rim2 * Math.Sqrt(3) / 2;
+        double dy = spacing * Math.Sqrt(3) / 2;
         int row = 0;
         for (double y = bb.Min.Y + dy * 0.5; y < bb.Max.Y; y += dy, row++)
         {
-            for (double x = bb.Min.X + (row % 2 == 0 ? rim2 * 0.5 : rim2); x < bb.Max.X; x += rim2)
+            for (double x = bb.Min.X + (row % 2 == 0 ? spacing * 0.5 : spacing); x < bb.Max.X; x += spacing)
             {
                 var g = plane.PointAt(x, y);
                 if (!Inside(proj, plane, g, tol)) continue;
-                bool nearRim = true;
+                bool awayFromRim = true;
                 foreach (var c in proj)
                 {
                     // Grid points closer than h/2 to any curve are skipped, so no fill node crowds
                     // a rim sample.
-                    if (c.ClosestPoint(g, out double cp) && c.PointAt(cp).DistanceTo(g) < rim2 * 0.5) { nearRim = false; break; }
+                    if (c.ClosestPoint(g, out double cp) && c.PointAt(cp).DistanceTo(g) < spacing * 0.5) { awayFromRim = false; break; }
                 }
-                if (!nearRim) continue; // rim-adjacent: the triangulation rim takes over
+                if (!awayFromRim) continue; // rim-adjacent: the triangulation rim takes over
                 f.Pts.Add(new[] { g.X, g.Y, g.Z });
                 f.Fix.Add(false);
             }
