@@ -23,16 +23,16 @@ namespace Obvitix.Tools.Rhino {
             // A refused trial ends the command as Cancel before any setting is read or any layer
             // is made.
             if (!Trial.Allow(doc)) return Result.Cancel;
-            var Sh = LayerDividerSettings.Current;
+            var set = LayerDividerSettings.Current;
             // The parent depends on Place: top level, under the current layer, or beside it with
             // the same parent.
-            var pid = LayerNewSettings.ParentFor(doc, Sh.Place);
-            string nm = Sh.NameFor(doc, pid);
+            var pid = LayerNewSettings.ParentFor(doc, set.Place);
+            string nm = set.NameFor(doc, pid);
             // NameFor gives null after 200 taken names; a set name can still fail the layer-name
             // check through Custom or Label text. On null, the message shows the plain name
             // instead.
             if (nm == null || !LayerNewWindow.Valid(nm)) {
-                RhinoApp.WriteLine(Lang.T("LayerDivider: \"{0}\" はレイヤ名に使えない (LayerDividerSettings: Custom / Label)", "LayerDivider: \"{0}\" is not a valid layer name (LayerDividerSettings: Custom / Label)"), nm ?? Sh.Plain());
+                RhinoApp.WriteLine(Lang.T("LayerDivider: \"{0}\" はレイヤ名に使えない (LayerDividerSettings: Custom / Label)", "LayerDivider: \"{0}\" is not a valid layer name (LayerDividerSettings: Custom / Label)"), nm ?? set.Plain());
                 return Result.Failure;
             }
             var layer = new Layer { Name = nm, ParentLayerId = pid, Color = Grey, IsLocked = true };
@@ -50,7 +50,7 @@ namespace Obvitix.Tools.Rhino {
                 made.CommitChanges();
             }
             doc.Views.Redraw();
-            RhinoApp.WriteLine("LayerDivider: \"{0}\" ({1}, {2})", made.FullPath, Sh.Style, Sh.Place);
+            RhinoApp.WriteLine("LayerDivider: \"{0}\" ({1}, {2})", made.FullPath, set.Style, set.Place);
             return Result.Success;
         }
     }
@@ -67,16 +67,16 @@ namespace Obvitix.Tools.Rhino {
                 QuickSettingsWindow.Open("LayerDivider");
                 return Result.Success;
             }
-            var Sh = LayerDividerSettings.Current;
+            var set = LayerDividerSettings.Current;
             var sk = LayerDividerSettings.Keys;
             while (true) {
                 var go = new GetOption();
-                go.SetCommandPrompt(string.Format(Lang.T("LayerDivider 設定、名前 \"{0}\"", "LayerDivider settings, name \"{0}\""), Sh.Plain()));
+                go.SetCommandPrompt(string.Format(Lang.T("LayerDivider 設定、名前 \"{0}\"", "LayerDivider settings, name \"{0}\""), set.Plain()));
                 go.AcceptNothing(true);
                 // An unknown style falls back to the first entry instead of index -1.
-                var li = go.AddOptionList("Style", sk, Math.Max(0, Array.IndexOf(sk, Sh.Style)));
-                var ll = go.AddOptionList("Length", new[] { "Short", "Medium", "Long" }, Array.IndexOf(LayerDividerSettings.Lengths, Sh.Length));
-                var lp = go.AddOptionList("Place", new[] { "Top", "UnderCurrent", "BesideCurrent" }, Array.IndexOf(LayerNewSettings.Places, Sh.Place));
+                var li = go.AddOptionList("Style", sk, Math.Max(0, Array.IndexOf(sk, set.Style)));
+                var ll = go.AddOptionList("Length", new[] { "Short", "Medium", "Long" }, Array.IndexOf(LayerDividerSettings.Lengths, set.Length));
+                var lp = go.AddOptionList("Place", new[] { "Top", "UnderCurrent", "BesideCurrent" }, Array.IndexOf(LayerNewSettings.Places, set.Place));
                 var lb = go.AddOption("Label");
                 var lc = go.AddOption("Custom");
                 var r = go.Get();
@@ -84,9 +84,9 @@ namespace Obvitix.Tools.Rhino {
                 // saved stay saved.
                 if (r != GetResult.Option) return r == GetResult.Nothing ? Result.Success : Result.Cancel;
                 var op = go.Option();
-                if (op.Index == li) Sh.Style = sk[op.CurrentListOptionIndex];
-                else if (op.Index == ll) Sh.Length = LayerDividerSettings.Lengths[op.CurrentListOptionIndex];
-                else if (op.Index == lp) Sh.Place = LayerNewSettings.Places[op.CurrentListOptionIndex];
+                if (op.Index == li) set.Style = sk[op.CurrentListOptionIndex];
+                else if (op.Index == ll) set.Length = LayerDividerSettings.Lengths[op.CurrentListOptionIndex];
+                else if (op.Index == lp) set.Place = LayerNewSettings.Places[op.CurrentListOptionIndex];
                 else if (op.Index == lb || op.Index == lc) {
                     bool isLabel = op.Index == lb;
                     var s = new GetString();
@@ -100,11 +100,11 @@ namespace Obvitix.Tools.Rhino {
                     var text = res == GetResult.String ? s.StringResult().Trim() : "";
                     // An empty label clears it, but empty Custom text keeps the old pattern and
                     // style.
-                    if (isLabel) Sh.Label = text;
-                    else if (text.Length > 0) { Sh.Custom = text; Sh.Style = LayerDividerSettings.CustomKey; }
+                    if (isLabel) set.Label = text;
+                    else if (text.Length > 0) { set.Custom = text; set.Style = LayerDividerSettings.CustomKey; }
                 }
                 // Saving after every option keeps the stored file in step with each change.
-                Sh.Save();
+                set.Save();
             }
         }
     }
