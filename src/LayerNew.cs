@@ -44,12 +44,12 @@ public sealed class LayerNewCommand : Command {
                 var placeOpt = go.AddOptionList("Place", new[] { "Top", "UnderCurrent", "BesideCurrent" }, Array.IndexOf(LayerNewSettings.Places, memory.Place));
                 // A remembered colour that is not one of the preset values maps to the last list
                 // entry, which stands for a custom colour.
-                int custom = Array.IndexOf(MarkSettings.ColorValues, memory.Color);
+                int preset = Array.IndexOf(MarkSettings.ColorValues, memory.Color);
                 // While Random is on, the Color option is not offered at all, and -1 keeps its
                 // index from matching any option the user picks.
                 int colorOpt = memory.Random ? -1
                     : go.AddOptionList("Color", MarkSettings.ColorNames,
-                        custom >= 0 ? custom : MarkSettings.ColorNames.Length - 1);
+                        preset >= 0 ? preset : MarkSettings.ColorNames.Length - 1);
                 var randomOpt = new global::Rhino.Input.Custom.OptionToggle(memory.Random, "No", "Yes");
                 var randomIdx = go.AddOptionToggle("Random", ref randomOpt);
                 SettingsOption.Add(go);
@@ -259,10 +259,10 @@ public sealed class LayerNewWindow : Popup {
         // where the layer lands.
         var parent = LayerNewSettings.ParentFor(doc, LayerNewSettings.Places[Math.Max(0, place.SelectedIndex)]);
         //  A parent that is not found reads as the top.
-        var where2 = parent == Guid.Empty ? null : doc.Layers.FindId(parent);
+        var parentLayer = parent == Guid.Empty ? null : doc.Layers.FindId(parent);
         // For example, parent "A::B" and name "C" give "A::B::C"; an empty name shows "…" in its
         // place.
-        var path = (where2?.FullPath is string f ? f + "::" : "") + (name.Length > 0 ? name : "…");
+        var path = (parentLayer?.FullPath is string f ? f + "::" : "") + (name.Length > 0 ? name : "…");
         ok.Enabled = Valid(name);
 
         // An invalid name shows only the warning, without a path, and the Create button stays off.
