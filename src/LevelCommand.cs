@@ -21,9 +21,9 @@ public sealed class LevelCommand : Command
     {
         var s0 = LevelSettings.Current;
         var f0 = s0.Formatter(doc);
-        var codeL = s0.LangCode();
-        var first = LevelMsg.Prompt(codeL);
-        var ddCt = new Dictionary<string, int>();
+        var langCode = s0.LangCode();
+        var first = LevelMsg.Prompt(langCode);
+        var layerCache = new Dictionary<string, int>();
 
         // 点ごとに設定を読み直すので、途中で設定を変えてもよい。
         int nPoints = 0;
@@ -61,7 +61,7 @@ public sealed class LevelCommand : Command
                     syncPath = li >= 0 && li < doc.Layers.Count ? doc.Layers[li].FullPath : "";
                 }
             }
-            var idx = s.DotLayer(doc, ddCt, syncRgb, syncPath);
+            var idx = s.DotLayer(doc, layerCache, syncRgb, syncPath);
             // A synced colour wins; otherwise structured output takes the dot layer's colour and
             // other modes the configured colour.
             var rgb = syncRgb ?? (s.Str("LAYER_OUTPUT_MODE") == "structured" ? Col(doc.Layers[idx].Color) : s.Rgb("LAYER_COLOR"));
@@ -69,7 +69,7 @@ public sealed class LevelCommand : Command
             nPoints++;
             doc.Views.Redraw();
         }
-        if (nPoints > 0) RhinoApp.WriteLine(LevelMsg.Done(codeL, nPoints));
+        if (nPoints > 0) RhinoApp.WriteLine(LevelMsg.Done(langCode, nPoints));
         // Nothing is reported as success when no point was placed.
         return nPoints > 0 ? Result.Success : Result.Nothing;
     }

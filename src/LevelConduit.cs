@@ -65,7 +65,7 @@ namespace Obvitix.Tools.Rhino {
       var keep = new List<LvPoint>(); var extra = new List<LvPoint>();
       foreach (LvPoint pt in Points) {
         // every live binding's label, so the reader can see them all
-        var liveL = new List<(Guid g, LvRef r, Point3d w, int[] rgb, Point3d mid)>();
+        var liveBinds = new List<(Guid g, LvRef r, Point3d w, int[] rgb, Point3d mid)>();
         foreach ((Guid g, LvRef r) in pt.Bind) {
           if (gone.Contains(g)) continue;
           string ck = g + "#" + r.Key;
@@ -77,26 +77,26 @@ namespace Obvitix.Tools.Rhino {
           // While a drag is in flight, the cached transform moves the label along with it.
           obj.TryGetValue(g, out RhinoObject o);
           Point3d mid = LevelLive.MidDrag(doc, s, o, place.p, preview.TryGetValue(g, out Transform tf) ? tf : null);
-          liveL.Add((g, r, place.p, place.rgb, mid));
+          liveBinds.Add((g, r, place.p, place.rgb, mid));
         }
-        if (liveL.Count > 0) {
+        if (liveBinds.Count > 0) {
           double spread = 0;
-          for (int i = 1; i < liveL.Count; i++) spread = Math.Max(spread, liveL[0].w.DistanceTo(liveL[i].w));
+          for (int i = 1; i < liveBinds.Count; i++) spread = Math.Max(spread, liveBinds[0].w.DistanceTo(liveBinds[i].w));
           // Bound positions more than 0.5 apart are split into one point per live binding; within
           // that distance they are merged at the first binding's position.
           if (spread > 0.5) {
             // several sources, spread apart: keep the ones that are still there
             // at their real positions rather than one label floating between them
-            foreach (var l in liveL) {
+            foreach (var l in liveBinds) {
               extra.Add(new LvPoint { Bind = { (l.g, l.r) }, Pt = l.w });
               outp.Add((l.mid, l.rgb));
           }
           continue;
           }
           // bindings agree: keep the point with its live bindings at their position
-          pt.Bind = liveL.Select(l => (l.g, l.r)).ToList();
-          pt.Pt = liveL[0].w; keep.Add(pt);
-          outp.Add((liveL[0].mid, liveL[0].rgb));
+          pt.Bind = liveBinds.Select(l => (l.g, l.r)).ToList();
+          pt.Pt = liveBinds[0].w; keep.Add(pt);
+          outp.Add((liveBinds[0].mid, liveBinds[0].rgb));
           continue;
         }
         // every binding is gone: search for the same source near the old position
