@@ -334,15 +334,15 @@ public static class LevelLive
                         // where that weight is not counted.
                         var v3 = f.IsQuad ? (Point3d)v[f.D] : v2;
                         var x0 = r.N[1]; var x1 = r.N[2]; var x2 = r.N[3]; var x3 = r.N[4];
-                        var insx = f.IsQuad ? x0 + x1 + x2 + x3 : x0 + x1 + x2;
+                        var weightSum = f.IsQuad ? x0 + x1 + x2 + x3 : x0 + x1 + x2;
                         // The stored weights must sum above zero or the division below is
                         // meaningless; such a ref resolves to nothing instead.
-                        if (insx <= 0)
+                        if (weightSum <= 0)
                             return null;
                         return (new Point3d(
-                            (v0.X * x0 + v1.X * x1 + v2.X * x2 + v3.X * x3) / insx,
-                            (v0.Y * x0 + v1.Y * x1 + v2.Y * x2 + v3.Y * x3) / insx,
-                            (v0.Z * x0 + v1.Z * x1 + v2.Z * x2 + v3.Z * x3) / insx), rgb);
+                            (v0.X * x0 + v1.X * x1 + v2.X * x2 + v3.X * x3) / weightSum,
+                            (v0.Y * x0 + v1.Y * x1 + v2.Y * x2 + v3.Y * x3) / weightSum,
+                            (v0.Z * x0 + v1.Z * x1 + v2.Z * x2 + v3.Z * x3) / weightSum), rgb);
                     }
             }
 
