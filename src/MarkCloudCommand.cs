@@ -56,7 +56,7 @@ namespace Obvitix.Tools.Rhino
             {
                 // The first pass may take what is already picked.
                 bool first = true;
-                bool prompt = false;   // Enter with nothing picked became "draw the outline".
+                bool drawOutline = false;   // Enter with nothing picked became "draw the outline".
 
                 while (!MarkPopup.Ended(popup))
                 {
@@ -117,7 +117,7 @@ namespace Obvitix.Tools.Rhino
 
                     // Enter with nothing picked, on the first pass only and while the prompt
                     // has not been ended: draw the outline instead.
-                    prompt = got == GetResult.Nothing && first && !MarkPopup.Ended(popup);
+                    drawOutline = got == GetResult.Nothing && first && !MarkPopup.Ended(popup);
                     break;
                 }
 
@@ -126,7 +126,7 @@ namespace Obvitix.Tools.Rhino
                 doc.Views.Redraw();
 
                 // Draw an outline, and a cloud around it, until one won't.
-                while (prompt && !MarkPopup.Ended(popup))
+                while (drawOutline && !MarkPopup.Ended(popup))
                 {
                     Plane cp = MarkKit.CPlane(doc);
                     var ring = Draw(cp, set, tol, more: run.Marks > 0, popup, opts);
@@ -182,13 +182,13 @@ namespace Obvitix.Tools.Rhino
             size = 0.0;
             // A ring needs at least three points to enclose anything.
             if (ring == null || ring.Count < 3) return null;
-            List<Point3d> scal = Cloud(ring, set.Bump, tol, out size);
-            if (scal == null) return null;
+            List<Point3d> cloud = Cloud(ring, set.Bump, tol, out size);
+            if (cloud == null) return null;
             // Back to the construction plane.
             var s = new MarkShape { Normal = cp.ZAxis };
             // Ring points are plane coordinates (u, v, height). PointAt maps them back to world
             // space.
-            s.Lines.Add(MarkKit.Poly(scal.Select(p => cp.PointAt(p.X, p.Y, p.Z)), closed: true));
+            s.Lines.Add(MarkKit.Poly(cloud.Select(p => cp.PointAt(p.X, p.Y, p.Z)), closed: true));
             return s;
         }
 
@@ -225,10 +225,10 @@ namespace Obvitix.Tools.Rhino
                 // least three distinct ones once that copy is dropped.
                 if (pl != null && pl.Count > 3)
                 {
-                    double z2 = pl.Min(p => p.Z);
+                    double zMin = pl.Min(p => p.Z);
                     // The closing duplicate is dropped because Cloud closes the ring itself. All
                     // points are set to the lowest Z so the ring is flat.
-                    return pl.Take(pl.Count - 1).Select(p => new Point3d(p.X, p.Y, z2)).ToList();
+                    return pl.Take(pl.Count - 1).Select(p => new Point3d(p.X, p.Y, zMin)).ToList();
                 }
             }
 
