@@ -47,7 +47,7 @@ namespace Obvitix.Tools.Rhino
         {
             var set = MarkCloudSettings.Current;
             // SelectedIndex is −1 when nothing is selected. It is clamped to the first shape.
-            set.Shape = (int)Math.Max(0, shape.SelectedIndex);
+            set.Shape = Math.Max(0, shape.SelectedIndex);
             set.Bump = bump.Value;
             set.Offset = offset.Value;
         }
