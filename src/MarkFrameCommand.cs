@@ -216,18 +216,18 @@ namespace Obvitix.Tools.Rhino
         }
         protected override void FillOwn()
         {
-            var x = MarkFrameSettings.Current;
-            shape.SelectedIndex = x.Shape;
-            offset.Value = x.Offset;
-            each.Checked = x.Each;
+            var set = MarkFrameSettings.Current;
+            shape.SelectedIndex = set.Shape;
+            offset.Value = set.Offset;
+            each.Checked = set.Each;
         }
         protected override void ChangedOwn()
         {
-            var w = MarkFrameSettings.Current;
+            var set = MarkFrameSettings.Current;
             // A RadioGrid with no selection reports -1, so it is clamped to 0 (Box).
-            w.Shape = Math.Max(0, shape.SelectedIndex);
-            w.Offset = offset.Value;
-            w.Each = each.Checked == true;
+            set.Shape = Math.Max(0, shape.SelectedIndex);
+            set.Offset = offset.Value;
+            set.Each = each.Checked == true;
         }
     }
 }
