@@ -221,7 +221,7 @@ namespace Obvitix.Tools.Rhino
             public bool Handle(GetBaseClass g)
             {
                 int i = g.OptionIndex();
-                bool events = true;
+                bool handled = true;
                 // The settings-page trigger is checked first; when it fires, none of the
                 // per-option branches run, but the settings are still cleaned and saved.
                 if (page == null || !SettingsOption.Picked(g, page, scripted ? RunMode.Scripted : RunMode.Interactive))
@@ -242,9 +242,9 @@ namespace Obvitix.Tools.Rhino
                     else if (i == iPipe) s.Pipe = oPipe.CurrentValue;
                     else if (i == iRad) s.Radius = oRad.CurrentValue;
                     else if (i == iFloat) s.Float = oFloat.CurrentValue / mm;
-                    else events = false;
+                    else handled = false;
                 Sync();
-                return events;
+                return handled;
             }
 
             /// <summary>設定を整えて保存する。</summary>
