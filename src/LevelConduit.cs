@@ -84,7 +84,7 @@ namespace Obvitix.Tools.Rhino {
           for (int i = 1; i < liveBinds.Count; i++) spread = Math.Max(spread, liveBinds[0].w.DistanceTo(liveBinds[i].w));
           // Bound positions more than 0.5 apart are split into one point per live binding; within
           // that distance they are merged at the first binding's position.
-          if (spread > 0.5) {
+          if (spread > LevelLive.DIVERGE_DIST) {
             // several sources, spread apart: keep the ones that are still there
             // at their real positions rather than one label floating between them
             foreach (var l in liveBinds) {
@@ -103,7 +103,7 @@ namespace Obvitix.Tools.Rhino {
         if (pt.Bind.All(b => gone.Contains(b.Id))) {
           // Search runs only when no binding is left alive; a point whose bindings merely failed
           // to resolve is dropped without a search.
-          foreach (LvHit h in LevelLive.Search(doc, s, pt.Pt, 200, 1)) {
+          foreach (LvHit h in LevelLive.Search(doc, s, pt.Pt, LevelLive.REBIND_SEARCH, LevelLive.REBIND_TOL)) {
             extra.Add(new LvPoint { Bind = { (h.G, h.R) }, Pt = h.Pt });
             outp.Add((h.Pt, h.Rgb));
           }
