@@ -90,7 +90,7 @@ public sealed class PuffCommand : Command
             if (!refresh()) { RhinoApp.WriteLine(Lang.T("Puff: この曲線では領域にならない", "Puff: these curves span no region")); return Result.Nothing; }
 
             knobs = Knobs.Make("Puff", () => { set.Clamp(); refresh(); })
-                  .Slider(Lang.T("ふくらみ", "Pressure"), -3, 3, false, () => set.Pressure, x => set.Pressure = Math.Round(x, 2), x => x.ToString("0.00"))
+                  .Slider(Lang.T("ふくらみ", "Pressure"), -PuffSettings.MaxPressure, PuffSettings.MaxPressure, false, () => set.Pressure, x => set.Pressure = Math.Round(x, 2), x => x.ToString("0.00"))
                   .Slider(Lang.T("なめらか", "Smooth"), 0, 100, false, () => set.Smooth, x => set.Smooth = (int)Math.Round(x), x => Math.Round(x) + "%")
                   .Whole(Lang.T("密度", "Density"), 4, 60, () => set.Density, x => set.Density = x)
                   .Choice(Lang.T("出力", "Output"), PuffSettings.OutputNames,
@@ -104,7 +104,7 @@ public sealed class PuffCommand : Command
                 var gopt = new GetOption();
                 gopt.SetCommandPrompt(Lang.T("Puff (Enter で確定)", "Puff (Enter to accept)"));
                 gopt.AcceptNothing(true);
-                var pressure = new OptionDouble(set.Pressure, -3.0, 3.0);
+                var pressure = new OptionDouble(set.Pressure, -PuffSettings.MaxPressure, PuffSettings.MaxPressure);
                 var density = new OptionInteger(set.Density, 4, 60);
                 var smooth = new OptionInteger(set.Smooth, 0, 100);
                 int iP = gopt.AddOptionDouble("Pressure", ref pressure, Lang.T("圧力 (0 = 石けん膜、1 = 完全なドーム、3 まで = より高く)", "Pressure (0 = soap film, 1 = full dome, up to 3 = taller)"));
