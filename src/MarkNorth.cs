@@ -42,7 +42,7 @@ namespace Obvitix.Tools.Rhino
                     // value stored in the settings.
                     var szVal = new OptionDouble(set.Size, 0, 1e12);
                     // The range matches the page's slider, which runs 30..300 in hundredths.
-                    var nsVal = new OptionDouble(set.NScale, 0.3, 3.0);
+                    var nsVal = new OptionDouble(set.NScale, MarkNorthSettings.NMin, MarkNorthSettings.NMax);
                     var oStyle = gp.AddOptionList("Style", MarkNorthSettings.Styles, set.Style);
                     var oSize = gp.AddOptionDouble("Size", ref szVal);
                     var oNScale = gp.AddOptionDouble("NScale", ref nsVal);
