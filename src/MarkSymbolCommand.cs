@@ -25,7 +25,7 @@ public sealed class MarkSymbolCommand : Command
         var set = MarkSymbolSettings.Current;
         var opts = new MarkKit.Opts(set, mode == RunMode.Scripted, EnglishName);
         double tol = doc.ModelAbsoluteTolerance;
-        var T = new MarkOut(doc, "MarkSymbol", set);
+        var run = new MarkOut(doc, "MarkSymbol", set);
 
         var popup = MarkPopup.Open(mode, new MarkSymbolPage(), "MarkSymbol",
             () => doc.Views.Redraw());
@@ -81,8 +81,8 @@ public sealed class MarkSymbolCommand : Command
                     RhinoApp.WriteLine(EnglishName + Lang.T(": 記号を付ける点がない", ": no points to mark"));
                     return Result.Nothing;
                 }
-                foreach (var x in Symbols(doc, pts, set)) T.Shape(x.Item1, x.Item2);
-                return T.Done(Lang.T("記号", "symbol(s)"));
+                foreach (var x in Symbols(doc, pts, set)) run.Shape(x.Item1, x.Item2);
+                return run.Done(Lang.T("記号", "symbol(s)"));
             }
             Picks.Release(go);
             // Only an empty Enter leads to click mode; Escape or a closed popup ends the command
@@ -120,11 +120,11 @@ public sealed class MarkSymbolCommand : Command
                 // Each clicked point gets its own Auto size, unlike selected objects, which share
                 // one size.
                 double d = SizeAt(doc, p0, set);
-                T.Shape(Make(Frame(doc, p0, set), d, set), d);
+                run.Shape(Make(Frame(doc, p0, set), d, set), d);
                 doc.Views.Redraw();
                 if (MarkPopup.Ended(popup)) break;
             }
-            return T.Done(Lang.T("記号", "symbol(s)"));
+            return run.Done(Lang.T("記号", "symbol(s)"));
         }
         finally
         {
