@@ -158,7 +158,7 @@ public sealed class MarkSymbolCommand : Command
         // Size 0 means Auto; Scale is kept between 0.25 and 4 to match the page slider's 25–400.
         oSize = new OptionDouble(set.Size, 0, 1e12);
         oFill = new OptionToggle(set.Fill, "No", "Yes");
-        oScale = new OptionDouble(set.Scale, 0.25, 4);
+        oScale = new OptionDouble(set.Scale, MarkSymbolSettings.ScaleMin, MarkSymbolSettings.ScaleMax);
         // The order of these indices is the contract with Pick: ix[0] is Shape through ix[5] is
         // Scale.
         return new[]
