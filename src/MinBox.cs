@@ -78,7 +78,7 @@ static class MinBox
 
         void Add(Vector3d n, double w) {
             // 向きで丸めて集計（±反転を同一視）
-            long key(int a, int az, int b) => ((long)(a + 128) << 16) | ((long)(az + 128) << 8) | (long)(b + 128);
+            long key(int x, int y, int z) => ((long)(x + 128) << 16) | ((long)(y + 128) << 8) | (long)(z + 128);
             const double q = 0.01;
             // Returns the lowest matching index among the 27 neighbouring cells. The lists grow in
             // ascending order, so scanning stops once i reaches the current best.
