@@ -75,20 +75,19 @@ public sealed class MoveSettingsCommand : Command
       return Result.Success;
     }
 
-    var option = MoveSettings.Current;
+    var set = MoveSettings.Current;
 
-    // This toggle holds Groups despite its name.
-    var anchor = new OptionToggle(option.Groups, "No", "Yes");
-    var b = new OptionToggle(option.SelectMoved, "No", "Yes");
+    var groups = new OptionToggle(set.Groups, "No", "Yes");
+    var selectMoved = new OptionToggle(set.SelectMoved, "No", "Yes");
     // Options are rebuilt on every pass so the list indices and defaults match the current values.
     while (true) {
       var gs = new GetOption();
       gs.SetCommandPrompt(Lang.T("Move 設定", "Move settings"));
       gs.AcceptNothing(true);
-      gs.AddOptionToggle("Groups", ref anchor);
-      int idxAnchor = gs.AddOptionList("Anchor", new[] { "Center", "Bottom", "Top" }, Array.IndexOf(MoveSettings.Anchors, option.Anchor));
-      int idxDistance = gs.AddOptionList("Distance", new[] { "Zero", "Last" }, Array.IndexOf(MoveSettings.Distances, option.Distance));
-      gs.AddOptionToggle("SelectMoved", ref b);
+      gs.AddOptionToggle("Groups", ref groups);
+      int idxAnchor = gs.AddOptionList("Anchor", new[] { "Center", "Bottom", "Top" }, Array.IndexOf(MoveSettings.Anchors, set.Anchor));
+      int idxDistance = gs.AddOptionList("Distance", new[] { "Zero", "Last" }, Array.IndexOf(MoveSettings.Distances, set.Distance));
+      gs.AddOptionToggle("SelectMoved", ref selectMoved);
 
       var res = gs.Get();
       // Enter finishes with Success. Escape or any other result cancels, but changes already made
@@ -96,12 +95,12 @@ public sealed class MoveSettingsCommand : Command
       if (res != GetResult.Option) return res == GetResult.Nothing ? Result.Success : Result.Cancel;
 
       var last = gs.Option();
-      if (last.Index == idxAnchor) option.Anchor = MoveSettings.Anchors[last.CurrentListOptionIndex];
-      if (last.Index == idxDistance) option.Distance = MoveSettings.Distances[last.CurrentListOptionIndex];
+      if (last.Index == idxAnchor) set.Anchor = MoveSettings.Anchors[last.CurrentListOptionIndex];
+      if (last.Index == idxDistance) set.Distance = MoveSettings.Distances[last.CurrentListOptionIndex];
       // Both toggles are copied back after every option pick, whichever option was chosen.
-      option.Groups = anchor.CurrentValue;
-      option.SelectMoved = b.CurrentValue;
-      option.Save();
+      set.Groups = groups.CurrentValue;
+      set.SelectMoved = selectMoved.CurrentValue;
+      set.Save();
     }
   }
 }
