@@ -83,8 +83,7 @@ static class Mover
       foreach (var o in objs) {
         var xf = by(o);
         if (xf == null) continue;
-        var m = xf.Value;
-        var id = doc.Objects.Transform(o.Id, m, deleteOriginal: true);
+        var id = doc.Objects.Transform(o.Id, xf.Value, deleteOriginal: true);
         if (id != Guid.Empty) ids.Add(id);
       }
     }
