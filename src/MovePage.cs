@@ -76,7 +76,7 @@ namespace Obvitix.Tools.Rhino
         {
             if (!Trial.Allow(doc)) return Result.Cancel;
             var s = MoveSettings.Current;
-            RhinoObject[] picked = Mover.Pick(Lang.T("移動するオブジェクトを選択", "Objects to move"), false, out GetResult preselected, "Move", mode);
+            RhinoObject[] picked = Mover.Pick(Lang.T("移動するオブジェクトを選択", "Objects to move"), false, out GetResult res, "Move", mode);
             if (picked == null) return Result.Cancel;
             if (s.Groups) picked = Mover.WithGroups(doc, picked);
             var bb = Mover.Box(picked);
@@ -131,7 +131,7 @@ namespace Obvitix.Tools.Rhino
         {
             if (!Trial.Allow(doc)) return Result.Cancel;
             var s = MoveSettings.Current;
-            RhinoObject[] picked = Mover.Pick(Lang.T("移動するオブジェクトを選択", "Objects to move"), false, out GetResult preselected, "Move", mode);
+            RhinoObject[] picked = Mover.Pick(Lang.T("移動するオブジェクトを選択", "Objects to move"), false, out GetResult res, "Move", mode);
             if (picked == null) return Result.Cancel;
             if (s.Groups) picked = Mover.WithGroups(doc, picked);
 
