@@ -26,7 +26,7 @@ namespace Obvitix.Tools.Rhino
             // Layers are picked by the objects on them.
             RhinoObject[] picked = Mover.Pick(
                 Kit.Lang.T("統合するレイヤ上のオブジェクトを選択", "Objects on the layers to merge"), false,
-                out GetResult picking2, EnglishName, mode);
+                out GetResult res, EnglishName, mode);
             if (picked == null) return Result.Cancel;
 
             // The layers the picked objects are on.
