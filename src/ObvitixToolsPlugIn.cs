@@ -200,7 +200,7 @@ namespace Obvitix.Tools.Rhino
         // 古い名前のマクロのままのエイリアスを、いまのコマンドへ付け替える。
         // それ以外のマクロはそのまま残る。
 
-        static readonly (string Alias, string Renames, string Command)[] Renamed =
+        static readonly (string Alias, string OldMacro, string Command)[] Renamed =
         {
             ("KN",  "_SelKin",       "_SelSameName"),
             ("AK",  "_SelAlike",     "_SelLength"),
@@ -218,7 +218,7 @@ namespace Obvitix.Tools.Rhino
         /// </summary>
         static void Repoint()
         {
-            foreach (var (alias, printedWith, command) in Renamed) {
+            foreach (var (alias, oldMacro, command) in Renamed) {
                 // Trim removes surrounding spaces, so " _SelKin " still counts as an old form.
                 var macro = CommandAliasList.GetMacro(alias)?.Trim();
                 if (macro is null) {
@@ -226,8 +226,8 @@ namespace Obvitix.Tools.Rhino
                 }
                 // Substring(1) drops the leading underscore, which covers a macro typed without
                 // it.
-                if (macro == printedWith || macro == printedWith.Substring(1) || macro == "!" + printedWith
-                                         || macro == "! " + printedWith) {
+                if (macro == oldMacro || macro == oldMacro.Substring(1) || macro == "!" + oldMacro
+                                         || macro == "! " + oldMacro) {
                     CommandAliasList.SetMacro(alias, command);
                 }
             }
