@@ -170,8 +170,7 @@ namespace Obvitix.Tools.Rhino
         // A face's normal; NormalAt already applies the face's orientation.
         internal static Vector3d FaceNormal(BrepFace f, double u, double v)
         {
-            Vector3d n = f.NormalAt(u, v);
-            return n;
+            return f.NormalAt(u, v);
         }
 
         // For a Brep: sum normal·(toward the face from the common point), or normal·(up) --
