@@ -105,12 +105,12 @@ namespace Obvitix.Tools.Rhino
                     if (brep.IsSolid)
                     {
                         // A solid has exact inside/outside — no sampling, and the middle means nothing.
-                        BrepSolidOrientation o2 = brep.SolidOrientation;
-                        if (o2 == BrepSolidOrientation.None || o2 == BrepSolidOrientation.Unknown)
+                        BrepSolidOrientation orientation = brep.SolidOrientation;
+                        if (orientation == BrepSolidOrientation.None || orientation == BrepSolidOrientation.Unknown)
                         { ambiguous++; continue; }
                         // Example: an Outward solid with Mode In gives true != false, so it is
                         // flipped.
-                        reverse = (o2 == BrepSolidOrientation.Outward) != away;
+                        reverse = (orientation == BrepSolidOrientation.Outward) != away;
                     }
                     else
                     {
