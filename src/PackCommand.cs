@@ -382,16 +382,16 @@ namespace Obvitix.Tools.Rhino
 
         // Every sample point lies in the curve's grown box, near its plane,
         // and not outside the curve.
-        private static bool Inside(Point3d[] c, Curve o, BoundingBox oBox, Plane pl, double tol)
+        private static bool Inside(Point3d[] samples, Curve host, BoundingBox hostBox, Plane pl, double tol)
         {
-            foreach (Point3d p in c)
+            foreach (Point3d p in samples)
             {
-                if (!oBox.Contains(p))
+                if (!hostBox.Contains(p))
                 {
                     return false;
                 }
             }
-            foreach (Point3d p in c)
+            foreach (Point3d p in samples)
             {
                 // Points more than 10 tolerances off the host plane belong to another plane and
                 // are never holes of it.
@@ -399,7 +399,7 @@ namespace Obvitix.Tools.Rhino
                 {
                     return false;
                 }
-                PointContainment res = o.Contains(p, pl, tol);
+                PointContainment res = host.Contains(p, pl, tol);
                 // Points on the curve count as inside, so a cut-out touching the outline is still
                 // a hole; Unset rejects.
                 if (res == PointContainment.Outside || res == PointContainment.Unset)
