@@ -414,14 +414,14 @@ namespace Obvitix.Tools.Rhino
         private static Point3d[] Samples(Curve c)
         {
             Interval d = c.Domain;
-            Point3d[] n = new Point3d[9];
+            Point3d[] pts = new Point3d[9];
             // Nine samples keep the test cheap; a curve crossing its host between samples can
             // still be taken as inside.
             for (int i = 0; i <= 8; i++)
             {
-                n[i] = c.PointAt(d.ParameterAt(i / 8.0));
+                pts[i] = c.PointAt(d.ParameterAt(i / 8.0));
             }
-            return n;
+            return pts;
         }
 
         // The largest planar face of a plate.
