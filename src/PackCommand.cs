@@ -548,9 +548,9 @@ namespace Obvitix.Tools.Rhino
         private static List<Point3d> Hull(List<Point3d> pts)
         {
             List<Point3d> p = pts.OrderBy(q => q.X).ThenBy(q => q.Y).ToList();
-            double Cross(Point3d o, Point3d h, Point3d i)
+            double Cross(Point3d o, Point3d a, Point3d b)
             {
-                return (h.X - o.X) * (i.Y - o.Y) - (h.Y - o.Y) * (i.X - o.X);
+                return (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
             }
             // Under three points there is no polygon; the sorted points are returned as they are.
             if (p.Count < 3)
