@@ -636,8 +636,7 @@ namespace Obvitix.Tools.Rhino
                 }
                 // The rectangle cut from the free list is the turned footprint, matching the
                 // returned flag, so Split always removes the space actually used.
-                double rw2 = turned ? h : w, rh2 = turned ? w : h;
-                Split(x, y, rw2, rh2);
+                Split(x, y, turned ? h : w, turned ? w : h);
                 return true;
             }
 
