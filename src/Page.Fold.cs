@@ -20,7 +20,7 @@ public sealed class FoldPage : SettingsPage
         var layout = Body();
         layout.Rows.Add(new TableRow(Caption(T("折る角度", "Angle")), angle));
         layout.Rows.Add(new TableRow(null, Check(copy, T("元を残す (コピー)", "keep the originals (Copy)"))));
-        layout.Rows.Add(new TableRow(null, (Control)Note(T("CPlane 上に2点で折り線、クリックした側が回る。+ は CPlane の上へ起きる",
+        layout.Rows.Add(new TableRow(null, Note(T("CPlane 上に2点で折り線、クリックした側が回る。+ は CPlane の上へ起きる",
             "two points on the CPlane make the fold line; the clicked side turns, + lifts it toward CPlane Z"))));
         return layout;
     }

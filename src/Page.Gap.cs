@@ -20,7 +20,7 @@ public sealed class GapPage : SettingsPage
         var layout = Body();
         layout.Rows.Add(new TableRow(null, Check(all, T("A と B の組ごとに最小を出す", "Every A-B pair gets its own minimum"))));
         layout.Rows.Add(new TableRow(Caption(T("組ごと: 上限", "All: limit"), true), limit));
-        layout.Rows.Add(new TableRow(null, (Control)Note(T("接触・交差・内包は 0。結果は ○Gap に線とドット",
+        layout.Rows.Add(new TableRow(null, Note(T("接触・交差・内包は 0。結果は ○Gap に線とドット",
             "touching, crossing or inside reads 0; the line and dot go on ○Gap"))));
         return layout;
     }
