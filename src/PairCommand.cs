@@ -42,22 +42,22 @@ namespace Obvitix.Tools.Rhino
 			Plane plane;
 			while (true)
 			{
-				var option = new GetPoint();
-				option.SetCommandPrompt(string.Format(Lang.T("鏡映面の始点 (Enter = {1} の {0} 平面)", "Start of mirror plane (Enter = {0} plane at {1})"), Name(set.Axis), set.Ats()));
-				option.AcceptNothing(true);
-				int axes = option.AddOptionList("Axis", PairSettings.Axes, set.Axis);
-				int ats = option.AddOptionList("At", PairSettings.Ats, set.At);
-				SettingsOption.Add(option);
-				GetResult waited = option.Get();
+				var gp = new GetPoint();
+				gp.SetCommandPrompt(string.Format(Lang.T("鏡映面の始点 (Enter = {1} の {0} 平面)", "Start of mirror plane (Enter = {0} plane at {1})"), Name(set.Axis), set.Ats()));
+				gp.AcceptNothing(true);
+				int axes = gp.AddOptionList("Axis", PairSettings.Axes, set.Axis);
+				int ats = gp.AddOptionList("At", PairSettings.Ats, set.At);
+				SettingsOption.Add(gp);
+				GetResult waited = gp.Get();
 				if (waited == GetResult.Option)
 				{
 					// A picked settings option is handled there and the prompt is asked again.
-					if (SettingsOption.Picked(option, EnglishName, mode))
+					if (SettingsOption.Picked(gp, EnglishName, mode))
 						continue;
-					if (option.OptionIndex() == axes)
-						set.Axis = option.Option().CurrentListOptionIndex;
-					if (option.OptionIndex() == ats)
-						set.At = option.Option().CurrentListOptionIndex;
+					if (gp.OptionIndex() == axes)
+						set.Axis = gp.Option().CurrentListOptionIndex;
+					if (gp.OptionIndex() == ats)
+						set.At = gp.Option().CurrentListOptionIndex;
 					// Values are cleaned before saving so a bad index never reaches Name or
 					// AutoPlane.
 					set.Clean();
@@ -73,8 +73,8 @@ namespace Obvitix.Tools.Rhino
 					return Result.Cancel;
 
 				// two clicks: the plane holds the line between them and the construction plane's Z
-				Point3d start = option.Point();
-				RhinoView view = option.View();
+				Point3d start = gp.Point();
+				RhinoView view = gp.View();
 				Vector3d zed = view == null ? Vector3d.ZAxis : view.ActiveViewport.ConstructionPlane().ZAxis;
 				var end = new GetPoint();
 				end.SetCommandPrompt(Lang.T("鏡映面の終点", "End of mirror plane"));
