@@ -412,8 +412,7 @@ namespace Obvitix.Tools.Rhino
 		/// <summary>True when one of the face's edges lies in the mirror plane (its ends and its middle).</summary>
 		private static bool OnPlane(Brep b, BrepFace f, Plane plane, double tol)
 		{
-			int[] edges = f.AdjacentEdges();
-			foreach (int i in edges)
+			foreach (int i in f.AdjacentEdges())
 			{
 				BrepEdge edge = b.Edges[i];
 				if (Math.Abs(plane.DistanceTo(edge.PointAtStart)) <= tol && Math.Abs(plane.DistanceTo(edge.PointAtEnd)) <= tol &&
