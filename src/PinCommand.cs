@@ -166,8 +166,7 @@ public sealed class PinCommand : global::Rhino.Commands.Command
                 }
                 doc.Objects.AddPoint(at, attr);
                 var tip = AddModel(doc, gp.View()?.ActiveViewport, at, attr);
-                var t = new TextDot(name, tip);
-                doc.Objects.AddTextDot(t, attr);
+                doc.Objects.AddTextDot(new TextDot(name, tip), attr);
                 used.Add(name);
                 placed++;
                 doc.Views.Redraw();
