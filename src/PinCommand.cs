@@ -365,9 +365,9 @@ public sealed class PinListWindow : Popup
         // one pin.
         list.SelectedIndex = 0;
 
-        var go = PanelKit.Button("OK");
+        var ok = PanelKit.Button("OK");
         // Close reports success only when a row is selected, so Chosen stays -1 on an empty pick.
-        go.Click += (_, _) => Guard(() => { Chosen = list.SelectedIndex; Close(Chosen >= 0); });
+        ok.Click += (_, _) => Guard(() => { Chosen = list.SelectedIndex; Close(Chosen >= 0); });
         list.MouseDoubleClick += (_, _) => Guard(() => { Chosen = list.SelectedIndex; Close(Chosen >= 0); });
 
         var layout = new TableLayout();
@@ -376,7 +376,7 @@ public sealed class PinListWindow : Popup
         layout.Rows.Add(new TableRow(Note(T(
             "向きと寄りはそのまま、ピンが画面の中央へ。戻すのは UndoView。Cancel で新しいピンを置く",
             "the view keeps its direction and zoom, the pin comes to the middle. UndoView goes back. Cancel places new pins"), 240)));
-        Build("Pin", layout, go, list);
+        Build("Pin", layout, ok, list);
     }
 }
 
