@@ -184,7 +184,7 @@ public sealed class PixelCommand : Command
 
         doc.Objects.UnselectAll();
         doc.Views.RedrawEnabled = false;
-        int made2 = 0;
+        int added = 0;
         List<System.Guid> ids = [];
         bool cancelled = false;
         try
@@ -207,7 +207,7 @@ public sealed class PixelCommand : Command
                 {
                     ids.Add(id);
                     doc.Objects.Select(id);
-                    made2++;
+                    added++;
                 }
             }
 
@@ -232,8 +232,8 @@ public sealed class PixelCommand : Command
         RhinoApp.WriteLine(string.Format(Kit.Lang.T(
             "Pixel: 点 {0} 個 ({1} {2}、長辺 {3} マス)",
             "Pixel: {0} dot(s) ({1} {2}, {3} cells on the long side)"),
-            made2, PixelSettings.Shapes[set.Shape], PixelSettings.Patterns[set.Pattern], set.Cells));
-        return made2 > 0 ? Result.Success : Result.Nothing;
+            added, PixelSettings.Shapes[set.Shape], PixelSettings.Patterns[set.Pattern], set.Cells));
+        return added > 0 ? Result.Success : Result.Nothing;
     }
 
     /// 0..1 に収める。余白の所は縁の明るさに化けず、グリッドの足も外に伸びない
