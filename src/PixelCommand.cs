@@ -271,11 +271,11 @@ public sealed class PixelCommand : Command
                 }
 
                 double d = Mean(img, cx, cy, cell / 2);
-                double light = set.Invert ? d : 1 - d;
+                double ink = set.Invert ? d : 1 - d;
                 // Width grows with the square root of darkness so that dot area, not width,
                 // follows it: a cell at 25% darkness with Max 100 gets a dot half the cell wide,
                 // covering a quarter of the cell's area when the dot is square.
-                double w = cell * set.Max / 100 * Math.Sqrt(Math.Max(0, light));
+                double w = cell * set.Max / 100 * Math.Sqrt(Math.Max(0, ink));
                 // Dots below MinDot percent of a cell are dropped, and zero-width dots are dropped
                 // even when MinDot is 0, so pure white cells never produce degenerate outlines.
                 if (w < cell * set.MinDot / 100 || w <= 1e-9)
