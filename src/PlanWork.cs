@@ -62,10 +62,10 @@ static class PlanWork
   public static double[] Box(IEnumerable<IList<double[]>> rings)
   {
     // With no points at all the box comes back inverted: min at MaxValue, max at MinValue.
-    double nx = double.MaxValue, ny = double.MaxValue, xx = double.MinValue, xy = double.MinValue;
+    double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
     foreach (IList<double[]> r in rings)
-      foreach (double[] p in r) { nx = Math.Min(nx, p[0]); ny = Math.Min(ny, p[1]); xx = Math.Max(xx, p[0]); xy = Math.Max(xy, p[1]); }
-    return new[] { nx, ny, xx, xy };
+      foreach (double[] p in r) { minX = Math.Min(minX, p[0]); minY = Math.Min(minY, p[1]); maxX = Math.Max(maxX, p[0]); maxY = Math.Max(maxY, p[1]); }
+    return new[] { minX, minY, maxX, maxY };
   }
 
   /* Whether two segments cross properly: touching or collinear contact does not count. */
@@ -85,15 +85,15 @@ static class PlanWork
   // may touch. 1 = inside, 0 = crosses or pokes out of the ring, -1 = outside.
   public static int Where(IList<double[]> poly, IList<double[]> ring)
   {
-    double xn = double.MaxValue, yn = double.MaxValue, xx = double.MinValue, xy = double.MinValue;
-    foreach (double[] p in poly) { xn = Math.Min(xn, p[0]); yn = Math.Min(yn, p[1]); xx = Math.Max(xx, p[0]); xy = Math.Max(xy, p[1]); }
+    double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+    foreach (double[] p in poly) { minX = Math.Min(minX, p[0]); minY = Math.Min(minY, p[1]); maxX = Math.Max(maxX, p[0]); maxY = Math.Max(maxY, p[1]); }
     int n = ring.Count, m = poly.Count;
     for (int i = 0; i < n; i++)
     {
       double[] a = ring[i], b = ring[(i + 1) % n];
       // Ring edges whose extent misses poly's box cannot cross it and are skipped.
-      if (Math.Max(a[0], b[0]) < xn || Math.Min(a[0], b[0]) > xx ||
-          Math.Max(a[1], b[1]) < yn || Math.Min(a[1], b[1]) > xy) continue;
+      if (Math.Max(a[0], b[0]) < minX || Math.Min(a[0], b[0]) > maxX ||
+          Math.Max(a[1], b[1]) < minY || Math.Min(a[1], b[1]) > maxY) continue;
       for (int j = 0; j < m; j++)
         if (Cross(a, b, poly[j], poly[(j + 1) % m])) return 0;
     }
