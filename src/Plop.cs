@@ -109,11 +109,11 @@ public sealed class PlopCommand : Command
           if (gs != null)
             foreach (int old in gs)
             {
-              int neu;
+              int newGroup;
               // A failed Groups.Add gives a negative index, which is cached so the same old group
               // does not retry, and the object is left ungrouped.
-              if (!grp.TryGetValue(old, out neu)) grp[old] = neu = doc.Groups.Add();
-              if (neu >= 0) a.AddToGroup(neu);
+              if (!grp.TryGetValue(old, out newGroup)) grp[old] = newGroup = doc.Groups.Add();
+              if (newGroup >= 0) a.AddToGroup(newGroup);
             }
           Guid id;
           // Instances are added as new references to an existing definition with the move applied
