@@ -76,7 +76,7 @@ public sealed class PlopCommand : Command
       OptionToggle rpt = new OptionToggle(s.Repeat, "No", "Yes");
       gp.SetCommandPrompt(n == 0 ? Lang.T("置く点", "Point to plop at") : Lang.T("次の点 (Enter = 完了)", "Next point (Enter = done)"));
       gp.ClearCommandOptions();
-      int bl = gp.AddOptionList("Base", PlopSettings.Bases, s.Base);
+      int iBase = gp.AddOptionList("Base", PlopSettings.Bases, s.Base);
       gp.AddOptionToggle("Repeat", ref rpt);
       SettingsOption.Add(gp);
 
@@ -86,7 +86,7 @@ public sealed class PlopCommand : Command
       if (gr == GetResult.Option)
         if (SettingsOption.Picked(gp, EnglishName, mode)) continue;
       s.Repeat = rpt.CurrentValue;
-      if (gr == GetResult.Option && gp.OptionIndex() == bl)
+      if (gr == GetResult.Option && gp.OptionIndex() == iBase)
         s.Base = gp.Option().CurrentListOptionIndex;
       // Settings are clamped and saved on every pass, including a cancel, so an option changed and
       // then abandoned still persists.
