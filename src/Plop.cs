@@ -200,8 +200,8 @@ public sealed class PlopCommand : Command
       else if (g is Brep) w.Curves.AddRange(((Brep)g).DuplicateEdgeCurves(false));
       else if (g is Extrusion)
       {
-        Brep bb = ((Extrusion)g).ToBrep();
-        if (bb != null) w.Curves.AddRange(bb.DuplicateEdgeCurves(false));
+        Brep brep = ((Extrusion)g).ToBrep();
+        if (brep != null) w.Curves.AddRange(brep.DuplicateEdgeCurves(false));
       }
       else if (g is Mesh && w.Meshes.Count < 50) w.Meshes.Add((Mesh)g);
     }
