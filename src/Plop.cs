@@ -214,10 +214,10 @@ public sealed class PlopCommand : Command
   {
     try
     {
-      Eto.Forms.Clipboard eto = new Eto.Forms.Clipboard();
+      Eto.Forms.Clipboard clipboard = new Eto.Forms.Clipboard();
       // OrderBy is stable, so types naming 3dm or Rhino come first and the rest keep the
       // clipboard's order.
-      string[] types = (eto.Types ?? new string[0]).ToList().OrderBy(delegate(string t)
+      string[] types = (clipboard.Types ?? new string[0]).ToList().OrderBy(delegate(string t)
       {
         return t.IndexOf("3dm", StringComparison.OrdinalIgnoreCase) >= 0 ||
                t.IndexOf("rhino", StringComparison.OrdinalIgnoreCase) >= 0 ? 0 : 1;
@@ -225,7 +225,7 @@ public sealed class PlopCommand : Command
       foreach (string type in types)
       {
         byte[] data;
-        try { data = eto.GetData(type); } catch { continue; }
+        try { data = clipboard.GetData(type); } catch { continue; }
         // Payloads under 32 bytes are skipped before any parse is attempted.
         if (data == null || data.Length < 32) continue;
         File3dm f;
@@ -304,8 +304,8 @@ public sealed class PlopCommand : Command
   {
     try
     {
-      Eto.Forms.Clipboard eto = new Eto.Forms.Clipboard();
-      string[] types = eto.Types ?? new string[0];
+      Eto.Forms.Clipboard clipboard = new Eto.Forms.Clipboard();
+      string[] types = clipboard.Types ?? new string[0];
       bool any = types.Any(delegate(string t)
       {
         return t.IndexOf("3dm", StringComparison.OrdinalIgnoreCase) >= 0 ||
