@@ -28,8 +28,8 @@ namespace Obvitix.Tools.Rhino
             // Run from a script or macro it falls through to the command-line options below
             // instead of the window.
             if (mode == RunMode.Interactive) { QuickSettingsWindow.Open("Press"); return Result.Success; }
-            PressSettings prof = PressSettings.Current;
-            OptionToggle keep = new OptionToggle(prof.Keep, "No", "Yes");
+            PressSettings set = PressSettings.Current;
+            OptionToggle keep = new OptionToggle(set.Keep, "No", "Yes");
             // Loops so several options can be changed in one run; Enter ends with Success, any
             // other non-option result ends with Cancel.
             while (true)
@@ -40,16 +40,16 @@ namespace Obvitix.Tools.Rhino
                 // A stored Plane missing from Planes gives IndexOf -1, so the list starts on the
                 // first entry.
                 int listIndex = go.AddOptionList("Plane", PressSettings.PlaneNames,
-                                    Math.Max(0, Array.IndexOf(PressSettings.Planes, prof.Plane)));
+                                    Math.Max(0, Array.IndexOf(PressSettings.Planes, set.Plane)));
                 go.AddOptionToggle("Keep", ref keep);
                 GetResult res = go.Get();
                 if (res != GetResult.Option) return res == GetResult.Nothing ? Result.Success : Result.Cancel;
                 // Only the list option changes Plane; a Keep click leaves it as it was, while Keep
                 // is copied and saved after every option either way.
                 if (go.Option().Index == listIndex)
-                    prof.Plane = PressSettings.Planes[go.Option().CurrentListOptionIndex];
-                prof.Keep = keep.CurrentValue;
-                prof.Save();
+                    set.Plane = PressSettings.Planes[go.Option().CurrentListOptionIndex];
+                set.Keep = keep.CurrentValue;
+                set.Save();
             }
         }
     }
@@ -80,20 +80,20 @@ namespace Obvitix.Tools.Rhino
 
         protected override void Fill()
         {
-            PressSettings prof = PressSettings.Current;
+            PressSettings set = PressSettings.Current;
             // An unknown stored Plane shows as the first choice rather than no selection.
-            plane.SelectedIndex = Math.Max(0, Array.IndexOf(PressSettings.Planes, prof.Plane));
-            keep.Checked = prof.Keep;
+            plane.SelectedIndex = Math.Max(0, Array.IndexOf(PressSettings.Planes, set.Plane));
+            keep.Checked = set.Keep;
         }
 
         protected override void Changed()
         {
-            PressSettings prof = PressSettings.Current;
+            PressSettings set = PressSettings.Current;
             // SelectedIndex can be -1 while nothing is picked; that saves the first plane.
-            prof.Plane = PressSettings.Planes[Math.Max(0, plane.SelectedIndex)];
+            set.Plane = PressSettings.Planes[Math.Max(0, plane.SelectedIndex)];
             // Checked is a nullable bool, so the indeterminate state counts as not kept.
-            prof.Keep = keep.Checked == true;
-            prof.Save();
+            set.Keep = keep.Checked == true;
+            set.Save();
         }
 
         protected override void Reset() { PressSettings.Current.Reset(); }
