@@ -296,16 +296,16 @@ namespace Obvitix.Tools.Rhino
 
         protected override void Fill()
         {
-            ProbeSettings prof = ProbeSettings.Current;
-            z.Checked = prof.Z; slope.Checked = prof.Slope; normal.Checked = prof.Normal;
+            ProbeSettings set = ProbeSettings.Current;
+            z.Checked = set.Z; slope.Checked = set.Slope; normal.Checked = set.Normal;
         }
 
         protected override void Changed()
         {
-            ProbeSettings prof = ProbeSettings.Current;
+            ProbeSettings set = ProbeSettings.Current;
             // Indeterminate checkboxes count as off.
-            prof.Z = z.Checked == true; prof.Slope = slope.Checked == true; prof.Normal = normal.Checked == true;
-            prof.Save();
+            set.Z = z.Checked == true; set.Slope = slope.Checked == true; set.Normal = normal.Checked == true;
+            set.Save();
         }
 
         protected override void Reset() { ProbeSettings.Current.Reset(); }
