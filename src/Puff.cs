@@ -292,7 +292,7 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
 
         // commit: replace each cut solid, or split it into one object per piece
 
-        var out_ = new List<Guid>();
+        var made = new List<Guid>();
         int lost = 0;
         doc.Objects.UnselectAll();
         for (int j = 0; j < jobs.Count; j++)
@@ -308,7 +308,7 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
             }
             else if (result.Length == 1)
             {
-                if (doc.Objects.Replace(oldObject.Id, result[0])) out_.Add(oldObject.Id);
+                if (doc.Objects.Replace(oldObject.Id, result[0])) made.Add(oldObject.Id);
             }
             else
             {
@@ -318,14 +318,14 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
                 // The id is cleared so each piece gets its own new id instead of clashing with the
                 // original object it copies attributes from.
                 attrs.ObjectId = Guid.Empty;
-                foreach (var piece in result) out_.Add(doc.Objects.AddBrep(piece, attrs));
+                foreach (var piece in result) made.Add(doc.Objects.AddBrep(piece, attrs));
                 doc.Objects.Delete(oldObject, true);
             }
         }
         // The count reported is drills built, which can be fewer than clicks if a drill brep could
         // not be made; Ø shows the diameter, 2·dd.
         RhinoApp.WriteLine(string.Format(Lang.T("Punch: 穴 {0} 個、Ø {1:0.###}、{2}{3}", "Punch: {0} hole(s), Ø {1:0.###}, {2}{3}"), drills.Count, 2 * dd, set.Depth > 0 ? string.Format(Lang.T("深さ {0:0.###}", "{0:0.###} deep"), set.Depth) : Lang.T("貫通", "through"), lost > 0 ? string.Format(Lang.T("、{0} 個はブーリアンに失敗 (選択のまま)", ", {0} solid(s) failed (the boolean; left selected)"), lost) : ""));
-        return SolidKit.Done(doc, out_);
+        return SolidKit.Done(doc, made);
 
         void SetDefault()
         {
