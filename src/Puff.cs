@@ -268,8 +268,8 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
             // Each solid's box is inflated by tol so a drill that just touches the solid still
             // counts as meeting it.
             sb.Inflate(tol);
-            var near_ = drills.Where(d => BoxesMeet(sb, d.box)).Select(d => d.brep).ToList();
-            if (near_.Count > 0) jobs.Add((i, near_));
+            var touching = drills.Where(d => BoxesMeet(sb, d.box)).Select(d => d.brep).ToList();
+            if (touching.Count > 0) jobs.Add((i, touching));
         }
 
         var cuts = new Brep[jobs.Count][];
