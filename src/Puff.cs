@@ -274,21 +274,21 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
 
         var cuts = new Brep[jobs.Count][];
 
-        bool done = false;
+        bool cancelled = false;
         using (var progress = Progress.Start(EnglishName, jobs.Count, cancellable: true))
         {
-            // done stops the loop once the user cancels. No partial set of cuts is ever written to
+            // cancelled stops the loop once the user cancels. No partial set of cuts is ever written to
             // the document.
-            for (int j = 0; j < jobs.Count && done is false; j++)
+            for (int j = 0; j < jobs.Count && cancelled is false; j++)
             {
                 var brep = solids[jobs[j].solid].Item2;
                 // A cancel or a failed wait stops the whole run and nothing is committed. A null
                 // in cuts[j] means the boolean itself failed, and that is handled per solid below.
-                if (!progress.Await(ct => SolidKit.Difference([brep], jobs[j].drills, tol), out cuts[j])) { done = true; break; }
+                if (!progress.Await(ct => SolidKit.Difference([brep], jobs[j].drills, tol), out cuts[j])) { cancelled = true; break; }
                 progress.Step();
             }
         }
-        if (done) return Progress.CancelResult(EnglishName);
+        if (cancelled) return Progress.CancelResult(EnglishName);
 
         // commit: replace each cut solid, or split it into one object per piece
 
