@@ -36,20 +36,20 @@ namespace Obvitix.Tools.Rhino
 
         protected override void Fill()
         {
-            var o = PunchSettings.Current;
-            dia.Value = o.Diameter;  depth.Value = o.Depth;
-            dir.SelectedIndex = o.Dir; shape.SelectedIndex = o.Shape;
+            var set = PunchSettings.Current;
+            dia.Value = set.Diameter;  depth.Value = set.Depth;
+            dir.SelectedIndex = set.Dir; shape.SelectedIndex = set.Shape;
         }
 
         protected override void Changed()
         {
-            var o = PunchSettings.Current;
-            o.Diameter = dia.Value;  o.Depth = depth.Value;
+            var set = PunchSettings.Current;
+            set.Diameter = dia.Value;  set.Depth = depth.Value;
             // A cleared radio selection reports -1; clamping keeps the stored index at 0 or above,
             // so a missing choice saves as the first option.
-            o.Dir = Math.Max(0, dir.SelectedIndex); o.Shape = Math.Max(0, shape.SelectedIndex);
+            set.Dir = Math.Max(0, dir.SelectedIndex); set.Shape = Math.Max(0, shape.SelectedIndex);
             // Every edit is written through immediately, so the page needs no separate apply step.
-            o.Save();
+            set.Save();
         }
 
         protected override void Reset() { PunchSettings.Current.Reset(); }
