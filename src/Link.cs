@@ -121,7 +121,7 @@ namespace Obvitix.Tools.Rhino
                 // command.
                 if (lp.Length >= 2
                     && !LiveTune.Run(doc, mode, "Link", set,
-                        k => k.Slider(Lang.T("近い順に何点", "Count"), 0, (double)30, false, () => set.Count, x => set.Count = (int)Math.Round(x), x => ((int)Math.Round(x)).ToString())
+                        k => k.Slider(Lang.T("近い順に何点", "Count"), 0, 30, false, () => set.Count, x => set.Count = (int)Math.Round(x), x => ((int)Math.Round(x)).ToString())
                             .Slider(Lang.T("届く距離", "Reach"), 0, Math.Max(size * 0.5, set.Reach), false, () => set.Reach, x => set.Reach = x, x => x.ToString("0.#")),
                         () => { int c = set.Count; double re = set.Reach; return new LiveJob(ct => { if (c == 0 && re == 0) return null; var l = LinkCore.Links(lpts, c, re, MaxPairs, () => ct.IsCancellationRequested); if (l == null) return new GeometryBase[0]; return l.Select(p => (GeometryBase)new LineCurve(lp[p[0]], lp[p[1]])).ToList(); }); })) return Result.Cancel;
 
