@@ -484,13 +484,13 @@ public static class LevelLive
         var fmt = s.Formatter(doc);
         var unitKey = LevelSettings.DocUnitKey(doc);
         // Shared across the whole batch so BakeLayer can reuse layers made earlier in this call.
-        var make = new Dictionary<string, int>();
+        var layerCache = new Dictionary<string, int>();
         var ids = new List<Guid>();
         foreach (var d in drawn)
         {
             var pt = d.pt;
             var rgb = d.rgb;
-            var layer = s.BakeLayer(doc, make, rgb);
+            var layer = s.BakeLayer(doc, layerCache, rgb);
             var id = s.AddDot(doc, fmt(pt.Z), pt, layer, rgb, unitKey);
             if (id != Guid.Empty)
                 ids.Add(id);
