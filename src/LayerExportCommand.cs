@@ -35,7 +35,7 @@ namespace Obvitix.Tools.Rhino
             OptionToggle open = new OptionToggle(settings.Open, "No", "Yes");
 
             // The objects to export.
-            List<RhinoObject> fromSelection = null;
+            List<RhinoObject> toExport = null;
 
             GetResult result;
             while (true)
@@ -92,9 +92,9 @@ namespace Obvitix.Tools.Rhino
                 if (get.GetMultiple(1, 0) != GetResult.Object) return Result.Cancel;
                 // A pick can come back null or more than once, so nulls are dropped and duplicates
                 // removed before grouping.
-                fromSelection = get.Objects().Select(x => x.Object()).Where(o => o != null).Distinct().ToList();
+                toExport = get.Objects().Select(x => x.Object()).Where(o => o != null).Distinct().ToList();
                 // What gets selected when it is done is what was selected.
-                before = fromSelection.Select(o => o.Id).ToList();
+                before = toExport.Select(o => o.Id).ToList();
             }
             else
             {
@@ -111,7 +111,7 @@ namespace Obvitix.Tools.Rhino
                 };
                 // Only model-space objects count. With "Visible" an object whose layer index has
                 // no layer is dropped too.
-                fromSelection = doc.Objects.GetObjectList(e).Where(o => o.Attributes.Space == ActiveSpace.ModelSpace)
+                toExport = doc.Objects.GetObjectList(e).Where(o => o.Attributes.Space == ActiveSpace.ModelSpace)
                     .Where(o => settings.Which == 1 || (doc.Layers[o.Attributes.LayerIndex]?.IsVisible ?? false))
                     .ToList();
             }
@@ -128,7 +128,7 @@ namespace Obvitix.Tools.Rhino
                 var groups = new List<(string Name, List<RhinoObject> Objects)>();
                 // Objects whose layer index has no layer are skipped here, because the label below
                 // reads that layer's path.
-                foreach (RhinoObject obj in fromSelection.Where(o => doc.Layers[o.Attributes.LayerIndex] != null))
+                foreach (RhinoObject obj in toExport.Where(o => doc.Layers[o.Attributes.LayerIndex] != null))
                 {
                     string label = obj.Attributes.Name;
                     if (string.IsNullOrWhiteSpace(label) && obj is InstanceObject inst)
@@ -150,7 +150,7 @@ namespace Obvitix.Tools.Rhino
             else
             {
                 // Only the layers with objects in the export.
-                var grouped = fromSelection.GroupBy(o => o.Attributes.LayerIndex)
+                var grouped = toExport.GroupBy(o => o.Attributes.LayerIndex)
                     .Where(g => doc.Layers[g.Key] != null && !doc.Layers[g.Key].IsDeleted)
                     .OrderBy(g => doc.Layers[g.Key].FullPath, StringComparer.OrdinalIgnoreCase);
                 // Sorting by full path ignoring case keeps file order and the numbering of
