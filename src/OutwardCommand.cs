@@ -105,12 +105,12 @@ namespace Obvitix.Tools.Rhino
                     if (brep.IsSolid)
                     {
                         // A solid has exact inside/outside — no sampling, and the middle means nothing.
-                        BrepSolidOrientation o2 = brep.SolidOrientation;
-                        if (o2 == BrepSolidOrientation.None || o2 == BrepSolidOrientation.Unknown)
+                        BrepSolidOrientation orientation = brep.SolidOrientation;
+                        if (orientation == BrepSolidOrientation.None || orientation == BrepSolidOrientation.Unknown)
                         { ambiguous++; continue; }
                         // Example: an Outward solid with Mode In gives true != false, so it is
                         // flipped.
-                        reverse = (o2 == BrepSolidOrientation.Outward) != away;
+                        reverse = (orientation == BrepSolidOrientation.Outward) != away;
                     }
                     else
                     {
@@ -170,8 +170,7 @@ namespace Obvitix.Tools.Rhino
         // A face's normal; NormalAt already applies the face's orientation.
         internal static Vector3d FaceNormal(BrepFace f, double u, double v)
         {
-            Vector3d n = f.NormalAt(u, v);
-            return n;
+            return f.NormalAt(u, v);
         }
 
         // For a Brep: sum normal·(toward the face from the common point), or normal·(up) --

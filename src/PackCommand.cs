@@ -382,16 +382,16 @@ namespace Obvitix.Tools.Rhino
 
         // Every sample point lies in the curve's grown box, near its plane,
         // and not outside the curve.
-        private static bool Inside(Point3d[] c, Curve o, BoundingBox oBox, Plane pl, double tol)
+        private static bool Inside(Point3d[] samples, Curve host, BoundingBox hostBox, Plane pl, double tol)
         {
-            foreach (Point3d p in c)
+            foreach (Point3d p in samples)
             {
-                if (!oBox.Contains(p))
+                if (!hostBox.Contains(p))
                 {
                     return false;
                 }
             }
-            foreach (Point3d p in c)
+            foreach (Point3d p in samples)
             {
                 // Points more than 10 tolerances off the host plane belong to another plane and
                 // are never holes of it.
@@ -399,7 +399,7 @@ namespace Obvitix.Tools.Rhino
                 {
                     return false;
                 }
-                PointContainment res = o.Contains(p, pl, tol);
+                PointContainment res = host.Contains(p, pl, tol);
                 // Points on the curve count as inside, so a cut-out touching the outline is still
                 // a hole; Unset rejects.
                 if (res == PointContainment.Outside || res == PointContainment.Unset)
@@ -414,14 +414,14 @@ namespace Obvitix.Tools.Rhino
         private static Point3d[] Samples(Curve c)
         {
             Interval d = c.Domain;
-            Point3d[] n = new Point3d[9];
+            Point3d[] pts = new Point3d[9];
             // Nine samples keep the test cheap; a curve crossing its host between samples can
             // still be taken as inside.
             for (int i = 0; i <= 8; i++)
             {
-                n[i] = c.PointAt(d.ParameterAt(i / 8.0));
+                pts[i] = c.PointAt(d.ParameterAt(i / 8.0));
             }
-            return n;
+            return pts;
         }
 
         // The largest planar face of a plate.
@@ -548,9 +548,9 @@ namespace Obvitix.Tools.Rhino
         private static List<Point3d> Hull(List<Point3d> pts)
         {
             List<Point3d> p = pts.OrderBy(q => q.X).ThenBy(q => q.Y).ToList();
-            double Cross(Point3d o, Point3d h, Point3d i)
+            double Cross(Point3d o, Point3d a, Point3d b)
             {
-                return (h.X - o.X) * (i.Y - o.Y) - (h.Y - o.Y) * (i.X - o.X);
+                return (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
             }
             // Under three points there is no polygon; the sorted points are returned as they are.
             if (p.Count < 3)
@@ -636,8 +636,7 @@ namespace Obvitix.Tools.Rhino
                 }
                 // The rectangle cut from the free list is the turned footprint, matching the
                 // returned flag, so Split always removes the space actually used.
-                double rw2 = turned ? h : w, rh2 = turned ? w : h;
-                Split(x, y, rw2, rh2);
+                Split(x, y, turned ? h : w, turned ? w : h);
                 return true;
             }
 

@@ -184,7 +184,7 @@ public sealed class PixelCommand : Command
 
         doc.Objects.UnselectAll();
         doc.Views.RedrawEnabled = false;
-        int made2 = 0;
+        int added = 0;
         List<System.Guid> ids = [];
         bool cancelled = false;
         try
@@ -207,7 +207,7 @@ public sealed class PixelCommand : Command
                 {
                     ids.Add(id);
                     doc.Objects.Select(id);
-                    made2++;
+                    added++;
                 }
             }
 
@@ -232,8 +232,8 @@ public sealed class PixelCommand : Command
         RhinoApp.WriteLine(string.Format(Kit.Lang.T(
             "Pixel: 点 {0} 個 ({1} {2}、長辺 {3} マス)",
             "Pixel: {0} dot(s) ({1} {2}, {3} cells on the long side)"),
-            made2, PixelSettings.Shapes[set.Shape], PixelSettings.Patterns[set.Pattern], set.Cells));
-        return made2 > 0 ? Result.Success : Result.Nothing;
+            added, PixelSettings.Shapes[set.Shape], PixelSettings.Patterns[set.Pattern], set.Cells));
+        return added > 0 ? Result.Success : Result.Nothing;
     }
 
     /// 0..1 に収める。余白の所は縁の明るさに化けず、グリッドの足も外に伸びない
@@ -271,11 +271,11 @@ public sealed class PixelCommand : Command
                 }
 
                 double d = Mean(img, cx, cy, cell / 2);
-                double light = set.Invert ? d : 1 - d;
+                double ink = set.Invert ? d : 1 - d;
                 // Width grows with the square root of darkness so that dot area, not width,
                 // follows it: a cell at 25% darkness with Max 100 gets a dot half the cell wide,
                 // covering a quarter of the cell's area when the dot is square.
-                double w = cell * set.Max / 100 * Math.Sqrt(Math.Max(0, light));
+                double w = cell * set.Max / 100 * Math.Sqrt(Math.Max(0, ink));
                 // Dots below MinDot percent of a cell are dropped, and zero-width dots are dropped
                 // even when MinDot is 0, so pure white cells never produce degenerate outlines.
                 if (w < cell * set.MinDot / 100 || w <= 1e-9)

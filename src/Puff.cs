@@ -268,31 +268,31 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
             // Each solid's box is inflated by tol so a drill that just touches the solid still
             // counts as meeting it.
             sb.Inflate(tol);
-            var near_ = drills.Where(d => BoxesMeet(sb, d.box)).Select(d => d.brep).ToList();
-            if (near_.Count > 0) jobs.Add((i, near_));
+            var touching = drills.Where(d => BoxesMeet(sb, d.box)).Select(d => d.brep).ToList();
+            if (touching.Count > 0) jobs.Add((i, touching));
         }
 
         var cuts = new Brep[jobs.Count][];
 
-        bool done = false;
+        bool cancelled = false;
         using (var progress = Progress.Start(EnglishName, jobs.Count, cancellable: true))
         {
-            // done stops the loop once the user cancels. No partial set of cuts is ever written to
+            // cancelled stops the loop once the user cancels. No partial set of cuts is ever written to
             // the document.
-            for (int j = 0; j < jobs.Count && done is false; j++)
+            for (int j = 0; j < jobs.Count && cancelled is false; j++)
             {
                 var brep = solids[jobs[j].solid].Item2;
                 // A cancel or a failed wait stops the whole run and nothing is committed. A null
                 // in cuts[j] means the boolean itself failed, and that is handled per solid below.
-                if (!progress.Await(ct => SolidKit.Difference([brep], jobs[j].drills, tol), out cuts[j])) { done = true; break; }
+                if (!progress.Await(ct => SolidKit.Difference([brep], jobs[j].drills, tol), out cuts[j])) { cancelled = true; break; }
                 progress.Step();
             }
         }
-        if (done) return Progress.CancelResult(EnglishName);
+        if (cancelled) return Progress.CancelResult(EnglishName);
 
         // commit: replace each cut solid, or split it into one object per piece
 
-        var out_ = new List<Guid>();
+        var made = new List<Guid>();
         int lost = 0;
         doc.Objects.UnselectAll();
         for (int j = 0; j < jobs.Count; j++)
@@ -308,7 +308,7 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
             }
             else if (result.Length == 1)
             {
-                if (doc.Objects.Replace(oldObject.Id, result[0])) out_.Add(oldObject.Id);
+                if (doc.Objects.Replace(oldObject.Id, result[0])) made.Add(oldObject.Id);
             }
             else
             {
@@ -318,14 +318,14 @@ public sealed class PunchCommand : global::Rhino.Commands.Command
                 // The id is cleared so each piece gets its own new id instead of clashing with the
                 // original object it copies attributes from.
                 attrs.ObjectId = Guid.Empty;
-                foreach (var piece in result) out_.Add(doc.Objects.AddBrep(piece, attrs));
+                foreach (var piece in result) made.Add(doc.Objects.AddBrep(piece, attrs));
                 doc.Objects.Delete(oldObject, true);
             }
         }
         // The count reported is drills built, which can be fewer than clicks if a drill brep could
         // not be made; Ø shows the diameter, 2·dd.
         RhinoApp.WriteLine(string.Format(Lang.T("Punch: 穴 {0} 個、Ø {1:0.###}、{2}{3}", "Punch: {0} hole(s), Ø {1:0.###}, {2}{3}"), drills.Count, 2 * dd, set.Depth > 0 ? string.Format(Lang.T("深さ {0:0.###}", "{0:0.###} deep"), set.Depth) : Lang.T("貫通", "through"), lost > 0 ? string.Format(Lang.T("、{0} 個はブーリアンに失敗 (選択のまま)", ", {0} solid(s) failed (the boolean; left selected)"), lost) : ""));
-        return SolidKit.Done(doc, out_);
+        return SolidKit.Done(doc, made);
 
         void SetDefault()
         {

@@ -76,7 +76,7 @@ public sealed class PlopCommand : Command
       OptionToggle rpt = new OptionToggle(s.Repeat, "No", "Yes");
       gp.SetCommandPrompt(n == 0 ? Lang.T("置く点", "Point to plop at") : Lang.T("次の点 (Enter = 完了)", "Next point (Enter = done)"));
       gp.ClearCommandOptions();
-      int bl = gp.AddOptionList("Base", PlopSettings.Bases, s.Base);
+      int iBase = gp.AddOptionList("Base", PlopSettings.Bases, s.Base);
       gp.AddOptionToggle("Repeat", ref rpt);
       SettingsOption.Add(gp);
 
@@ -86,7 +86,7 @@ public sealed class PlopCommand : Command
       if (gr == GetResult.Option)
         if (SettingsOption.Picked(gp, EnglishName, mode)) continue;
       s.Repeat = rpt.CurrentValue;
-      if (gr == GetResult.Option && gp.OptionIndex() == bl)
+      if (gr == GetResult.Option && gp.OptionIndex() == iBase)
         s.Base = gp.Option().CurrentListOptionIndex;
       // Settings are clamped and saved on every pass, including a cancel, so an option changed and
       // then abandoned still persists.
@@ -109,11 +109,11 @@ public sealed class PlopCommand : Command
           if (gs != null)
             foreach (int old in gs)
             {
-              int neu;
+              int newGroup;
               // A failed Groups.Add gives a negative index, which is cached so the same old group
               // does not retry, and the object is left ungrouped.
-              if (!grp.TryGetValue(old, out neu)) grp[old] = neu = doc.Groups.Add();
-              if (neu >= 0) a.AddToGroup(neu);
+              if (!grp.TryGetValue(old, out newGroup)) grp[old] = newGroup = doc.Groups.Add();
+              if (newGroup >= 0) a.AddToGroup(newGroup);
             }
           Guid id;
           // Instances are added as new references to an existing definition with the move applied
@@ -200,8 +200,8 @@ public sealed class PlopCommand : Command
       else if (g is Brep) w.Curves.AddRange(((Brep)g).DuplicateEdgeCurves(false));
       else if (g is Extrusion)
       {
-        Brep bb = ((Extrusion)g).ToBrep();
-        if (bb != null) w.Curves.AddRange(bb.DuplicateEdgeCurves(false));
+        Brep brep = ((Extrusion)g).ToBrep();
+        if (brep != null) w.Curves.AddRange(brep.DuplicateEdgeCurves(false));
       }
       else if (g is Mesh && w.Meshes.Count < 50) w.Meshes.Add((Mesh)g);
     }
@@ -214,10 +214,10 @@ public sealed class PlopCommand : Command
   {
     try
     {
-      Eto.Forms.Clipboard eto = new Eto.Forms.Clipboard();
+      Eto.Forms.Clipboard clipboard = new Eto.Forms.Clipboard();
       // OrderBy is stable, so types naming 3dm or Rhino come first and the rest keep the
       // clipboard's order.
-      string[] types = (eto.Types ?? new string[0]).ToList().OrderBy(delegate(string t)
+      string[] types = (clipboard.Types ?? new string[0]).ToList().OrderBy(delegate(string t)
       {
         return t.IndexOf("3dm", StringComparison.OrdinalIgnoreCase) >= 0 ||
                t.IndexOf("rhino", StringComparison.OrdinalIgnoreCase) >= 0 ? 0 : 1;
@@ -225,7 +225,7 @@ public sealed class PlopCommand : Command
       foreach (string type in types)
       {
         byte[] data;
-        try { data = eto.GetData(type); } catch { continue; }
+        try { data = clipboard.GetData(type); } catch { continue; }
         // Payloads under 32 bytes are skipped before any parse is attempted.
         if (data == null || data.Length < 32) continue;
         File3dm f;
@@ -304,8 +304,8 @@ public sealed class PlopCommand : Command
   {
     try
     {
-      Eto.Forms.Clipboard eto = new Eto.Forms.Clipboard();
-      string[] types = eto.Types ?? new string[0];
+      Eto.Forms.Clipboard clipboard = new Eto.Forms.Clipboard();
+      string[] types = clipboard.Types ?? new string[0];
       bool any = types.Any(delegate(string t)
       {
         return t.IndexOf("3dm", StringComparison.OrdinalIgnoreCase) >= 0 ||
