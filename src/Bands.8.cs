@@ -400,13 +400,13 @@ namespace Obvitix.Tools.Rhino
             // three patches with their own heights
             var pieces = new[] { (0.00, 1.0, 0.12), (1.0, 2.0, -0.10), (2.0, 3.0, 0.12) };
             foreach (var (x0, x1, dz) in pieces)
-                CGrid(g, v, Ink(p), 1.3f, (u, c) => { double x = x0 + (x1 - x0) * u, y = c * 1.6; return new global::Rhino.Geometry.Point3d(x, y, aqp(x, y) + dz); }, 2, 2, 6);
+                CGrid(g, v, Ink(p), 1.3f, (u, c) => { double x = x0 + (x1 - x0) * u, y = c * 1.6; return new global::Rhino.Geometry.Point3d(x, y, TerrainHeight(x, y) + dz); }, 2, 2, 6);
             var w = Ob(B, 0, 0, -0.2, 3.0, 1.6, 0.5);
             // A faded flat plane sits at the same −0.2 base to show the ground under the new
             // surface.
             CGrid(g, w, Fa(p), 1.3f, (u, c) => new global::Rhino.Geometry.Point3d(u * 3.0, c * 1.6, -0.2), 1, 1, 2);
             // A finer grid with no offsets reads as one continuous surface.
-            CGrid(g, w, Ac, 1.3f, (u, c) => { double x = u * 3.0, y = c * 1.6; return new global::Rhino.Geometry.Point3d(x, y, aqp(x, y)); }, 8, 4, 24);
+            CGrid(g, w, Ac, 1.3f, (u, c) => { double x = u * 3.0, y = c * 1.6; return new global::Rhino.Geometry.Point3d(x, y, TerrainHeight(x, y)); }, 8, 4, 24);
         }
 
         private static void CTopple(Eto.Drawing.Graphics g, Eto.Drawing.RectangleF r, Palette p)

@@ -389,14 +389,14 @@ internal static partial class Bands
             foreach (var q in pts) { sx += q.X; sy += q.Y; sz += q.Z; sxx += q.X * q.X; sxy += q.X * q.Y; syy += q.Y * q.Y; sxz += q.X * q.Z; syz += q.Y * q.Z; }
             // Cramer's rule on the 3×3 normal equations for a least-squares fit z = c0 + c1·x +
             // c2·y.
-            double det = aqn(n0, sx, sy, sx, sxx, sxy, sy, sxy, syy);
+            double det = Det3(n0, sx, sy, sx, sxx, sxy, sy, sxy, syy);
             // A singular system keeps the mean-height plane.
             if (Math.Abs(det) > 1e-12)
                 plane = new
                 {
-                    c0 = aqn(sz, sx, sy, sxz, sxx, sxy, syz, sxy, syy) / det,
-                    c1 = aqn(n0, sz, sy, sx, sxz, sxy, sy, syz, syy) / det,
-                    c2 = aqn(n0, sx, sz, sx, sxx, sxz, sy, sxy, syz) / det,
+                    c0 = Det3(sz, sx, sy, sxz, sxx, sxy, syz, sxy, syy) / det,
+                    c1 = Det3(n0, sz, sy, sx, sxz, sxy, sy, syz, syy) / det,
+                    c2 = Det3(n0, sx, sz, sx, sxx, sxz, sy, sxy, syz) / det,
                 };
         }
         foreach (var half in new[] { a, b })

@@ -10,7 +10,7 @@ namespace Obvitix.Tools.Rhino
 {
     internal static partial class Bands
     {
-        internal static double aqn(double a1, double b1, double e1,
+        internal static double Det3(double a1, double b1, double e1,
             double a2, double b2, double e2, double a3, double b3, double e3)
         {
             // Expands the 3x3 determinant along its first row, with rows (a1,b1,e1), (a2,b2,e2),
@@ -19,7 +19,7 @@ namespace Obvitix.Tools.Rhino
                  + e1 * (a2 * b3 - a3 * b2);
         }
 
-        internal static Point3d aqo(double x, double y)
+        internal static Point3d PatchPoint(double x, double y)
         {
             // Doubles x so the patch is twice as wide as deep. z stays within 0 to 0.3; for
             // example, x = 0.5 and y = 0 give the peak of 0.3.
@@ -27,13 +27,13 @@ namespace Obvitix.Tools.Rhino
                 + 0.15 * Math.Sin(Math.PI * x) * Math.Cos(Math.PI * y * 0.8));
         }
 
-        internal static double aqp(double x, double y)
+        internal static double TerrainHeight(double x, double y)
         {
             // Depends on x only; y is ignored. x = 1 gives the maximum of 0.16.
             return 0.16 * Math.Sin(Math.PI * x / 2);
         }
 
-        internal static Eto.Drawing.RectangleF aqq(Eto.Drawing.RectangleF h)
+        internal static Eto.Drawing.RectangleF CentredInset(Eto.Drawing.RectangleF h)
         {
             // The insets are symmetric: 0.22 + 0.56 + 0.22 = 1 across and 0.14 + 0.72 + 0.14 = 1
             // down, so the result stays centred in h.
@@ -41,7 +41,7 @@ namespace Obvitix.Tools.Rhino
                 h.Y + h.Height * 0.14f, h.Width * 0.56f, h.Height * 0.72f);
         }
 
-        private static Eto.Drawing.PointF aqr(float along, float sd, ref jh a)
+        private static Eto.Drawing.PointF FramePoint(float along, float sd, ref jh a)
         {
             // Steps along the unit direction (ux, uy) from t0, then sideways along the normal (nx,
             // ny). A positive sd lands on the normal's side.
@@ -416,9 +416,9 @@ namespace Obvitix.Tools.Rhino
             internal List<PointF> bvz(double x0, double y0, double x1, double y1)
             {
                 // Takes 9 samples, giving 8 segments along the straight path, each lifted onto the
-                // aqo surface.
+                // PatchPoint surface.
                 return Enumerable.Range(0, 9).Select(i =>
-                    this.v.P(aqo(x0 + (x1 - x0) * i / 8,
+                    this.v.P(PatchPoint(x0 + (x1 - x0) * i / 8,
                         y0 + (y1 - y0) * i / 8))).ToList();
             }
 
@@ -571,7 +571,7 @@ namespace Obvitix.Tools.Rhino
                     e.ux = (t1.X - e.t0.X) / len;
                     e.uy = (t1.Y - e.t0.Y) / len;
                     // (nx, ny) is the unit direction turned a quarter turn and is used for
-                    // sideways offsets in aqr.
+                    // sideways offsets in FramePoint.
                     e.nx = -e.uy;
                     e.ny = e.ux;
                     float sd = h.Height * 0.35f;
@@ -585,40 +585,40 @@ namespace Obvitix.Tools.Rhino
                         case 1:
                             this.bxt(new[]
                             {
-                                Bands.aqr(0, -aw, ref e),
-                                Bands.aqr(len - ah, -aw, ref e),
-                                Bands.aqr(len - ah, -ah * 0.6f, ref e),
-                                Bands.aqr(len, 0, ref e),
-                                Bands.aqr(len - ah, ah * 0.6f, ref e),
-                                Bands.aqr(len - ah, aw, ref e),
-                                Bands.aqr(0, aw, ref e)
+                                Bands.FramePoint(0, -aw, ref e),
+                                Bands.FramePoint(len - ah, -aw, ref e),
+                                Bands.FramePoint(len - ah, -ah * 0.6f, ref e),
+                                Bands.FramePoint(len, 0, ref e),
+                                Bands.FramePoint(len - ah, ah * 0.6f, ref e),
+                                Bands.FramePoint(len - ah, aw, ref e),
+                                Bands.FramePoint(0, aw, ref e)
                             }, ref a);
                             break;
                         case 2:
                             Ck.Line(this.g, Bands.Ac, 1.3f,
-                                Bands.aqr(ah, 0, ref e), Bands.aqr(len - ah, 0, ref e), false);
+                                Bands.FramePoint(ah, 0, ref e), Bands.FramePoint(len - ah, 0, ref e), false);
                             this.bxt(new[]
                             {
-                                Bands.aqr(len, 0, ref e),
-                                Bands.aqr(len - ah, -ah * 0.45f, ref e),
-                                Bands.aqr(len - ah, ah * 0.45f, ref e)
+                                Bands.FramePoint(len, 0, ref e),
+                                Bands.FramePoint(len - ah, -ah * 0.45f, ref e),
+                                Bands.FramePoint(len - ah, ah * 0.45f, ref e)
                             }, ref a);
                             this.bxt(new[]
                             {
-                                Bands.aqr(0, 0, ref e),
-                                Bands.aqr(ah, -ah * 0.45f, ref e),
-                                Bands.aqr(ah, ah * 0.45f, ref e)
+                                Bands.FramePoint(0, 0, ref e),
+                                Bands.FramePoint(ah, -ah * 0.45f, ref e),
+                                Bands.FramePoint(ah, ah * 0.45f, ref e)
                             }, ref a);
                             break;
                         case 3:
                             this.bxt(new[]
                             {
-                                Bands.aqr(0, 0, ref e),
-                                Bands.aqr(len - ah, -aw, ref e),
-                                Bands.aqr(len - ah, -ah * 0.6f, ref e),
-                                Bands.aqr(len, 0, ref e),
-                                Bands.aqr(len - ah, ah * 0.6f, ref e),
-                                Bands.aqr(len - ah, aw, ref e)
+                                Bands.FramePoint(0, 0, ref e),
+                                Bands.FramePoint(len - ah, -aw, ref e),
+                                Bands.FramePoint(len - ah, -ah * 0.6f, ref e),
+                                Bands.FramePoint(len, 0, ref e),
+                                Bands.FramePoint(len - ah, ah * 0.6f, ref e),
+                                Bands.FramePoint(len - ah, aw, ref e)
                             }, ref a);
                             break;
                         case 4:
@@ -631,15 +631,15 @@ namespace Obvitix.Tools.Rhino
                                 if (ba - ah < 0) break;
                                 Ck.Poly(this.g, Bands.Ac, 1.3f, new[]
                                 {
-                                    Bands.aqr(ba - ah, -ah * 0.6f, ref e),
-                                    Bands.aqr(ba, 0, ref e),
-                                    Bands.aqr(ba - ah, ah * 0.6f, ref e)
+                                    Bands.FramePoint(ba - ah, -ah * 0.6f, ref e),
+                                    Bands.FramePoint(ba, 0, ref e),
+                                    Bands.FramePoint(ba - ah, ah * 0.6f, ref e)
                                 }, false, false);
                             }
                             break;
                         default:
-                            Ck.Line(this.g, Bands.Ac, 1.3f, Bands.aqr(0, 0, ref e),
-                                Bands.aqr(len - (a.s.Fill ? ah * 0.8f : 0), 0, ref e), false);
+                            Ck.Line(this.g, Bands.Ac, 1.3f, Bands.FramePoint(0, 0, ref e),
+                                Bands.FramePoint(len - (a.s.Fill ? ah * 0.8f : 0), 0, ref e), false);
                             Ck.Head(this.g, Bands.Ac, 1.3f, e.t0, t1, ah, a.s.Fill);
                             break;
                     }
