@@ -17,7 +17,7 @@ namespace Obvitix.Tools.Rhino
 			public PointF b;
 			public PointF a;
 		}
-		struct es {
+		struct ViewPen {
 			public Ck.View v;
 			public Graphics g;
 			public Color c;
@@ -34,10 +34,10 @@ namespace Obvitix.Tools.Rhino
 			public float cx;
 			public float gap;
 		}
-		struct ik {
+		struct FootprintShape {
 			public bool sq;
 		}
-		sealed class jz {
+		sealed class ReliefGrid {
 			public double[] t;
 			public double Hm;
 			internal double HeightAt(int i, int j) {
@@ -49,31 +49,31 @@ namespace Obvitix.Tools.Rhino
 				return 0d;
 			}
 		}
-		sealed class ka {
+		sealed class ReliefGridView {
 			public Ck.View v;
-			public jz grid;
+			public ReliefGrid grid;
 		}
-		sealed class kb {
+		sealed class ReliefRow {
 			public int j;
-			public ka outer;
+			public ReliefGridView outer;
 			internal PointF RowPoint(int i) {
 				// Grid indices map onto a 10 by 6 plane: i=12 gives x=5, j=7 gives y=3.
 				return outer.v.P(i * 10d / 24d, j * 6d / 14d, outer.grid.HeightAt(i, j));
 			}
 		}
-		sealed class kc {
+		sealed class ReliefColumn {
 			public int i;
-			public ka outer;
+			public ReliefGridView outer;
 			internal PointF ColumnPoint(int j) {
 				return outer.v.P(i * 10d / 24d, j * 6d / 14d, outer.grid.HeightAt(i, j));
 			}
 		}
-		sealed class jv {
+		sealed class DomeSection {
 			public double xm;
 			public double y;
 			public double ym;
 			public double x2;
-			public ju surface;
+			public DomeView surface;
 			internal PointF AlongX(int i) {
 				// i runs 0..24, so i=0 gives -xm and i=24 gives +xm.
 				double x = -xm + 2d * xm * i / 24d;
@@ -84,11 +84,11 @@ namespace Obvitix.Tools.Rhino
 				return surface.v.P(x2, yy, surface.dome.Height(x2, yy));
 			}
 		}
-		sealed class ju {
+		sealed class DomeView {
 			public Ck.View v;
-			public jt dome;
+			public Dome dome;
 		}
-		sealed class jt {
+		sealed class Dome {
 			public double ra;
 			public double rb;
 			public double H;

@@ -55,13 +55,13 @@ namespace Obvitix.Tools.Rhino
             public string Err;
         }
 
-        private sealed class ee
+        private sealed class EllipseDome
         {
             public double ra;
             public double rb;
             public double H;
 
-            internal double bsy(double x, double y)
+            internal double Height(double x, double y)
             {
                 // This is the ellipse test: d > 0 only strictly inside the ra-by-rb ellipse.
                 double d = 1 - (x * x) / (this.ra * this.ra)
@@ -72,7 +72,7 @@ namespace Obvitix.Tools.Rhino
                 return d <= 0 ? 0 : this.H * Math.Pow(d, 0.6);
             }
 
-            internal Point3d bsz(int i)
+            internal Point3d RimPoint(int i)
             {
                 // The angle step is pi/24, so i from 0 to 47 covers one full turn, and i = 48
                 // repeats i = 0.
@@ -81,67 +81,67 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class ef
+        private sealed class EllipseDomeView
         {
             public Ck.View v;
-            public ee bta;
+            public EllipseDome dome;
         }
 
-        private sealed class eg
+        private sealed class EllipseDomeSection
         {
             public double xm;
             public double y;
             public double ym;
             public double x2;
-            public ef btb;
+            public EllipseDomeView surface;
 
-            internal PointF btc(int i)
+            internal PointF AlongX(int i)
             {
                 // i from 0 to 24 spans -xm to +xm in 24 equal steps; i = 12 is x0 = 0.
                 double x0 = -this.xm
                     + 2 * this.xm * i / 24;
-                return this.btb.v.P(x0, this.y, this.btb.bta.bsy(x0, this.y));
+                return this.surface.v.P(x0, this.y, this.surface.dome.Height(x0, this.y));
             }
 
-            internal PointF btd(int i)
+            internal PointF AlongY(int i)
             {
-                // Same sampling as btc, but along y at the fixed x2.
+                // Same sampling as AlongX, but along y at the fixed x2.
                 double y0 = -this.ym
                     + 2 * this.ym * i / 24;
-                return this.btb.v.P(this.x2, y0,
-                    this.btb.bta.bsy(this.x2, y0));
+                return this.surface.v.P(this.x2, y0,
+                    this.surface.dome.Height(this.x2, y0));
             }
         }
 
-        private sealed class fd
+        private sealed class RingRadius
         {
             public double R;
         }
 
-        private sealed class fe
+        private sealed class RingPoints
         {
             public double x;
             public double y;
-            public fd btz;
+            public RingRadius radius;
 
-            internal IEnumerable<Point3d> bua(double z)
+            internal IEnumerable<Point3d> AtHeight(double z)
             {
                 // Gives 32 points over one turn, with no repeated closing point. Callers that need
                 // a closed loop must close it themselves.
                 return Enumerable.Range(0, 32).Select(i => new Point3d(
-                    this.x + this.btz.R * Math.Cos(i * Math.PI / 16),
-                    this.y + this.btz.R * Math.Sin(i * Math.PI / 16), z));
+                    this.x + this.radius.R * Math.Cos(i * Math.PI / 16),
+                    this.y + this.radius.R * Math.Sin(i * Math.PI / 16), z));
             }
         }
 
-        private sealed class ft
+        private sealed class LetterWidths
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.Font font;
             public double spc;
-            public Func<char, float> bus;
+            public Func<char, float> advance;
 
-            internal float but(char ch)
+            internal float Advance(char ch)
             {
                 // The single-character width is scaled by spc, so spc = 1 gives the plain glyph
                 // width.
@@ -150,11 +150,11 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class fu
+        private sealed class Threshold
         {
             public float s;
 
-            internal bool buu(float t)
+            internal bool Reached(float t)
             {
                 return t >= this.s;
             }
@@ -251,41 +251,41 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class gd
+        private sealed class PlaneFit
         {
             public double c0;
             public double c1;
             public double c2;
 
-            internal double bvc(double x, double y)
+            internal double HeightAt(double x, double y)
             {
                 return this.c0 + this.c1 * x + this.c2 * y;
             }
         }
 
-        private sealed class gf
+        private sealed class PlaneFitView
         {
             public Ck.View v;
-            public gd bvd;
+            public PlaneFit plane;
 
-            internal PointF bve(Point3d q)
+            internal PointF Project(Point3d q)
             {
-                return this.v.P(q.X, q.Y, this.bvd.bvc(q.X, q.Y));
+                return this.v.P(q.X, q.Y, this.plane.HeightAt(q.X, q.Y));
             }
         }
 
-        private sealed class gs
+        private sealed class EllipseCells
         {
             public float rx, ry, cell;
 
-            internal List<PointF> bvl(PointF c)
+            internal List<PointF> Outline(PointF c)
             {
                 return Enumerable.Range(0, 48).Select(i => new PointF(
                     c.X + this.rx * (float)Math.Cos(i * Math.PI / 24),
                     c.Y + this.ry * (float)Math.Sin(i * Math.PI / 24))).ToList();
             }
 
-            internal bool bvm(int i, int j)
+            internal bool Covers(int i, int j)
             {
                 // Tests the cell centre, hence the + 0.5. The test covers one quadrant with i and
                 // j counted from the centre.
@@ -409,11 +409,11 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class hj
+        private sealed class PatchView
         {
             public Ck.View v;
 
-            internal List<PointF> bvz(double x0, double y0, double x1, double y1)
+            internal List<PointF> SurfacePath(double x0, double y0, double x1, double y1)
             {
                 // Takes 9 samples, giving 8 segments along the straight path, each lifted onto the
                 // PatchPoint surface.
@@ -422,40 +422,40 @@ namespace Obvitix.Tools.Rhino
                         y0 + (y1 - y0) * i / 8))).ToList();
             }
 
-            internal List<PointF> bwa(double x0, double y0, double x1, double y1)
+            internal List<PointF> SurfaceOutline(double x0, double y0, double x1, double y1)
             {
                 // Joins the four edges into one outline. Each corner appears twice, once at the
                 // end of one edge and once at the start of the next.
-                return this.bvz(x0, y0, x1, y0).Concat(this.bvz(x1, y0, x1, y1))
-                    .Concat(this.bvz(x1, y1, x0, y1)).Concat(this.bvz(x0, y1, x0, y0))
+                return this.SurfacePath(x0, y0, x1, y0).Concat(this.SurfacePath(x1, y0, x1, y1))
+                    .Concat(this.SurfacePath(x1, y1, x0, y1)).Concat(this.SurfacePath(x0, y1, x0, y0))
                     .ToList();
             }
         }
 
-        private sealed class il
+        private sealed class FootprintView
         {
             public Ck.View v;
         }
 
-        private sealed class io
+        private sealed class Footprint
         {
             public double x;
             public double y;
             public double h2;
-            public il bxc;
+            public FootprintView view;
 
-            internal List<PointF> bxd(double z, ref ik a)
+            internal List<PointF> Outline(double z, ref FootprintShape a)
             {
                 // The square case returns the 4 corners at half-size h2. Otherwise it returns a
                 // 24-point circle of radius h2.
                 return a.sq ? new List<PointF>
                 {
-                    this.bxc.v.P(this.x - this.h2, this.y - this.h2, z),
-                    this.bxc.v.P(this.x + this.h2, this.y - this.h2, z),
-                    this.bxc.v.P(this.x + this.h2, this.y + this.h2, z),
-                    this.bxc.v.P(this.x - this.h2, this.y + this.h2, z)
+                    this.view.v.P(this.x - this.h2, this.y - this.h2, z),
+                    this.view.v.P(this.x + this.h2, this.y - this.h2, z),
+                    this.view.v.P(this.x + this.h2, this.y + this.h2, z),
+                    this.view.v.P(this.x - this.h2, this.y + this.h2, z)
                 }
-                : Enumerable.Range(0, 24).Select(i => this.bxc.v.P(
+                : Enumerable.Range(0, 24).Select(i => this.view.v.P(
                     this.x + this.h2 * Math.Cos(i * Math.PI / 12),
                     this.y + this.h2 * Math.Sin(i * Math.PI / 12), z)).ToList();
             }
