@@ -23,14 +23,14 @@ namespace Obvitix.Tools.Rhino
 			public Color c;
 			public bool dashed;
 		}
-		struct jh {
+		struct ArrowFrame {
 			public PointF t0;
 			public float ux;
 			public float nx;
 			public float uy;
 			public float ny;
 		}
-		struct hc {
+		struct SliceCut {
 			public float cx;
 			public float gap;
 		}
@@ -104,13 +104,13 @@ namespace Obvitix.Tools.Rhino
 				return new RGeo.Point3d(ra * Math.Cos(i * Math.PI / 24d), rb * Math.Sin(i * Math.PI / 24d), 0d);
 			}
 		}
-		struct jj {
+		struct MarkAxisState {
 			public int dash;
 		}
-		struct jg {
+		struct MarkArrowState {
 			public MarkArrowSettings s;
 		}
-		struct gk {
+		struct SelLengthState {
 			public SelLengthSettings s;
 			public double z;
 			public double tol;
@@ -127,7 +127,7 @@ namespace Obvitix.Tools.Rhino
 			public Graphics g;
 			public Palette p;
 		}
-		sealed partial class jp {
+		sealed partial class ShufflePicture {
 			internal void Draw() {
 				int seed = ShuffleSettings.Current.FixedSeed;
 				RectangleF before, after;
@@ -165,7 +165,7 @@ namespace Obvitix.Tools.Rhino
 				Ck.Poly(g, col, w, ZNgon(c, 8f, kind + 3, -Math.PI / 2), true, false);
 			}
 		}
-		struct ga {
+		struct RippleState {
 			public double gr;
 			public double wsum;
 			public PointF cb;

@@ -41,7 +41,7 @@ namespace Obvitix.Tools.Rhino
                 h.Y + h.Height * 0.14f, h.Width * 0.56f, h.Height * 0.72f);
         }
 
-        private static Eto.Drawing.PointF FramePoint(float along, float sd, ref jh a)
+        private static Eto.Drawing.PointF FramePoint(float along, float sd, ref ArrowFrame a)
         {
             // Steps along the unit direction (ux, uy) from t0, then sideways along the normal (nx,
             // ny). A positive sd lands on the normal's side.
@@ -160,15 +160,15 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class fz
+        private sealed class RipplePicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void buz()
+            internal void Draw()
             {
-                ga a = default;
+                RippleState a = default;
                 a.s = RippleSettings.Current;
                 RectangleF l, rr;
                 Ck.Halves(this.g, this.r, this.p,
@@ -209,7 +209,7 @@ namespace Obvitix.Tools.Rhino
                 Ck.Poly(this.g, Bands.Ink(this.p), 1.3f,
                     Bands.RoundRect(a.cb, a.hw, a.hh, 0.01f), true, false);
                 // wsum is the geometric sum gr^0 + ... + gr^(n-1). Dividing by it makes the
-                // cumulative offsets in bva end exactly at room. For example, gr = 2 and n = 3
+                // cumulative offsets in DrawBands end exactly at room. For example, gr = 2 and n = 3
                 // give wsum = 7 and offsets of room*1/7, 3/7 and 7/7.
                 a.wsum = 0;
                 for (int i = 0; i < a.n; i++)
@@ -217,14 +217,14 @@ namespace Obvitix.Tools.Rhino
                 // Outward room is the smaller free margin around the shape, less 1 px, so the
                 // outermost band stays inside the half.
                 if (side != 1)
-                    this.bva(1, Math.Min(cx - a.hw, cy - a.hh) - 1, ref a);
+                    this.DrawBands(1, Math.Min(cx - a.hw, cy - a.hh) - 1, ref a);
                 if (side != 0)
-                    this.bva(-1,
+                    this.DrawBands(-1,
                         side == 1 ? Math.Min(a.hw, a.hh) * 1.1f : Math.Min(a.hw, a.hh) - 1,
                         ref a);
             }
 
-            internal void bva(int dir, float room, ref ga a)
+            internal void DrawBands(int dir, float room, ref RippleState a)
             {
                 float off = 0;
                 // off accumulates, so band i sits at the sum of its own step and all earlier
@@ -295,13 +295,13 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class hb
+        private sealed class SlicePicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bvu()
+            internal void Draw()
             {
                 SliceSettings s = SliceSettings.Current;
                 // Only the exact string "all" also cuts the board; any other target cuts the part
@@ -313,7 +313,7 @@ namespace Obvitix.Tools.Rhino
                     T("真下に切れる", "cut straight down"), out l, out rr);
                 for (int side = 0; side < 2; side++)
                 {
-                    hc a;
+                    SliceCut a;
                     RectangleF h = side == 0 ? l : rr;
                     RectangleF board = new RectangleF(h.X + h.Width * 0.08f,
                         h.Y + h.Height * 0.66f, h.Width * 0.84f, h.Height * 0.26f);
@@ -331,15 +331,15 @@ namespace Obvitix.Tools.Rhino
                             a.cx, h.Y + h.Height - 2, true);
                         continue;
                     }
-                    this.bvv(part, true, ref a);
-                    this.bvv(board, all, ref a);
+                    this.DrawPart(part, true, ref a);
+                    this.DrawPart(board, all, ref a);
                     if (s.KeepLine)
                         Ck.Line(this.g, Bands.Ac, 1.3f, a.cx, h.Y + 2,
                             a.cx, h.Y + h.Height - 2, true);
                 }
             }
 
-            internal void bvv(RectangleF q, bool cut, ref hc a)
+            internal void DrawPart(RectangleF q, bool cut, ref SliceCut a)
             {
                 if (!cut)
                 {
@@ -355,15 +355,15 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class he
+        private sealed class SelLengthPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bvx()
+            internal void Draw()
             {
-                Bands.gk s = default;
+                Bands.SelLengthState s = default;
                 s.s = SelLengthSettings.Current;
                 s.z = Bands.ZUpm();
                 // A non-positive tolerance setting falls back to the document tolerance, or to
@@ -461,13 +461,13 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class jb
+        private sealed class ScaleBarPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bxn()
+            internal void Draw()
             {
                 ScaleBarSettings s = ScaleBarSettings.Current;
                 RectangleF l, r;
@@ -495,11 +495,11 @@ namespace Obvitix.Tools.Rhino
                     if (i == 0 && minor > 1)
                     {
                         for (int m = 0; m < minor; m++)
-                            this.bxo(new RectangleF(x0 + seg * m / minor, y,
+                            this.DrawCell(new RectangleF(x0 + seg * m / minor, y,
                                 seg / minor, th), m % 2 == 0);
                         continue;
                     }
-                    this.bxo(new RectangleF(x0 + seg * i, y, seg, th), i % 2 == 0);
+                    this.DrawCell(new RectangleF(x0 + seg * i, y, seg, th), i % 2 == 0);
                 }
                 // Kept at least 1 so i % every cannot divide by zero.
                 int every = Math.Max(1, s.Every);
@@ -519,7 +519,7 @@ namespace Obvitix.Tools.Rhino
                 }
             }
 
-            internal void bxo(RectangleF rc, bool dark)
+            internal void DrawCell(RectangleF rc, bool dark)
             {
                 // The fill is drawn before the outline so the outline stays visible on top.
                 if (dark)
@@ -532,16 +532,16 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class jf
+        private sealed class MarkArrowPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bxs()
+            internal void Draw()
             {
-                jh e = default;
-                jg a;
+                ArrowFrame e = default;
+                MarkArrowState a;
                 a.s = MarkArrowSettings.Current;
                 RectangleF l, rr;
                 Ck.Halves(this.g, this.r, this.p,
@@ -583,7 +583,7 @@ namespace Obvitix.Tools.Rhino
                     switch (a.s.Style)
                     {
                         case 1:
-                            this.bxt(new[]
+                            this.DrawShape(new[]
                             {
                                 Bands.FramePoint(0, -aw, ref e),
                                 Bands.FramePoint(len - ah, -aw, ref e),
@@ -597,13 +597,13 @@ namespace Obvitix.Tools.Rhino
                         case 2:
                             Ck.Line(this.g, Bands.Ac, 1.3f,
                                 Bands.FramePoint(ah, 0, ref e), Bands.FramePoint(len - ah, 0, ref e), false);
-                            this.bxt(new[]
+                            this.DrawShape(new[]
                             {
                                 Bands.FramePoint(len, 0, ref e),
                                 Bands.FramePoint(len - ah, -ah * 0.45f, ref e),
                                 Bands.FramePoint(len - ah, ah * 0.45f, ref e)
                             }, ref a);
-                            this.bxt(new[]
+                            this.DrawShape(new[]
                             {
                                 Bands.FramePoint(0, 0, ref e),
                                 Bands.FramePoint(ah, -ah * 0.45f, ref e),
@@ -611,7 +611,7 @@ namespace Obvitix.Tools.Rhino
                             }, ref a);
                             break;
                         case 3:
-                            this.bxt(new[]
+                            this.DrawShape(new[]
                             {
                                 Bands.FramePoint(0, 0, ref e),
                                 Bands.FramePoint(len - ah, -aw, ref e),
@@ -646,22 +646,22 @@ namespace Obvitix.Tools.Rhino
                 }
             }
 
-            internal void bxt(IList<PointF> q, ref jg a)
+            internal void DrawShape(IList<PointF> q, ref MarkArrowState a)
             {
                 if (a.s.Fill) Ck.Fill(this.g, Bands.Ac, q);
                 Ck.Poly(this.g, Bands.Ac, 1.3f, q, true, false);
             }
         }
 
-        private sealed class ji
+        private sealed class MarkAxisPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bxu()
+            internal void Draw()
             {
-                jj a;
+                MarkAxisState a;
                 MarkAxisSettings s = MarkAxisSettings.Current;
                 a.dash = s.Dash;
                 RectangleF l, rr;
@@ -686,19 +686,19 @@ namespace Obvitix.Tools.Rhino
                     if (side == 0) continue;
                     // ex is how far each axis line runs past the curve it marks.
                     float ex = Bands.ZOff(s.Extend, rada * 2, 6);
-                    this.bxv(new PointF(o.X - rada - ex, o.Y), new PointF(o.X + rada + ex, o.Y), ref a);
-                    this.bxv(new PointF(o.X, o.Y - rada - ex), new PointF(o.X, o.Y + rada + ex), ref a);
+                    this.AxisLine(new PointF(o.X - rada - ex, o.Y), new PointF(o.X + rada + ex, o.Y), ref a);
+                    this.AxisLine(new PointF(o.X, o.Y - rada - ex), new PointF(o.X, o.Y + rada + ex), ref a);
                     float ddx = n1.X - n0.X;
                     float ddy = n1.Y - n0.Y;
                     float len = Bands.DistB(n0, n1);
                     // Extends the diagonal by ex at both ends along its unit direction; len is
                     // nonzero because n0 and n1 differ.
-                    this.bxv(new PointF(n0.X - ddx / len * ex, n0.Y - ddy / len * ex),
+                    this.AxisLine(new PointF(n0.X - ddx / len * ex, n0.Y - ddy / len * ex),
                         new PointF(n1.X + ddx / len * ex, n1.Y + ddy / len * ex), ref a);
                 }
             }
 
-            internal void bxv(PointF q0, PointF q1, ref jj a)
+            internal void AxisLine(PointF q0, PointF q1, ref MarkAxisState a)
             {
                 // Dash 1 draws a chain line. Other values draw a plain line, passing true to the
                 // last argument only when dash is 2.
@@ -711,7 +711,7 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed partial class jp
+        private sealed partial class ShufflePicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
