@@ -328,7 +328,7 @@ namespace Obvitix.Tools.Rhino
                 Ck.View v = new Ck.View(false).Fit(after, Ck.Corners(-0.08, 0, 0, k + 0.15, 0.25, 0), 5);
                 float h = 12, y = after.Y + 7 + h;
                 double oh = 0.05;
-                float unit = unitType(s.Unit);
+                float unit = UnitTickHeight(s.Unit);
                 // Tick positions are spaced k/(k+1) apart and shifted by 1/(k+1) when Endpoints is
                 // 0 or 1 (labels on all ticks, or on the ends); with k = 4 they fall at 0.2, 1.0, 1.8, 2.6, 3.4.
                 var every = Enumerable.Range(0, k + 1).Select(i2 => (double)k / (k + 1) * i2 +
@@ -484,7 +484,7 @@ namespace Obvitix.Tools.Rhino
                 RectangleF before, after; string[] items; int n;
                 Ck.Halves(g, r, p, T("1 つの点", "a point"), T("番号つきの注記へ", "leaders to labeled notes"), out before, out after);
                 // When the labels cannot be read, the built-in three labels are used instead.
-                try { items = (string[])req(mat(T("出口,詳細,注記", "Exit,Detail,Note"))); } catch
+                try { items = (string[])Require(CsvEntries(T("出口,詳細,注記", "Exit,Detail,Note"))); } catch
                 {
                     items = T("出口,詳細,注記", "Exit,Detail,Note").Split(',');
                 }
@@ -497,7 +497,7 @@ namespace Obvitix.Tools.Rhino
                 float landX = after.Right - 6;
                 Ck.Line(g, Fa(p), 1.3f, Pt(after, 0.05f, 0.75f), Pt(after, 0.85f, 0.45f), false);
                 bool one = false; const int place = 0;
-                Zbse c1 = (q0, q1, hd) => Ptax(g, s, q0, q1, hd);
+                LeaderSegment c1 = (q0, q1, hd) => Leader(g, s, q0, q1, hd);
                 Func<int, float> side = a =>
                 {
                     // k runs from -1 to 1 across the leaders; the n = 1 case divides by zero, but
@@ -540,7 +540,7 @@ namespace Obvitix.Tools.Rhino
                         Ck.Line(g, Ac, 1.3f, new PointF(before.Right - 6, bot), new PointF(mx, bot), false);
                         Ck.Line(g, Ac, 1.3f, new PointF(mx, top), new PointF(mx, bot), false);
                         Ck.Line(g, Ac, 1.3f, new PointF(mx, by), new PointF(px2, by), false);
-                        c1(new PointF(mx, merge(top, bot)), new PointF(px2, by), true);
+                        c1(new PointF(mx, Middle(top, bot)), new PointF(px2, by), true);
                     }
                     PointF at = link ? new PointF(px2, after.Y + 8) : new PointF(px2, ly);
                     if (link) Ck.Line(g, Ac, 1.3f, new PointF(px2, ly), new PointF(px2, after.Y + 18), false);
@@ -562,8 +562,8 @@ namespace Obvitix.Tools.Rhino
                 const int limit = 0, rule = 1, zone = 0, range = 0; const string text = "";
                 RectangleF before, after; int cols, rows; float h2, step;
                 Ck.Halves(g, r, p, T("3 つの列と 3 つの行", "three columns and three rows"), T("記号と番号をつけた項目", "a graded grid"), out before, out after);
-                List<string> cs = Clist(null, T("A,B,C", "A,B,C").Split(',').ToList());
-                List<string> rw = Clist(null, T("1,2,3", "1,2,3").Split(',').ToList());
+                List<string> cs = CsvOrDefaults(null, T("A,B,C", "A,B,C").Split(',').ToList());
+                List<string> rw = CsvOrDefaults(null, T("1,2,3", "1,2,3").Split(',').ToList());
                 cs = (limit > 0 ? cs.Take(limit) : cs).ToList();
                 rw = (limit > 0 ? rw.Take(limit) : rw).ToList();
                 // Columns are capped at 10 and rows at 6; an empty list falls back to 3.

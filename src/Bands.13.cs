@@ -93,7 +93,7 @@ namespace Obvitix.Tools.Rhino
     /// The line runs between two fractional points of the area held by ctx, drawn with the graphics
     /// and pen carried in ctx.
     /// </summary>
-    private static void ConnectorLine(float u0, float v0, float u1, float v1, [Optional, DefaultParameterValue(0f)] float dy, ref ey ctx)
+    private static void ConnectorLine(float u0, float v0, float u1, float v1, [Optional, DefaultParameterValue(0f)] float dy, ref LineContext ctx)
     {
       // Pt maps the fractional coordinates (u, v) into the area held by ctx.A, so both ends scale
       // with the preview size rather than being fixed pixels.

@@ -115,7 +115,7 @@ namespace Obvitix.Tools.Rhino
 			public double z;
 			public double tol;
 		}
-		struct ey {
+		struct LineContext {
 			public RectangleF A;
 			public Graphics g;
 			public Palette p;

@@ -12,28 +12,28 @@ namespace Obvitix.Tools.Rhino
     {
         /// <summary>A pen over one area: lines between fractional points of A, in the context
         /// colour of the palette.</summary>
-        private sealed class Q
+        private sealed class AreaPen
         {
             public readonly Graphics g;
             public readonly Palette p;
             public RectangleF A;
 
-            public Q(Graphics g, Palette p) { this.g = g; this.p = p; }
+            public AreaPen(Graphics g, Palette p) { this.g = g; this.p = p; }
 
             /// <summary>A line from (u0,v0) to (u1,v1) of A, moved dy px down (a doubled line).</summary>
             public void L(float u0, float v0, float u1, float v1, float dy = 0f)
             {
-                var ctx = new ey { A = A, g = g, p = p };
+                var ctx = new LineContext { A = A, g = g, p = p };
                 ConnectorLine(u0, v0, u1, v1, dy, ref ctx);
             }
         }
 
         /// <summary>One leader segment from a to b, with a head at b when asked.</summary>
-        private delegate void Zbse(PointF a, PointF b, bool head);
+        private delegate void LeaderSegment(PointF a, PointF b, bool head);
 
         /// <summary>A leader in the accent: the line a→b and, with head, an arrowhead at b drawn
         /// as the arrow settings ask (filled or open; the Double style heads both ends).</summary>
-        private static void Ptax(Graphics g, MarkArrowSettings s, PointF a, PointF b, bool head)
+        private static void Leader(Graphics g, MarkArrowSettings s, PointF a, PointF b, bool head)
         {
             Ck.Line(g, Ac, 1.3f, a, b);
             if (!head) return;
@@ -42,21 +42,21 @@ namespace Obvitix.Tools.Rhino
         }
 
         /// <summary>The middle of two values.</summary>
-        private static float merge(float a, float b) => (a + b) / 2f;
+        private static float Middle(float a, float b) => (a + b) / 2f;
 
         /// <summary>The comma-separated entries of a text, trimmed, empty ones dropped.</summary>
-        private static string[] mat(string csv)
+        private static string[] CsvEntries(string csv)
             => (csv ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
 
         /// <summary>The value itself; throws when there is none (null or an empty list), so the
         /// caller falls back to its own.</summary>
-        private static object req(object v)
+        private static object Require(object v)
             => v == null || v is Array a && a.Length == 0 ? throw new InvalidOperationException("nothing given") : v;
 
         /// <summary>The entries of a comma-separated list, or the defaults when it is empty.</summary>
-        private static List<string> Clist(string csv, List<string> defs)
+        private static List<string> CsvOrDefaults(string csv, List<string> defs)
         {
-            var l = mat(csv).ToList();
+            var l = CsvEntries(csv).ToList();
             return l.Count > 0 ? l : defs;
         }
 
@@ -81,7 +81,7 @@ namespace Obvitix.Tools.Rhino
 
         /// <summary>Tick height of the scale-bar picture, in its bar units, for a (legacy) unit
         /// number: 0.12 for the model unit or none, growing 0.02 a step up to 0.20.</summary>
-        private static float unitType(int u) => 0.12f + 0.02f * Math.Max(0, Math.Min(4, u));
+        private static float UnitTickHeight(int u) => 0.12f + 0.02f * Math.Max(0, Math.Min(4, u));
 
         /// <summary>One object of the length pictures: a short stroke from a to b with its two
         /// ends dotted.</summary>

@@ -272,7 +272,7 @@ internal static partial class Bands {
     // -------- scrub
 
     static void CScrub(Graphics g, RectangleF r, Palette p) {
-        var pq = new Q(g, p);
+        var pq = new AreaPen(g, p);
         Ck.Halves(pq.g, r, pq.p, T("取り込んだ図面", "an imported drawing"), T("一度で整理", "cleaned in one pass"),
                   out var A, out var B);
         pq.A = Sq(A, 1f);
