@@ -90,7 +90,7 @@ namespace Obvitix.Tools.Rhino
                 // Cells are never drawn smaller than 3 px, so a tiny Size cannot produce thousands
                 // of boxes.
                 cell = ZClamp(cell, 3, rxB);
-                bool Bvm(int i, int j)
+                bool Inside(int i, int j)
                 {
                     float x = (i + .5f) * cell, y = (j + .5f) * cell;
                     double dx = x / (rxB * .95), dy = y / (ryB * .95);
@@ -103,15 +103,15 @@ namespace Obvitix.Tools.Rhino
                 int ext = (int)Math.Ceiling(rxB / cell) + 1, exty = (int)Math.Ceiling(ryB / cell) + 1;
                 for (int i = -ext; i < ext; i++) for (int j = -exty; j < exty; j++)
                 {
-                    if (!Bvm(i, j)) continue;
+                    if (!Inside(i, j)) continue;
                     float x0 = c.X + i * cell, y0 = c.Y + j * cell;
                     // Output 1 draws every cube. Otherwise only the faces with an empty neighbour
                     // are drawn, which gives just the outer skin.
                     if (S.Output == 1) { Ck.Box(g, Ac, 1.3f, new RectangleF(x0, y0, cell, cell)); continue; }
-                    if (!Bvm(i, j - 1)) Ck.Line(g, Ac, 1.3f, x0, y0, x0 + cell, y0);
-                    if (!Bvm(i, j + 1)) Ck.Line(g, Ac, 1.3f, x0, y0 + cell, x0 + cell, y0 + cell);
-                    if (!Bvm(i - 1, j)) Ck.Line(g, Ac, 1.3f, x0, y0, x0, y0 + cell);
-                    if (!Bvm(i + 1, j)) Ck.Line(g, Ac, 1.3f, x0 + cell, y0, x0 + cell, y0 + cell);
+                    if (!Inside(i, j - 1)) Ck.Line(g, Ac, 1.3f, x0, y0, x0 + cell, y0);
+                    if (!Inside(i, j + 1)) Ck.Line(g, Ac, 1.3f, x0, y0 + cell, x0 + cell, y0 + cell);
+                    if (!Inside(i - 1, j)) Ck.Line(g, Ac, 1.3f, x0, y0, x0, y0 + cell);
+                    if (!Inside(i + 1, j)) Ck.Line(g, Ac, 1.3f, x0 + cell, y0, x0 + cell, y0 + cell);
                 }
                 if (S.Keep) Ck.Poly(g, Ink(p), 1.3f, Blob(c), true);
                 else Ck.Poly(g, Fa(p), 1.3f, Blob(c), true, true);

@@ -341,7 +341,7 @@ internal static partial class Bands {
     static void CTwin(Graphics g, RectangleF r, Palette p) {
         Ck.Halves(g, r, p, T("同じ形のオブジェクト", "objects of one shape"), T("1 つのブロックに", "one block"),
                   out var A, out var B);
-        Pt hy(RectangleF band) => Pt(band, .85f, .72f);
+        Pt ringAt(RectangleF band) => Pt(band, .85f, .72f);
         // The L is 24×22 px in fixed pixels, so it does not scale with the band.
         List<Pt> Lsh(Pt o) => new[] { (0f,0f),(24f,0f),(24f,8f),(8f,8f),(8f,22f),(0f,22f) }
             .Select(t => new Pt(o.X + t.Item1, o.Y + t.Item2)).ToList();
@@ -352,7 +352,7 @@ internal static partial class Bands {
                 if (P == A) Ck.Poly(g, Ink(p), 1.3f, Lsh(q), true, false);
                 else { Ck.Poly(g, Ac, 1.3f, Lsh(q), true, false); gone.Add(q); }
             }
-            Ck.Ring(g, P == A ? Ink(p) : Fa(p), 1.3f, hy(P), 10f, -1f, false);
+            Ck.Ring(g, P == A ? Ink(p) : Fa(p), 1.3f, ringAt(P), 10f, -1f, false);
             Ck.Box(g, P == A ? Ink(p) : Fa(p), 1.3f,
                    new RectangleF(Pt(P, .12f, .7f).X, Pt(P, .12f, .7f).Y, 26, 14), false);
             // The result points are joined in the order given, each to the next.
