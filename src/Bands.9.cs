@@ -240,7 +240,7 @@ internal static partial class Bands
         for (int pass = 0; pass < 2; pass++)
         {
             int start = h.Count;
-            foreach (var p in pass == 0 ? pts : (IEnumerable<PointF>)pts.AsEnumerable().Reverse())
+            foreach (var p in pass == 0 ? pts : pts.AsEnumerable().Reverse())
             {
                 while (h.Count >= start + 2 && cross(h[h.Count - 2], h[h.Count - 1], p) <= 0) h.RemoveAt(h.Count - 1);
                 h.Add(p);
