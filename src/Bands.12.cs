@@ -101,8 +101,7 @@ namespace Obvitix.Tools.Rhino
                         float drop = s.Anchor == 0 ? 3.6f : 0;
                         // When anchored, the piece is lifted 3.6 along the curve's normal, so it
                         // sits on the curve instead of being centred on it.
-                        var drew = new PointF(q.X + (float)Math.Sin(turn) * drop, q.Y - (float)Math.Cos(turn) * drop);
-                        Piece(g, Ac, drew, 6, turn);
+                        Piece(g, Ac, new PointF(q.X + (float)Math.Sin(turn) * drop, q.Y - (float)Math.Cos(turn) * drop), 6, turn);
                     }
                 }
             });

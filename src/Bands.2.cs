@@ -410,8 +410,7 @@ namespace Obvitix.Tools.Rhino
         /// <summary>A count set at a point, as the component's dots on a curve are.</summary>
         static void DotB(Graphics g, Palette p, string text, PointF at)
         {
-            var f = Ck.Small;
-            var s = g.MeasureString(f, text);
+            var s = g.MeasureString(Ck.Small, text);
             // The box is widened past the text so the border clears it on both sides.
             float w = s.Width * 1.18f + 6f;
             var r = new RectangleF(at.X - w / 2f, at.Y - s.Height / 2f - 1f, w, s.Height + 2f);

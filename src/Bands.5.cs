@@ -24,8 +24,7 @@ namespace Obvitix.Tools.Rhino
                 Ck.Ring(g, Ink(p), 1.3f, cen, h.Height * .38f, -1, false);
                 // The left half shows only the outlines; the dots are drawn on the right only.
                 if (h == a) continue;
-                var cd = Pt(h, .24f, .32f);
-                DotB(g, p, "24.0 m²", cd);
+                DotB(g, p, "24.0 m²", Pt(h, .24f, .32f));
                 DotB(g, p, "7.1 m²", cen);
             }
         }

@@ -155,8 +155,7 @@ internal static partial class Bands {
                     if (orient) {
                         // The centre moves along the normal by the base gap plus the offset. With
                         // base 0, the square's side rests on the surface.
-                        var c2 = new Pt(near.X + nxx * (baseGap + sign), near.Y + nny * (baseGap + sign));
-                        Ck.Poly(g, Ac, 1.3f, RotSq(c2, 4.5f, Math.Atan2(ty, tx), -1), true, false);
+                        Ck.Poly(g, Ac, 1.3f, RotSq(new Pt(near.X + nxx * (baseGap + sign), near.Y + nny * (baseGap + sign)), 4.5f, Math.Atan2(ty, tx), -1), true, false);
                     } else {
                         // axis aligned, set straight down onto the surface
                         CSq(g, Ac, 1.3f, new Pt(near.X + nxx * sign, near.Y - baseGap + nny * sign), 9f, false);

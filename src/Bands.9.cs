@@ -35,8 +35,7 @@ internal static partial class Bands
                 if (i < nu && j < nv) Ck.Line(g, Ink(p), 1.3f, va.P(pts[i, j]), va.P(pts[i + 1, j + 1]));
             }
 
-        var vb = Ob(b, -0.05, 0, -0.05, 3.05, 1.4, 0.75, 4);
-        CGrid(g, vb, Ac, 1.3f, CSurf, 6, 3);
+        CGrid(g, Ob(b, -0.05, 0, -0.05, 3.05, 1.4, 0.75, 4), Ac, 1.3f, CSurf, 6, 3);
     }
 
     // ─── ニット: a stitch across two ends ────────────────────────────
