@@ -13,7 +13,6 @@ namespace Obvitix.Tools.Rhino
     /// </summary>
     private static readonly (string Id, Action<Graphics, RectangleF, Palette> Draw)[] PartA =
     {
-      // A1-A23
       ("LiftPage", Lift), ("MovePage", Move), ("ClonePage", Clone), ("FitPage", Fit),
       ("ShufflePage", Shuffle), ("SprinklePage", Sprinkle), ("RootPage", Root),
       ("FaceToPage", FaceTo), ("SpinPage", Spin), ("RandomSpinPage", RandomSpin),
@@ -22,7 +21,6 @@ namespace Obvitix.Tools.Rhino
       ("GradePage", Grade), ("LayerSortPage", LayerSort), ("SightPage", Sight),
       ("LeakPage", Leak), ("HullPage", Hull), ("ThreadPage", Thread),
       ("RipplePage", Ripple),
-      // A24-A33
       ("ChipPage", Chip), ("PressPage", Press), ("ErasePage", Erase),
       ("SelSameNamePage", Kin), ("SelLengthPage", Alike),
       ("ChopPage", Chop), ("StringPage", StringA), ("LadderPage", Ladder),
@@ -31,7 +29,6 @@ namespace Obvitix.Tools.Rhino
 
     private static readonly (string Id, Action<Graphics, RectangleF, Palette> Draw)[] PartB =
     {
-      // B1-B37
       ("StripPage", BStrip), ("BarPage", BBar), ("TransectPage", BTransect), ("BristlePage", BBristle),
       ("PlotPage", BPlot), ("DyePage", BDye), ("OutwardPage", BOutward), ("ClumpPage", BClump), ("TracePage", BTrace),
       ("PixelPage", BPixel), ("CenterPointPage", BPin), ("DoublesPage", BDoubles),
@@ -68,7 +65,6 @@ namespace Obvitix.Tools.Rhino
 
     private static readonly (string Id, Action<Graphics, RectangleF, Palette> Draw)[] PartC =
     {
-      // C1-C43
       ("TilePage", CTile), ("ReachPage", CReach), ("ClingPage", CCling), ("ReliefPage", CRelief),
       ("PairPage", CPair), ("DraftPage", CDraft), ("ScrubPage", CScrub), ("FocusPage", CFocus),
       ("TwinPage", CTwin), ("RibPage", CRib), ("CastPage", CCast), ("VoidPage", CVoid),
