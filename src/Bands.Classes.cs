@@ -10,7 +10,7 @@ namespace Obvitix.Tools.Rhino
 {
     internal static partial class Bands
     {
-        internal static double aqn(double a1, double b1, double e1,
+        internal static double Det3(double a1, double b1, double e1,
             double a2, double b2, double e2, double a3, double b3, double e3)
         {
             // Expands the 3x3 determinant along its first row, with rows (a1,b1,e1), (a2,b2,e2),
@@ -19,7 +19,7 @@ namespace Obvitix.Tools.Rhino
                  + e1 * (a2 * b3 - a3 * b2);
         }
 
-        internal static Point3d aqo(double x, double y)
+        internal static Point3d PatchPoint(double x, double y)
         {
             // Doubles x so the patch is twice as wide as deep. z stays within 0 to 0.3; for
             // example, x = 0.5 and y = 0 give the peak of 0.3.
@@ -27,13 +27,13 @@ namespace Obvitix.Tools.Rhino
                 + 0.15 * Math.Sin(Math.PI * x) * Math.Cos(Math.PI * y * 0.8));
         }
 
-        internal static double aqp(double x, double y)
+        internal static double TerrainHeight(double x, double y)
         {
             // Depends on x only; y is ignored. x = 1 gives the maximum of 0.16.
             return 0.16 * Math.Sin(Math.PI * x / 2);
         }
 
-        internal static Eto.Drawing.RectangleF aqq(Eto.Drawing.RectangleF h)
+        internal static Eto.Drawing.RectangleF CentredInset(Eto.Drawing.RectangleF h)
         {
             // The insets are symmetric: 0.22 + 0.56 + 0.22 = 1 across and 0.14 + 0.72 + 0.14 = 1
             // down, so the result stays centred in h.
@@ -41,7 +41,7 @@ namespace Obvitix.Tools.Rhino
                 h.Y + h.Height * 0.14f, h.Width * 0.56f, h.Height * 0.72f);
         }
 
-        private static Eto.Drawing.PointF aqr(float along, float sd, ref jh a)
+        private static Eto.Drawing.PointF FramePoint(float along, float sd, ref ArrowFrame a)
         {
             // Steps along the unit direction (ux, uy) from t0, then sideways along the normal (nx,
             // ny). A positive sd lands on the normal's side.
@@ -55,13 +55,13 @@ namespace Obvitix.Tools.Rhino
             public string Err;
         }
 
-        private sealed class ee
+        private sealed class EllipseDome
         {
             public double ra;
             public double rb;
             public double H;
 
-            internal double bsy(double x, double y)
+            internal double Height(double x, double y)
             {
                 // This is the ellipse test: d > 0 only strictly inside the ra-by-rb ellipse.
                 double d = 1 - (x * x) / (this.ra * this.ra)
@@ -72,7 +72,7 @@ namespace Obvitix.Tools.Rhino
                 return d <= 0 ? 0 : this.H * Math.Pow(d, 0.6);
             }
 
-            internal Point3d bsz(int i)
+            internal Point3d RimPoint(int i)
             {
                 // The angle step is pi/24, so i from 0 to 47 covers one full turn, and i = 48
                 // repeats i = 0.
@@ -81,67 +81,67 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class ef
+        private sealed class EllipseDomeView
         {
             public Ck.View v;
-            public ee bta;
+            public EllipseDome dome;
         }
 
-        private sealed class eg
+        private sealed class EllipseDomeSection
         {
             public double xm;
             public double y;
             public double ym;
             public double x2;
-            public ef btb;
+            public EllipseDomeView surface;
 
-            internal PointF btc(int i)
+            internal PointF AlongX(int i)
             {
                 // i from 0 to 24 spans -xm to +xm in 24 equal steps; i = 12 is x0 = 0.
                 double x0 = -this.xm
                     + 2 * this.xm * i / 24;
-                return this.btb.v.P(x0, this.y, this.btb.bta.bsy(x0, this.y));
+                return this.surface.v.P(x0, this.y, this.surface.dome.Height(x0, this.y));
             }
 
-            internal PointF btd(int i)
+            internal PointF AlongY(int i)
             {
-                // Same sampling as btc, but along y at the fixed x2.
+                // Same sampling as AlongX, but along y at the fixed x2.
                 double y0 = -this.ym
                     + 2 * this.ym * i / 24;
-                return this.btb.v.P(this.x2, y0,
-                    this.btb.bta.bsy(this.x2, y0));
+                return this.surface.v.P(this.x2, y0,
+                    this.surface.dome.Height(this.x2, y0));
             }
         }
 
-        private sealed class fd
+        private sealed class RingRadius
         {
             public double R;
         }
 
-        private sealed class fe
+        private sealed class RingPoints
         {
             public double x;
             public double y;
-            public fd btz;
+            public RingRadius radius;
 
-            internal IEnumerable<Point3d> bua(double z)
+            internal IEnumerable<Point3d> AtHeight(double z)
             {
                 // Gives 32 points over one turn, with no repeated closing point. Callers that need
                 // a closed loop must close it themselves.
                 return Enumerable.Range(0, 32).Select(i => new Point3d(
-                    this.x + this.btz.R * Math.Cos(i * Math.PI / 16),
-                    this.y + this.btz.R * Math.Sin(i * Math.PI / 16), z));
+                    this.x + this.radius.R * Math.Cos(i * Math.PI / 16),
+                    this.y + this.radius.R * Math.Sin(i * Math.PI / 16), z));
             }
         }
 
-        private sealed class ft
+        private sealed class LetterWidths
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.Font font;
             public double spc;
-            public Func<char, float> bus;
+            public Func<char, float> advance;
 
-            internal float but(char ch)
+            internal float Advance(char ch)
             {
                 // The single-character width is scaled by spc, so spc = 1 gives the plain glyph
                 // width.
@@ -150,25 +150,25 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class fu
+        private sealed class Threshold
         {
             public float s;
 
-            internal bool buu(float t)
+            internal bool Reached(float t)
             {
                 return t >= this.s;
             }
         }
 
-        private sealed class fz
+        private sealed class RipplePicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void buz()
+            internal void Draw()
             {
-                ga a = default;
+                RippleState a = default;
                 a.s = RippleSettings.Current;
                 RectangleF l, rr;
                 Ck.Halves(this.g, this.r, this.p,
@@ -209,7 +209,7 @@ namespace Obvitix.Tools.Rhino
                 Ck.Poly(this.g, Bands.Ink(this.p), 1.3f,
                     Bands.RoundRect(a.cb, a.hw, a.hh, 0.01f), true, false);
                 // wsum is the geometric sum gr^0 + ... + gr^(n-1). Dividing by it makes the
-                // cumulative offsets in bva end exactly at room. For example, gr = 2 and n = 3
+                // cumulative offsets in DrawBands end exactly at room. For example, gr = 2 and n = 3
                 // give wsum = 7 and offsets of room*1/7, 3/7 and 7/7.
                 a.wsum = 0;
                 for (int i = 0; i < a.n; i++)
@@ -217,14 +217,14 @@ namespace Obvitix.Tools.Rhino
                 // Outward room is the smaller free margin around the shape, less 1 px, so the
                 // outermost band stays inside the half.
                 if (side != 1)
-                    this.bva(1, Math.Min(cx - a.hw, cy - a.hh) - 1, ref a);
+                    this.DrawBands(1, Math.Min(cx - a.hw, cy - a.hh) - 1, ref a);
                 if (side != 0)
-                    this.bva(-1,
+                    this.DrawBands(-1,
                         side == 1 ? Math.Min(a.hw, a.hh) * 1.1f : Math.Min(a.hw, a.hh) - 1,
                         ref a);
             }
 
-            internal void bva(int dir, float room, ref ga a)
+            internal void DrawBands(int dir, float room, ref RippleState a)
             {
                 float off = 0;
                 // off accumulates, so band i sits at the sum of its own step and all earlier
@@ -251,41 +251,41 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class gd
+        private sealed class PlaneFit
         {
             public double c0;
             public double c1;
             public double c2;
 
-            internal double bvc(double x, double y)
+            internal double HeightAt(double x, double y)
             {
                 return this.c0 + this.c1 * x + this.c2 * y;
             }
         }
 
-        private sealed class gf
+        private sealed class PlaneFitView
         {
             public Ck.View v;
-            public gd bvd;
+            public PlaneFit plane;
 
-            internal PointF bve(Point3d q)
+            internal PointF Project(Point3d q)
             {
-                return this.v.P(q.X, q.Y, this.bvd.bvc(q.X, q.Y));
+                return this.v.P(q.X, q.Y, this.plane.HeightAt(q.X, q.Y));
             }
         }
 
-        private sealed class gs
+        private sealed class EllipseCells
         {
             public float rx, ry, cell;
 
-            internal List<PointF> bvl(PointF c)
+            internal List<PointF> Outline(PointF c)
             {
                 return Enumerable.Range(0, 48).Select(i => new PointF(
                     c.X + this.rx * (float)Math.Cos(i * Math.PI / 24),
                     c.Y + this.ry * (float)Math.Sin(i * Math.PI / 24))).ToList();
             }
 
-            internal bool bvm(int i, int j)
+            internal bool Covers(int i, int j)
             {
                 // Tests the cell centre, hence the + 0.5. The test covers one quadrant with i and
                 // j counted from the centre.
@@ -295,13 +295,13 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class hb
+        private sealed class SlicePicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bvu()
+            internal void Draw()
             {
                 SliceSettings s = SliceSettings.Current;
                 // Only the exact string "all" also cuts the board; any other target cuts the part
@@ -313,7 +313,7 @@ namespace Obvitix.Tools.Rhino
                     T("真下に切れる", "cut straight down"), out l, out rr);
                 for (int side = 0; side < 2; side++)
                 {
-                    hc a;
+                    SliceCut a;
                     RectangleF h = side == 0 ? l : rr;
                     RectangleF board = new RectangleF(h.X + h.Width * 0.08f,
                         h.Y + h.Height * 0.66f, h.Width * 0.84f, h.Height * 0.26f);
@@ -331,15 +331,15 @@ namespace Obvitix.Tools.Rhino
                             a.cx, h.Y + h.Height - 2, true);
                         continue;
                     }
-                    this.bvv(part, true, ref a);
-                    this.bvv(board, all, ref a);
+                    this.DrawPart(part, true, ref a);
+                    this.DrawPart(board, all, ref a);
                     if (s.KeepLine)
                         Ck.Line(this.g, Bands.Ac, 1.3f, a.cx, h.Y + 2,
                             a.cx, h.Y + h.Height - 2, true);
                 }
             }
 
-            internal void bvv(RectangleF q, bool cut, ref hc a)
+            internal void DrawPart(RectangleF q, bool cut, ref SliceCut a)
             {
                 if (!cut)
                 {
@@ -355,15 +355,15 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class he
+        private sealed class SelLengthPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bvx()
+            internal void Draw()
             {
-                Bands.gk s = default;
+                Bands.SelLengthState s = default;
                 s.s = SelLengthSettings.Current;
                 s.z = Bands.ZUpm();
                 // A non-positive tolerance setting falls back to the document tolerance, or to
@@ -409,65 +409,65 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class hj
+        private sealed class PatchView
         {
             public Ck.View v;
 
-            internal List<PointF> bvz(double x0, double y0, double x1, double y1)
+            internal List<PointF> SurfacePath(double x0, double y0, double x1, double y1)
             {
                 // Takes 9 samples, giving 8 segments along the straight path, each lifted onto the
-                // aqo surface.
+                // PatchPoint surface.
                 return Enumerable.Range(0, 9).Select(i =>
-                    this.v.P(aqo(x0 + (x1 - x0) * i / 8,
+                    this.v.P(PatchPoint(x0 + (x1 - x0) * i / 8,
                         y0 + (y1 - y0) * i / 8))).ToList();
             }
 
-            internal List<PointF> bwa(double x0, double y0, double x1, double y1)
+            internal List<PointF> SurfaceOutline(double x0, double y0, double x1, double y1)
             {
                 // Joins the four edges into one outline. Each corner appears twice, once at the
                 // end of one edge and once at the start of the next.
-                return this.bvz(x0, y0, x1, y0).Concat(this.bvz(x1, y0, x1, y1))
-                    .Concat(this.bvz(x1, y1, x0, y1)).Concat(this.bvz(x0, y1, x0, y0))
+                return this.SurfacePath(x0, y0, x1, y0).Concat(this.SurfacePath(x1, y0, x1, y1))
+                    .Concat(this.SurfacePath(x1, y1, x0, y1)).Concat(this.SurfacePath(x0, y1, x0, y0))
                     .ToList();
             }
         }
 
-        private sealed class il
+        private sealed class FootprintView
         {
             public Ck.View v;
         }
 
-        private sealed class io
+        private sealed class Footprint
         {
             public double x;
             public double y;
             public double h2;
-            public il bxc;
+            public FootprintView view;
 
-            internal List<PointF> bxd(double z, ref ik a)
+            internal List<PointF> Outline(double z, ref FootprintShape a)
             {
                 // The square case returns the 4 corners at half-size h2. Otherwise it returns a
                 // 24-point circle of radius h2.
                 return a.sq ? new List<PointF>
                 {
-                    this.bxc.v.P(this.x - this.h2, this.y - this.h2, z),
-                    this.bxc.v.P(this.x + this.h2, this.y - this.h2, z),
-                    this.bxc.v.P(this.x + this.h2, this.y + this.h2, z),
-                    this.bxc.v.P(this.x - this.h2, this.y + this.h2, z)
+                    this.view.v.P(this.x - this.h2, this.y - this.h2, z),
+                    this.view.v.P(this.x + this.h2, this.y - this.h2, z),
+                    this.view.v.P(this.x + this.h2, this.y + this.h2, z),
+                    this.view.v.P(this.x - this.h2, this.y + this.h2, z)
                 }
-                : Enumerable.Range(0, 24).Select(i => this.bxc.v.P(
+                : Enumerable.Range(0, 24).Select(i => this.view.v.P(
                     this.x + this.h2 * Math.Cos(i * Math.PI / 12),
                     this.y + this.h2 * Math.Sin(i * Math.PI / 12), z)).ToList();
             }
         }
 
-        private sealed class jb
+        private sealed class ScaleBarPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bxn()
+            internal void Draw()
             {
                 ScaleBarSettings s = ScaleBarSettings.Current;
                 RectangleF l, r;
@@ -495,11 +495,11 @@ namespace Obvitix.Tools.Rhino
                     if (i == 0 && minor > 1)
                     {
                         for (int m = 0; m < minor; m++)
-                            this.bxo(new RectangleF(x0 + seg * m / minor, y,
+                            this.DrawCell(new RectangleF(x0 + seg * m / minor, y,
                                 seg / minor, th), m % 2 == 0);
                         continue;
                     }
-                    this.bxo(new RectangleF(x0 + seg * i, y, seg, th), i % 2 == 0);
+                    this.DrawCell(new RectangleF(x0 + seg * i, y, seg, th), i % 2 == 0);
                 }
                 // Kept at least 1 so i % every cannot divide by zero.
                 int every = Math.Max(1, s.Every);
@@ -519,7 +519,7 @@ namespace Obvitix.Tools.Rhino
                 }
             }
 
-            internal void bxo(RectangleF rc, bool dark)
+            internal void DrawCell(RectangleF rc, bool dark)
             {
                 // The fill is drawn before the outline so the outline stays visible on top.
                 if (dark)
@@ -532,16 +532,16 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed class jf
+        private sealed class MarkArrowPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bxs()
+            internal void Draw()
             {
-                jh e = default;
-                jg a;
+                ArrowFrame e = default;
+                MarkArrowState a;
                 a.s = MarkArrowSettings.Current;
                 RectangleF l, rr;
                 Ck.Halves(this.g, this.r, this.p,
@@ -571,7 +571,7 @@ namespace Obvitix.Tools.Rhino
                     e.ux = (t1.X - e.t0.X) / len;
                     e.uy = (t1.Y - e.t0.Y) / len;
                     // (nx, ny) is the unit direction turned a quarter turn and is used for
-                    // sideways offsets in aqr.
+                    // sideways offsets in FramePoint.
                     e.nx = -e.uy;
                     e.ny = e.ux;
                     float sd = h.Height * 0.35f;
@@ -583,42 +583,42 @@ namespace Obvitix.Tools.Rhino
                     switch (a.s.Style)
                     {
                         case 1:
-                            this.bxt(new[]
+                            this.DrawShape(new[]
                             {
-                                Bands.aqr(0, -aw, ref e),
-                                Bands.aqr(len - ah, -aw, ref e),
-                                Bands.aqr(len - ah, -ah * 0.6f, ref e),
-                                Bands.aqr(len, 0, ref e),
-                                Bands.aqr(len - ah, ah * 0.6f, ref e),
-                                Bands.aqr(len - ah, aw, ref e),
-                                Bands.aqr(0, aw, ref e)
+                                Bands.FramePoint(0, -aw, ref e),
+                                Bands.FramePoint(len - ah, -aw, ref e),
+                                Bands.FramePoint(len - ah, -ah * 0.6f, ref e),
+                                Bands.FramePoint(len, 0, ref e),
+                                Bands.FramePoint(len - ah, ah * 0.6f, ref e),
+                                Bands.FramePoint(len - ah, aw, ref e),
+                                Bands.FramePoint(0, aw, ref e)
                             }, ref a);
                             break;
                         case 2:
                             Ck.Line(this.g, Bands.Ac, 1.3f,
-                                Bands.aqr(ah, 0, ref e), Bands.aqr(len - ah, 0, ref e), false);
-                            this.bxt(new[]
+                                Bands.FramePoint(ah, 0, ref e), Bands.FramePoint(len - ah, 0, ref e), false);
+                            this.DrawShape(new[]
                             {
-                                Bands.aqr(len, 0, ref e),
-                                Bands.aqr(len - ah, -ah * 0.45f, ref e),
-                                Bands.aqr(len - ah, ah * 0.45f, ref e)
+                                Bands.FramePoint(len, 0, ref e),
+                                Bands.FramePoint(len - ah, -ah * 0.45f, ref e),
+                                Bands.FramePoint(len - ah, ah * 0.45f, ref e)
                             }, ref a);
-                            this.bxt(new[]
+                            this.DrawShape(new[]
                             {
-                                Bands.aqr(0, 0, ref e),
-                                Bands.aqr(ah, -ah * 0.45f, ref e),
-                                Bands.aqr(ah, ah * 0.45f, ref e)
+                                Bands.FramePoint(0, 0, ref e),
+                                Bands.FramePoint(ah, -ah * 0.45f, ref e),
+                                Bands.FramePoint(ah, ah * 0.45f, ref e)
                             }, ref a);
                             break;
                         case 3:
-                            this.bxt(new[]
+                            this.DrawShape(new[]
                             {
-                                Bands.aqr(0, 0, ref e),
-                                Bands.aqr(len - ah, -aw, ref e),
-                                Bands.aqr(len - ah, -ah * 0.6f, ref e),
-                                Bands.aqr(len, 0, ref e),
-                                Bands.aqr(len - ah, ah * 0.6f, ref e),
-                                Bands.aqr(len - ah, aw, ref e)
+                                Bands.FramePoint(0, 0, ref e),
+                                Bands.FramePoint(len - ah, -aw, ref e),
+                                Bands.FramePoint(len - ah, -ah * 0.6f, ref e),
+                                Bands.FramePoint(len, 0, ref e),
+                                Bands.FramePoint(len - ah, ah * 0.6f, ref e),
+                                Bands.FramePoint(len - ah, aw, ref e)
                             }, ref a);
                             break;
                         case 4:
@@ -631,37 +631,37 @@ namespace Obvitix.Tools.Rhino
                                 if (ba - ah < 0) break;
                                 Ck.Poly(this.g, Bands.Ac, 1.3f, new[]
                                 {
-                                    Bands.aqr(ba - ah, -ah * 0.6f, ref e),
-                                    Bands.aqr(ba, 0, ref e),
-                                    Bands.aqr(ba - ah, ah * 0.6f, ref e)
+                                    Bands.FramePoint(ba - ah, -ah * 0.6f, ref e),
+                                    Bands.FramePoint(ba, 0, ref e),
+                                    Bands.FramePoint(ba - ah, ah * 0.6f, ref e)
                                 }, false, false);
                             }
                             break;
                         default:
-                            Ck.Line(this.g, Bands.Ac, 1.3f, Bands.aqr(0, 0, ref e),
-                                Bands.aqr(len - (a.s.Fill ? ah * 0.8f : 0), 0, ref e), false);
+                            Ck.Line(this.g, Bands.Ac, 1.3f, Bands.FramePoint(0, 0, ref e),
+                                Bands.FramePoint(len - (a.s.Fill ? ah * 0.8f : 0), 0, ref e), false);
                             Ck.Head(this.g, Bands.Ac, 1.3f, e.t0, t1, ah, a.s.Fill);
                             break;
                     }
                 }
             }
 
-            internal void bxt(IList<PointF> q, ref jg a)
+            internal void DrawShape(IList<PointF> q, ref MarkArrowState a)
             {
                 if (a.s.Fill) Ck.Fill(this.g, Bands.Ac, q);
                 Ck.Poly(this.g, Bands.Ac, 1.3f, q, true, false);
             }
         }
 
-        private sealed class ji
+        private sealed class MarkAxisPicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;
             public Palette p;
 
-            internal void bxu()
+            internal void Draw()
             {
-                jj a;
+                MarkAxisState a;
                 MarkAxisSettings s = MarkAxisSettings.Current;
                 a.dash = s.Dash;
                 RectangleF l, rr;
@@ -686,19 +686,19 @@ namespace Obvitix.Tools.Rhino
                     if (side == 0) continue;
                     // ex is how far each axis line runs past the curve it marks.
                     float ex = Bands.ZOff(s.Extend, rada * 2, 6);
-                    this.bxv(new PointF(o.X - rada - ex, o.Y), new PointF(o.X + rada + ex, o.Y), ref a);
-                    this.bxv(new PointF(o.X, o.Y - rada - ex), new PointF(o.X, o.Y + rada + ex), ref a);
+                    this.AxisLine(new PointF(o.X - rada - ex, o.Y), new PointF(o.X + rada + ex, o.Y), ref a);
+                    this.AxisLine(new PointF(o.X, o.Y - rada - ex), new PointF(o.X, o.Y + rada + ex), ref a);
                     float ddx = n1.X - n0.X;
                     float ddy = n1.Y - n0.Y;
                     float len = Bands.DistB(n0, n1);
                     // Extends the diagonal by ex at both ends along its unit direction; len is
                     // nonzero because n0 and n1 differ.
-                    this.bxv(new PointF(n0.X - ddx / len * ex, n0.Y - ddy / len * ex),
+                    this.AxisLine(new PointF(n0.X - ddx / len * ex, n0.Y - ddy / len * ex),
                         new PointF(n1.X + ddx / len * ex, n1.Y + ddy / len * ex), ref a);
                 }
             }
 
-            internal void bxv(PointF q0, PointF q1, ref jj a)
+            internal void AxisLine(PointF q0, PointF q1, ref MarkAxisState a)
             {
                 // Dash 1 draws a chain line. Other values draw a plain line, passing true to the
                 // last argument only when dash is 2.
@@ -711,7 +711,7 @@ namespace Obvitix.Tools.Rhino
             }
         }
 
-        private sealed partial class jp
+        private sealed partial class ShufflePicture
         {
             public Eto.Drawing.Graphics g;
             public Eto.Drawing.RectangleF r;

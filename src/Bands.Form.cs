@@ -155,8 +155,7 @@ internal static partial class Bands {
                     if (orient) {
                         // The centre moves along the normal by the base gap plus the offset. With
                         // base 0, the square's side rests on the surface.
-                        var c2 = new Pt(near.X + nxx * (baseGap + sign), near.Y + nny * (baseGap + sign));
-                        Ck.Poly(g, Ac, 1.3f, RotSq(c2, 4.5f, Math.Atan2(ty, tx), -1), true, false);
+                        Ck.Poly(g, Ac, 1.3f, RotSq(new Pt(near.X + nxx * (baseGap + sign), near.Y + nny * (baseGap + sign)), 4.5f, Math.Atan2(ty, tx), -1), true, false);
                     } else {
                         // axis aligned, set straight down onto the surface
                         CSq(g, Ac, 1.3f, new Pt(near.X + nxx * sign, near.Y - baseGap + nny * sign), 9f, false);
@@ -272,7 +271,7 @@ internal static partial class Bands {
     // -------- scrub
 
     static void CScrub(Graphics g, RectangleF r, Palette p) {
-        var pq = new Q(g, p);
+        var pq = new AreaPen(g, p);
         Ck.Halves(pq.g, r, pq.p, T("取り込んだ図面", "an imported drawing"), T("一度で整理", "cleaned in one pass"),
                   out var A, out var B);
         pq.A = Sq(A, 1f);
@@ -341,7 +340,7 @@ internal static partial class Bands {
     static void CTwin(Graphics g, RectangleF r, Palette p) {
         Ck.Halves(g, r, p, T("同じ形のオブジェクト", "objects of one shape"), T("1 つのブロックに", "one block"),
                   out var A, out var B);
-        Pt hy(RectangleF band) => Pt(band, .85f, .72f);
+        Pt ringAt(RectangleF band) => Pt(band, .85f, .72f);
         // The L is 24×22 px in fixed pixels, so it does not scale with the band.
         List<Pt> Lsh(Pt o) => new[] { (0f,0f),(24f,0f),(24f,8f),(8f,8f),(8f,22f),(0f,22f) }
             .Select(t => new Pt(o.X + t.Item1, o.Y + t.Item2)).ToList();
@@ -352,7 +351,7 @@ internal static partial class Bands {
                 if (P == A) Ck.Poly(g, Ink(p), 1.3f, Lsh(q), true, false);
                 else { Ck.Poly(g, Ac, 1.3f, Lsh(q), true, false); gone.Add(q); }
             }
-            Ck.Ring(g, P == A ? Ink(p) : Fa(p), 1.3f, hy(P), 10f, -1f, false);
+            Ck.Ring(g, P == A ? Ink(p) : Fa(p), 1.3f, ringAt(P), 10f, -1f, false);
             Ck.Box(g, P == A ? Ink(p) : Fa(p), 1.3f,
                    new RectangleF(Pt(P, .12f, .7f).X, Pt(P, .12f, .7f).Y, 26, 14), false);
             // The result points are joined in the order given, each to the next.

@@ -35,8 +35,7 @@ internal static partial class Bands
                 if (i < nu && j < nv) Ck.Line(g, Ink(p), 1.3f, va.P(pts[i, j]), va.P(pts[i + 1, j + 1]));
             }
 
-        var vb = Ob(b, -0.05, 0, -0.05, 3.05, 1.4, 0.75, 4);
-        CGrid(g, vb, Ac, 1.3f, CSurf, 6, 3);
+        CGrid(g, Ob(b, -0.05, 0, -0.05, 3.05, 1.4, 0.75, 4), Ac, 1.3f, CSurf, 6, 3);
     }
 
     // ─── ニット: a stitch across two ends ────────────────────────────
@@ -240,7 +239,7 @@ internal static partial class Bands
         for (int pass = 0; pass < 2; pass++)
         {
             int start = h.Count;
-            foreach (var p in pass == 0 ? pts : (IEnumerable<PointF>)pts.AsEnumerable().Reverse())
+            foreach (var p in pass == 0 ? pts : pts.AsEnumerable().Reverse())
             {
                 while (h.Count >= start + 2 && cross(h[h.Count - 2], h[h.Count - 1], p) <= 0) h.RemoveAt(h.Count - 1);
                 h.Add(p);
@@ -389,14 +388,14 @@ internal static partial class Bands
             foreach (var q in pts) { sx += q.X; sy += q.Y; sz += q.Z; sxx += q.X * q.X; sxy += q.X * q.Y; syy += q.Y * q.Y; sxz += q.X * q.Z; syz += q.Y * q.Z; }
             // Cramer's rule on the 3×3 normal equations for a least-squares fit z = c0 + c1·x +
             // c2·y.
-            double det = aqn(n0, sx, sy, sx, sxx, sxy, sy, sxy, syy);
+            double det = Det3(n0, sx, sy, sx, sxx, sxy, sy, sxy, syy);
             // A singular system keeps the mean-height plane.
             if (Math.Abs(det) > 1e-12)
                 plane = new
                 {
-                    c0 = aqn(sz, sx, sy, sxz, sxx, sxy, syz, sxy, syy) / det,
-                    c1 = aqn(n0, sz, sy, sx, sxz, sxy, sy, syz, syy) / det,
-                    c2 = aqn(n0, sx, sz, sx, sxx, sxz, sy, sxy, syz) / det,
+                    c0 = Det3(sz, sx, sy, sxz, sxx, sxy, syz, sxy, syy) / det,
+                    c1 = Det3(n0, sz, sy, sx, sxz, sxy, sy, syz, syy) / det,
+                    c2 = Det3(n0, sx, sz, sx, sxx, sxz, sy, sxy, syz) / det,
                 };
         }
         foreach (var half in new[] { a, b })
