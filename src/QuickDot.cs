@@ -373,11 +373,11 @@ namespace Obvitix.Tools.Rhino
                 }
                 else if (i == iPre)
                 {
-                    var mal = DotKit.AskPrefix(s.Prefix);
+                    var prefix = DotKit.AskPrefix(s.Prefix);
                     // Cancelling the prefix prompt cancels the whole command. The option still
                     // counts as handled.
-                    if (mal == null) { cancel = true; return true; }
-                    s.Prefix = mal;
+                    if (prefix == null) { cancel = true; return true; }
+                    s.Prefix = prefix;
                 }
                 else if (SettingsOption.Picked(g, page, mode))
                 {
