@@ -43,30 +43,30 @@ namespace Obvitix.Tools.Rhino {
             return t;
         }
         protected override void Fill() {
-            LayerDividerSettings Sh = LayerDividerSettings.Current;
+            LayerDividerSettings s = LayerDividerSettings.Current;
             // A stored value not in the list selects the first button instead of none.
-            style.SelectedIndex = Math.Max(0, Array.IndexOf(LayerDividerSettings.Keys, Sh.Style));
-            length.SelectedIndex = Math.Max(0, Array.IndexOf(LayerDividerSettings.Lengths, Sh.Length));
-            place.SelectedIndex = Math.Max(0, Array.IndexOf(LayerNewSettings.Places, Sh.Place));
-            custom.Text = Sh.Custom;
-            label.Text = Sh.Label;
+            style.SelectedIndex = Math.Max(0, Array.IndexOf(LayerDividerSettings.Keys, s.Style));
+            length.SelectedIndex = Math.Max(0, Array.IndexOf(LayerDividerSettings.Lengths, s.Length));
+            place.SelectedIndex = Math.Max(0, Array.IndexOf(LayerNewSettings.Places, s.Place));
+            custom.Text = s.Custom;
+            label.Text = s.Label;
             Show();
         }
         protected override void Changed() {
-            LayerDividerSettings Sh = LayerDividerSettings.Current;
+            LayerDividerSettings s = LayerDividerSettings.Current;
             var keys = LayerDividerSettings.Keys;
-            Sh.Style = keys[Math.Max(0, style.SelectedIndex)];
-            Sh.Length = LayerDividerSettings.Lengths[Math.Max(0, length.SelectedIndex)];
-            Sh.Place = LayerNewSettings.Places[Math.Max(0, place.SelectedIndex)];
+            s.Style = keys[Math.Max(0, style.SelectedIndex)];
+            s.Length = LayerDividerSettings.Lengths[Math.Max(0, length.SelectedIndex)];
+            s.Place = LayerNewSettings.Places[Math.Max(0, place.SelectedIndex)];
             // Raw text is stored here; Save then trims it in Check.
-            Sh.Custom = custom.Text ?? "";
-            Sh.Label = label.Text ?? "";
+            s.Custom = custom.Text ?? "";
+            s.Label = label.Text ?? "";
             // Typing into the Custom box selects the Custom button, the last key, so the typed
             // pattern shows up at once.
-            if (Sh.Custom.Trim().Length > 0 && Typing == custom) style.SelectedIndex = keys.Length - 1;
+            if (s.Custom.Trim().Length > 0 && Typing == custom) style.SelectedIndex = keys.Length - 1;
             // Style is read again because line 272 can change the selection.
-            Sh.Style = keys[Math.Max(0, style.SelectedIndex)];
-            Sh.Save();
+            s.Style = keys[Math.Max(0, style.SelectedIndex)];
+            s.Save();
             Show();
         }
         /// <summary>
@@ -78,12 +78,12 @@ namespace Obvitix.Tools.Rhino {
             LayerDividerSettings.Current.Reset();
         }
         void Show() {
-            LayerDividerSettings Sh = LayerDividerSettings.Current;
+            LayerDividerSettings s = LayerDividerSettings.Current;
             RhinoDoc d = RhinoDoc.ActiveDoc;
             // With no open document the parent is Guid.Empty, and NameFor checks no names.
-            var pid = d != null ? LayerNewSettings.ParentFor(d, Sh.Place) : Guid.Empty;
+            var pid = d != null ? LayerNewSettings.ParentFor(d, s.Place) : Guid.Empty;
             // When all 200 names are taken, the preview falls back to the plain name.
-            string nm = Sh.NameFor(d, pid) ?? Sh.Plain();
+            string nm = s.NameFor(d, pid) ?? s.Plain();
             preview.Text = nm;
             // The warning uses the same name check as the command, so a name shown here as usable
             // is accepted.
