@@ -69,7 +69,7 @@ namespace Obvitix.Tools.Rhino
                     // whatever the snap returned.
                     a = cp.ClosestPoint(gp.Point());
 
-                    bool havePebb = false;
+                    bool haveEnd = false;
                     bool exact = false;
                     Point3d pb = a;
                     while (!MarkPopup.Ended(popup))
@@ -124,7 +124,7 @@ namespace Obvitix.Tools.Rhino
                         if (r2 == GetResult.Point)
                         {
                             pb = cp.ClosestPoint(gp2.Point());
-                            havePebb = true;
+                            haveEnd = true;
                         }
                         else if (r2 == GetResult.Number && gp2.Number() > 0.0)
                         {
@@ -132,13 +132,13 @@ namespace Obvitix.Tools.Rhino
                             // and is measured there along the crosshair's direction.
                             pb = Along(a, cur, cp, gp2.Number());
                             // A typed length is marked exact so that Make skips the Nice rounding.
-                            havePebb = exact = true;
+                            haveEnd = exact = true;
                         }
                         // Any other result, such as Enter, Esc or a non-positive number, ends the
-                        // end pick. Only havePebb decides whether a bar is drawn.
+                        // end pick. Only haveEnd decides whether a bar is drawn.
                         break;
                     }
-                    if (havePebb)
+                    if (haveEnd)
                     {
                         List<Guid> ids = Make(doc, a, pb, cp, set, view, null, exact);
                         if (ids != null) made.AddRange(ids);
