@@ -255,7 +255,7 @@ public sealed class RibCommand : Command
                         int width = pass == 0 ? v : u;
                         foreach (var iv in kv.Value)
                         {
-                            double dir = iv.Mid;
+                            double spanMid = iv.Mid;
                             var lo = new double[3]; var hi = new double[3];
                             // Plus or minus t along the plate's own axis spans its whole thickness
                             // t (t/2 each side), with margin for the boolean.
@@ -263,8 +263,8 @@ public sealed class RibCommand : Command
                             // Slot width is the crossing plate's thickness plus the clearance,
                             // split evenly on both sides of it.
                             lo[width] = along - t / 2 - c / 2; hi[width] = along + t / 2 + c / 2;
-                            if (pass == 0) { lo[w] = dir; hi[w] = iv.Max + overshoot; }
-                            else { lo[w] = iv.Min - overshoot; hi[w] = dir; }
+                            if (pass == 0) { lo[w] = spanMid; hi[w] = iv.Max + overshoot; }
+                            else { lo[w] = iv.Min - overshoot; hi[w] = spanMid; }
                             var hole = new BoundingBox(new Point3d(lo[0], lo[1], lo[2]), new Point3d(hi[0], hi[1], hi[2]));
                             // Only slots whose box touches this plate piece are cut. Where a
                             // section yields several separate pieces, each one gets only its own
