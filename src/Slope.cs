@@ -101,7 +101,7 @@ namespace Obvitix.Tools.Rhino
 
             // For example, a model in metres gives 0.001, so the 5000 mm zoom margin becomes 5
             // model units.
-            double small_ = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);   // the model unit per millimetre
+            double mm = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);   // the model unit per millimetre
 
             // One dot per point, in the order they are asked, each numbered by that order.
             Dots dots = new Dots
@@ -129,7 +129,7 @@ namespace Obvitix.Tools.Rhino
 
                     // The dots live in the model, so the view has to show them. A point already on the
                     // screen stays where it is; otherwise the view zooms to it.
-                    if (!InView(doc, point.At)) ZoomTo(doc, point.At, ZoomMarginMm * small_);
+                    if (!InView(doc, point.At)) ZoomTo(doc, point.At, ZoomMarginMm * mm);
                     doc.Views.Redraw();
 
                     double? z = AskLevel(doc, string.Format(CultureInfo.InvariantCulture,
@@ -141,9 +141,9 @@ namespace Obvitix.Tools.Rhino
 
                     point.Z = z.Value;
                     last = point.Z;
-                    // point.Z / small_ is millimetres and /1000 gives metres; in a millimetre
+                    // point.Z / mm is millimetres and /1000 gives metres; in a millimetre
                     // model a Z of 2500 shows as "2:2.50".
-                    dots.Text[i] = string.Format(CultureInfo.InvariantCulture, "{0}:{1:0.00}", i + 1, point.Z / small_ / 1000.0);
+                    dots.Text[i] = string.Format(CultureInfo.InvariantCulture, "{0}:{1:0.00}", i + 1, point.Z / mm / 1000.0);
                     dots.Color[i] = DotDone;
                 }
             }
@@ -197,7 +197,7 @@ namespace Obvitix.Tools.Rhino
                 {
                     ObjectAttributes attr = doc.CreateDefaultAttributes();
                     if (layerIndex >= 0) attr.LayerIndex = layerIndex;
-                    string text = (point.Z / small_ / 1000.0).ToString("0.000", CultureInfo.InvariantCulture);
+                    string text = (point.Z / mm / 1000.0).ToString("0.000", CultureInfo.InvariantCulture);
                     doc.Objects.AddTextDot(new TextDot(text, new Point3d(point.At.X, point.At.Y, point.Z)), attr);
                 }
             }
