@@ -152,9 +152,9 @@ public sealed class TileCommand : Command
 		double h0 = box.Max.Z - box.Min.Z;
 		// Height is converted to a Z scale factor: e.g. Height 30 over a 10-tall box gives 3. A
 		// flat box (h0 0) keeps factor 1.
-		double height = set.Height != 0 && h0 > 0 ? set.Height / h0 : 1;
+		double zScale = set.Height != 0 && h0 > 0 ? set.Height / h0 : 1;
 		// Densify step: a box diagonal of 128 gives segments of at most 2.
-		double tol = box.Diagonal.Length / 64;
+		double step = box.Diagonal.Length / 64;
 		var geoms = new List<GeometryBase>();
 		var geomAttr = new List<ObjectAttributes>();
 		foreach (var o in objects)
@@ -167,7 +167,7 @@ public sealed class TileCommand : Command
 					continue;
 				// 長い区間はそのままだとセル内で曲がらないので、箱の対角 / 64 の
 				// 刻みに細かくしてから変形させる。
-				gb = new PolylineCurve(Densify(p, tol));
+				gb = new PolylineCurve(Densify(p, step));
 			}
 			else if (gb is Extrusion e)
 				gb = e.ToBrep(true);
@@ -187,7 +187,7 @@ public sealed class TileCommand : Command
 		// module box.
 		if (geoms.Any(g => g is not PolylineCurve && g is not Point))
 			foreach (var e in box.GetEdges())
-				lines.Add(Densify(new Polyline(new[] { e.From, e.To }), tol));
+				lines.Add(Densify(new Polyline(new[] { e.From, e.To }), step));
 
 		(double Lo, double Hi) hR = LiveTune.Fit(set.Height != 0 ? set.Height : h0, h0 / 20, Math.Max(h0 * 5, box.Diagonal.Length));
 		if (!LiveTune.Run<TileSettings>(doc, mode, "Tile", set,
@@ -239,7 +239,7 @@ public sealed class TileCommand : Command
 		set.Clean();
 		set.Save();
 		// Recomputed because the sliders may have changed Height.
-		height = set.Height != 0 && h0 > 0 ? set.Height / h0 : 1;
+		zScale = set.Height != 0 && h0 > 0 ? set.Height / h0 : 1;
 
 		var rIv = new[] { face.Domain(0), face.Domain(1) };
 		double tolR = doc.ModelAbsoluteTolerance;
@@ -265,7 +265,7 @@ public sealed class TileCommand : Command
 					done++;
 					// Tolerance is the model tolerance here, and structure is not preserved, for a
 					// full-quality result rather than a preview.
-					var m = new CellMorph(face, box, cd, height) { Tolerance = tolR, QuickPreview = false, PreserveStructure = false };
+					var m = new CellMorph(face, box, cd, zScale) { Tolerance = tolR, QuickPreview = false, PreserveStructure = false };
 					for (int i = 0; i < geoms.Count; i++)
 					{
 						var g = geoms[i];
