@@ -232,10 +232,10 @@ namespace Obvitix.Tools.Rhino
             {
                 // A body cut flat, the part that stays drawn darker.
                 var a = Inset(r, 5f);
-                const float cx = 0.45f;
+                const float cutAt = 0.45f;
                 // Points at or beyond the cut are sorted into kept and gone by their y. Points
                 // exactly on the cut fall in both lists, so the two parts meet.
-                float cut = a.Y + a.Height * cx;
+                float cut = a.Y + a.Height * cutAt;
 
                 var sil = Ck.Smooth(new[]
                 {
@@ -1497,9 +1497,9 @@ namespace Obvitix.Tools.Rhino
             }
 
             // A cross where the click lands, and the mark itself on the right.
-            var ln = Pt(l, 0.86f, 0.42f);
-            Ck.Line(g, Ck.Accent, 1.3f, ln.X - 5, ln.Y, ln.X + 5, ln.Y);
-            Ck.Line(g, Ck.Accent, 1.3f, ln.X, ln.Y - 5, ln.X, ln.Y + 5);
+            var click = Pt(l, 0.86f, 0.42f);
+            Ck.Line(g, Ck.Accent, 1.3f, click.X - 5, click.Y, click.X + 5, click.Y);
+            Ck.Line(g, Ck.Accent, 1.3f, click.X, click.Y - 5, click.X, click.Y + 5);
 
             float d = Math.Min(rr.Height * 0.5f, rr.Width * 0.22f);
             var mid = Pt(rr, 0.86f, 0.42f);
@@ -1807,8 +1807,8 @@ namespace Obvitix.Tools.Rhino
             Each(2, i => (g, r, p) =>
             {
                 var a = Inset(r, 6f);
-                var king = Pt(a, 0.5f, 0.5f);
-                Ck.Dot(g, Ck.Ink(p), king, 2.4f);
+                var centre = Pt(a, 0.5f, 0.5f);
+                Ck.Dot(g, Ck.Ink(p), centre, 2.4f);
 
                 for (int k = 0; k < 6; k++)
                 {
@@ -1820,8 +1820,8 @@ namespace Obvitix.Tools.Rhino
                     float free = i == 0 ? a.Height * 0.16f : a.Height * 0.46f;
                     // The X offset is stretched 1.5 times so the ring is wider than tall, to match
                     // the button's shape.
-                    var on = new PointF(king.X + ux * surf * 1.5f, king.Y + uy * surf);
-                    var off = new PointF(king.X + ux * free * 1.5f, king.Y + uy * free);
+                    var on = new PointF(centre.X + ux * surf * 1.5f, centre.Y + uy * surf);
+                    var off = new PointF(centre.X + ux * free * 1.5f, centre.Y + uy * free);
                     Ck.Box(g, Ck.Faint(p), 1.3f, new RectangleF(on.X - 3, on.Y - 3, 6, 6), true);
                     Ck.Box(g, Ck.Accent, 1.3f, new RectangleF(off.X - 3, off.Y - 3, 6, 6));
                 }
@@ -1879,11 +1879,11 @@ namespace Obvitix.Tools.Rhino
                 if (i > 0)
                     for (int q = 0; q < 2; q++)
                     {
-                        var src = new RectangleF(a.X + q * a.Width / 2 + 2, a.Y + a.Height * 0.18f,
+                        var groupBox = new RectangleF(a.X + q * a.Width / 2 + 2, a.Y + a.Height * 0.18f,
                             a.Width / 2 - 4, a.Height * 0.64f);
                         // The group boxes are drawn with the last flag set in mode 1 and not in
                         // mode 2.
-                        Ck.Box(g, Ck.Ink(p), 1.3f, src, i == 1);
+                        Ck.Box(g, Ck.Ink(p), 1.3f, groupBox, i == 1);
                     }
             });
 
@@ -2082,8 +2082,8 @@ namespace Obvitix.Tools.Rhino
         /// Cells outside the 6x6 grid count as empty, so callers can ask about a neighbour at -1 or
         /// 6 without a range check. Border cells then get their outer edge drawn.
         /// </summary>
-        internal static bool InDisc(int c, int w)
-            => c >= 0 && w >= 0 && c < 6 && w < 6 && VoxelDisc[w, c];
+        internal static bool InDisc(int c, int row)
+            => c >= 0 && row >= 0 && c < 6 && row < 6 && VoxelDisc[row, c];
 
         /// <summary>Pictures drawn in an oblique view of a box.</summary>
         public static class Draft
