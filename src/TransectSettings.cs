@@ -230,8 +230,8 @@ namespace Obvitix.Tools.Rhino
       var boxes = new BoundingBox[bodies.Count];
       for (int i = 0; i < bodies.Count; i++) { boxes[i] = ((GeometryBase)bodies[i]).GetBoundingBox(true); }
 
-      var objs1 = new List<Guid>();
-      bool cncl = false;
+      var added = new List<Guid>();
+      bool cancelled = false;
       // Redraw stays off while curves are added and is turned back on in finally, even on cancel
       // or error.
       doc.Views.RedrawEnabled = false;
@@ -242,9 +242,9 @@ namespace Obvitix.Tools.Rhino
           foreach (var pl in ps)
           {
             pg.Step(1);
-            if (pg.Cancelled) { cncl = true; break; }
+            if (pg.Cancelled) { cancelled = true; break; }
 
-            if (!pg.Await(ct => Cut(bodies, boxes, pl, tol), out var cs)) { cncl = true; break; }
+            if (!pg.Await(ct => Cut(bodies, boxes, pl, tol), out var cs)) { cancelled = true; break; }
 
             foreach (var c in cs)
             {
@@ -252,28 +252,28 @@ namespace Obvitix.Tools.Rhino
               var pl2 = QuickOut.Points(c, doc);
               if (pl2 == null || pl2.Count < 2) { continue; }
               var g = doc.Objects.AddPolyline(pl2);
-              if (g != Guid.Empty) { objs1.Add(g); }
+              if (g != Guid.Empty) { added.Add(g); }
             }
           }
         }
-        if (cncl)
+        if (cancelled)
         {
           //・キャンセルされたら、出した線を消す。
-          doc.Objects.Delete(objs1, true);
-          objs1.Clear();
+          doc.Objects.Delete(added, true);
+          added.Clear();
         }
       }
       finally
       {
         doc.Objects.UnselectAll();
-        doc.Objects.Select(objs1);
+        doc.Objects.Select(added);
         doc.Views.RedrawEnabled = true;
         doc.Views.Redraw();
       }
-      if (cncl) { return Progress.CancelResult("Transect"); }
+      if (cancelled) { return Progress.CancelResult("Transect"); }
 
-      RhinoApp.WriteLine(string.Format(Lang.T("Transect: 断面 {0} か所で線 {1} 本", "Transect: {1} curve(s) at {0} station(s)"), ps.Count, objs1.Count));
-      return objs1.Count > 0 ? Result.Success : Result.Nothing;
+      RhinoApp.WriteLine(string.Format(Lang.T("Transect: 断面 {0} か所で線 {1} 本", "Transect: {1} curve(s) at {0} station(s)"), ps.Count, added.Count));
+      return added.Count > 0 ? Result.Success : Result.Nothing;
     }
 
     /// <summary>レールの長さに沿った位置ごとに、レールに直交する平面を返す。決め方 Step では間隔から数を決め、Count では数を等分する。閉じたレールでは終点の重複を除く。</summary>
@@ -383,8 +383,8 @@ namespace Obvitix.Tools.Rhino
       }
       // The margin is widened past the tolerance, plus a tiny share of the box size, so a body
       // touching the plane is still cut rather than skipped by rounding.
-      double cord = 10 * tol + 1e-9 * bb.Diagonal.Length;
-      return a_min > cord || a_max < -cord;
+      double margin = 10 * tol + 1e-9 * bb.Diagonal.Length;
+      return a_min > margin || a_max < -margin;
     }
   }
 }
