@@ -61,10 +61,10 @@ namespace Obvitix.Tools.Rhino
                         return Make(o, box, d, len, pts, near, c);
 
                     case Extrusion x:
-                        return Of2(o, x.ToBrep(), box, d, near);
+                        return OfBrep(o, x.ToBrep(), box, d, near);
 
                     case Brep b2:
-                        return Of2(o, b2, box, d, near);
+                        return OfBrep(o, b2, box, d, near);
 
                     case Mesh m:
                         var av = AreaMassProperties.Compute(m)?.Area ?? 0;
@@ -74,7 +74,7 @@ namespace Obvitix.Tools.Rhino
                     case SubD s:
                         var sb = s.ToBrep(SubDToBrepOptions.Default);
                         if (sb == null) return null;
-                        return Of2(o, sb, box, d, near);
+                        return OfBrep(o, sb, box, d, near);
 
                     case Point pt:
                         return Make(o, box, d, 0, new[] { pt.Location }, near, pt);
@@ -83,7 +83,7 @@ namespace Obvitix.Tools.Rhino
                 }
             }
 
-            static Shape Of2(RhinoObject o, Brep b, BoundingBox bb, double[] d, double near)
+            static Shape OfBrep(RhinoObject o, Brep b, BoundingBox bb, double[] d, double near)
             {
                 if (b == null) return null;
                 var pts = new System.Collections.Generic.List<Point3d>();
