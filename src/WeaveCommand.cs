@@ -281,9 +281,9 @@ public sealed class WeaveCommand : Command
             // On a closed curve the last crossing is repeated one length before the start and the
             // first one length after the end, so the wave runs on across the seam instead of
             // dropping to zero there.
-            var last = m[0]; var first = m[^1];
-            m.Insert(0, (first.len - L, first.over));
-            m.Add((last.len + L, last.over));
+            var first = m[0]; var last = m[^1];
+            m.Insert(0, (last.len - L, last.over));
+            m.Add((first.len + L, first.over));
         }
         else
         {
