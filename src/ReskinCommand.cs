@@ -49,7 +49,7 @@ namespace Obvitix.Tools.Rhino
                 go.AddOptionToggle("KeepMesh", ref keep);
                 // The Output list is rebuilt on every pass, so its index must be read again each
                 // time and compared with the picked option.
-                int dialog = go.AddOptionList("Output", ReskinSettings.Outputs, set.Output);
+                int iOutput = go.AddOptionList("Output", ReskinSettings.Outputs, set.Output);
                 SettingsOption.Add(go);
 
                 // At least one object is required; 0 as the maximum allows any number.
@@ -67,7 +67,7 @@ namespace Obvitix.Tools.Rhino
                 }
                 if (rc != GetResult.Option) break;
 
-                if (go.OptionIndex() == dialog) set.Output = go.Option().CurrentListOptionIndex;
+                if (go.OptionIndex() == iOutput) set.Output = go.Option().CurrentListOptionIndex;
                 Take(set, quads, adaptive, hard, keep);
                 Picks.Option(go);
             }
