@@ -154,7 +154,7 @@ namespace Obvitix.Tools.Rhino
                 OptionDouble min = new OptionDouble(set.MinDistance, 0, 1e12);
                 OptionDouble rot = new OptionDouble(set.RotationRange, 0, 360);
                 OptionDouble sca = new OptionDouble(set.ScaleVariation, 0, 0.95);
-                OptionDouble adj = new OptionDouble(set.Bias, 0, 1);
+                OptionDouble bias = new OptionDouble(set.Bias, 0, 1);
 
                 go.ClearCommandOptions();
                 go.AddOptionToggle("Copy", ref copy);
@@ -163,7 +163,7 @@ namespace Obvitix.Tools.Rhino
                 go.AddOptionDouble("Rotation", ref rot, Lang.T("回転の範囲 (度)", "Rotation range in degrees"));
                 go.AddOptionDouble("ScaleVariation", ref sca);
                 int di = go.AddOptionList("Distribution", SprinkleSettings.Distributions, set.Distribution);
-                go.AddOptionDouble("Bias", ref adj, Lang.T("Bias (Cluster: 0 = 一様、1 = 集中)", "Bias (Cluster: 0 = uniform, 1 = clustered)"));
+                go.AddOptionDouble("Bias", ref bias, Lang.T("Bias (Cluster: 0 = 一様、1 = 集中)", "Bias (Cluster: 0 = uniform, 1 = clustered)"));
                 no.Add(go);
                 int opt = go.AddOption("Draw");
                 SettingsOption.Add(go);
@@ -177,7 +177,7 @@ namespace Obvitix.Tools.Rhino
                 set.MinDistance = min.CurrentValue;
                 set.RotationRange = rot.CurrentValue;
                 set.ScaleVariation = sca.CurrentValue;
-                set.Bias = adj.CurrentValue;
+                set.Bias = bias.CurrentValue;
                 // The list index only means something when the Distribution option itself was
                 // picked.
                 if (res == GetResult.Option && go.OptionIndex() == di)
@@ -252,7 +252,7 @@ namespace Obvitix.Tools.Rhino
                 return Result.Nothing;
             }
             double area0 = regions.Sum(g => g.Area);
-            double ump = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
+            double unitsPerMeter = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
             // Duplicated geometry lets the preview transform copies without touching document
             // objects.
             var geo = units.ToDictionary(u => u, u => u.Objects.Select(o => o.Geometry?.Duplicate()).Where(g => g != null).ToArray());
@@ -285,7 +285,7 @@ namespace Obvitix.Tools.Rhino
                 return new LiveJob(ct =>
                 {
                     NoiseSpec spec = s.Noise.Copy();
-                    spec.Scale = spec.ScaleFor(ump);
+                    spec.Scale = spec.ScaleFor(unitsPerMeter);
                     int want = s.Copy ? (int)s.Count : units.Count;
                     // This is the same auto spacing rule as the commit. Clamping to the model
                     // tolerance also catches a NaN or zero result.
@@ -300,18 +300,18 @@ namespace Obvitix.Tools.Rhino
                     try { pts = Sample(regions, s, want, spec, minDist, rng, null); }
                     catch (ArgumentException) { return null; }
 
-                    var prev = units.ToList();
+                    var shuffled = units.ToList();
                     // Fisher–Yates shuffle of the units, used in move mode to pair each unit with
                     // a point.
-                    for (int i = prev.Count - 1; i > 0; i--) { int j = rng.Below(i + 1); var t = prev[i]; prev[i] = prev[j]; prev[j] = t; }
+                    for (int i = shuffled.Count - 1; i > 0; i--) { int j = rng.Below(i + 1); var t = shuffled[i]; shuffled[i] = shuffled[j]; shuffled[j] = t; }
                     var outg = new List<GeometryBase>();
                     // Output is capped at 20000 geometries, so a large Count can't stall the
                     // preview.
                     for (int i = 0; i < pts.Count && outg.Count < 20000 && !ct.IsCancellationRequested; i++)
                     {
-                        // In move mode want equals the unit count, so prev[i] is in range. With a
+                        // In move mode want equals the unit count, so shuffled[i] is in range. With a
                         // single unit no Below draw is made, which matches the commit.
-                        ShuffleCommand.Unit u = s.Copy ? units[units.Count == 1 ? 0 : rng.Below(units.Count)] : prev[i];
+                        ShuffleCommand.Unit u = s.Copy ? units[units.Count == 1 ? 0 : rng.Below(units.Count)] : shuffled[i];
                         // For example, a range of 90 gives angles from -45 up to 45 degrees. A
                         // variation of 0.5 gives factors about 0.5 to 1.5.
                         double ang = (rng.Uniform() - 0.5) * s.RotationRange, scl = 1 + rng.Signed() * s.ScaleVariation;
@@ -332,7 +332,7 @@ namespace Obvitix.Tools.Rhino
             set.Save();
 
             NoiseSpec spec2 = set.Noise.Copy();
-            spec2.Scale = spec2.ScaleFor(ump);
+            spec2.Scale = spec2.ScaleFor(unitsPerMeter);
             double area = regions.Sum(g => g.Area);
             int want2 = set.Copy ? (int)set.Count : units.Count;
             double minDist2 = set.MinDistance > 0 ? set.MinDistance : 0.5 * Math.Sqrt(area / want2);
@@ -357,8 +357,8 @@ namespace Obvitix.Tools.Rhino
                 return Result.Nothing;
             }
 
-            var prev2 = units.ToList();
-            for (int i = prev2.Count - 1; i > 0; i--) { int j = rng2.Below(i + 1); (prev2[i], prev2[j]) = (prev2[j], prev2[i]); }
+            var shuffled2 = units.ToList();
+            for (int i = shuffled2.Count - 1; i > 0; i--) { int j = rng2.Below(i + 1); (shuffled2[i], shuffled2[j]) = (shuffled2[j], shuffled2[i]); }
 
             List<Guid> made = new List<Guid>();
             List<int> copyGroups = new List<int>();
@@ -369,12 +369,12 @@ namespace Obvitix.Tools.Rhino
             doc.Views.RedrawEnabled = false;
             try
             {
-                using (Progress built = Progress.Start("Sprinkle", points.Count, set.Copy))
+                using (Progress prog = Progress.Start("Sprinkle", points.Count, set.Copy))
                 {
                     for (int i = 0; i < points.Count; i++)
                     {
-                        built.Step(1);
-                        if (built.Cancelled)
+                        prog.Step(1);
+                        if (prog.Cancelled)
                         {
                             cancelled = true;
                             // On cancel, the objects made so far and their groups are removed,
@@ -385,7 +385,7 @@ namespace Obvitix.Tools.Rhino
                             break;
                         }
                         Point3d p = points[i];
-                        ShuffleCommand.Unit u = set.Copy ? units[units.Count == 1 ? 0 : rng2.Below(units.Count)] : prev2[i];
+                        ShuffleCommand.Unit u = set.Copy ? units[units.Count == 1 ? 0 : rng2.Below(units.Count)] : shuffled2[i];
                         double ang = (rng2.Uniform() - 0.5) * set.RotationRange;
                         double scl = 1 + rng2.Signed() * set.ScaleVariation;
                         Point3d pi = pivots[u];
