@@ -52,7 +52,7 @@ public sealed class VeilCommand : Command
             go.AddOptionDouble("Stiffness", ref st, Lang.T(
                 "硬さ (1 = Patch 既定、大きいほど硬い)", "Stiffness (1 = Patch default, higher is stiffer)"));
             go.AddOptionToggle("Holes", ref keep);
-            int num = go.AddOptionList("Output", VeilSettings.OutputNames,
+            int iOutput = go.AddOptionList("Output", VeilSettings.OutputNames,
                 System.Math.Max(0, System.Array.IndexOf(VeilSettings.Outputs, s.Output)));
             go.AddOptionToggle("Originals", ref del);
             go.AddOptionToggle("Mark", ref mark);
@@ -69,7 +69,7 @@ public sealed class VeilCommand : Command
             s.Mark = mark.CurrentValue;
             // Only the output list changes the output. A toggle pick would otherwise read a list
             // index it does not have.
-            if (go.Option().Index == num)
+            if (go.Option().Index == iOutput)
                 s.Output = VeilSettings.Outputs[go.Option().CurrentListOptionIndex];
             s.Clamp();
             s.Save();
