@@ -93,10 +93,10 @@ namespace Obvitix.Tools.Rhino
             {
                 // Rebuilt each pass so the option shows the step just saved rather than a stale
                 // value.
-                OptionDouble std = new OptionDouble(s.Step, 0, 1e9);
+                OptionDouble stepOpt = new OptionDouble(s.Step, 0, 1e9);
                 go.SetCommandPrompt(string.Format(Lang.T("丸めるオブジェクトを選択 (刻み {0})", "Objects to round (step {0})"), Show(s.Used(doc), doc)));
                 go.ClearCommandOptions();
-                go.AddOptionDouble("Step", ref std, Lang.T("刻み (0 = 自動: スナップ間隔)", "Step (0 = Auto: snap spacing)"));
+                go.AddOptionDouble("Step", ref stepOpt, Lang.T("刻み (0 = 自動: スナップ間隔)", "Step (0 = Auto: snap spacing)"));
                 go.AddOptionToggle("Z", ref zOpt);
                 SettingsOption.Add(go);
                 pr = go.GetMultiple(1, 0);
@@ -105,7 +105,7 @@ namespace Obvitix.Tools.Rhino
                 if (pr == GetResult.Option && SettingsOption.Picked(go, EnglishName, mode)) { zOpt.CurrentValue = s.Z; Picks.Option(go); continue; }
                 if (pr != GetResult.Option) { break; }
                 // A negative entry is stored as 0, which means auto.
-                s.Step = Math.Max(0, std.CurrentValue);
+                s.Step = Math.Max(0, stepOpt.CurrentValue);
                 s.Z = zOpt.CurrentValue;
                 s.Save();
                 Picks.Option(go);
