@@ -351,11 +351,11 @@ namespace Obvitix.Tools.Rhino
           return false;
         }
 
-        var ck = edges[k];
+        var edge = edges[k];
 
         // three points along the edge must each lie near another naked edge
         foreach (double t in Quarters) {
-          var pt = ck.PointAtNormalizedLength(t);
+          var pt = edge.PointAtNormalizedLength(t);
           bool near = false;
           for (int j = 0; j < edges.Length && !near; j++) {
             if (j == k || !boxes[j].Contains(pt)) {
