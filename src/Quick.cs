@@ -273,7 +273,7 @@ namespace Obvitix.Tools.Rhino
             t.Rows.Add(new TableRow(Caption(T("桁数", "Digits")), digits));
             t.Rows.Add(new TableRow(null, Note(T("0 は桁をそろえない、3 なら 001", "0 = no padding, 3 gives 001"))));
             t.Rows.Add(new TableRow(Caption(T("頭につける文字", "Prefix")), prefix));
-            t.Rows.Add(new TableRow(null, (Control)Check(dots, T("番号のドットも置く (○Number)", "also place number dots (○Number)"))));
+            t.Rows.Add(new TableRow(null, Check(dots, T("番号のドットも置く (○Number)", "also place number dots (○Number)"))));
             return t;
         }
 

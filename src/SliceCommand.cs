@@ -95,7 +95,7 @@ namespace Obvitix.Tools.Rhino
 
                 // The workers read copies, not the document's geometry, so no document object is
                 // touched off the main thread.
-                GeometryBase[] geos = candidates.Select(o => (GeometryBase)o.Geometry.Duplicate()).ToArray();
+                GeometryBase[] geos = candidates.Select(o => o.Geometry.Duplicate()).ToArray();
                 double?[] tops = new double?[geos.Length];
 
                 // Pure reads, each worker with its own copies, in parallel.

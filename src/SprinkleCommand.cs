@@ -286,7 +286,7 @@ namespace Obvitix.Tools.Rhino
                 {
                     NoiseSpec spec = s.Noise.Copy();
                     spec.Scale = spec.ScaleFor(unitsPerMeter);
-                    int want = s.Copy ? (int)s.Count : units.Count;
+                    int want = s.Copy ? s.Count : units.Count;
                     // This is the same auto spacing rule as the commit. Clamping to the model
                     // tolerance also catches a NaN or zero result.
                     double minDist = s.MinDistance > 0 ? s.MinDistance : 0.5 * Math.Sqrt(area0 / want);
@@ -334,7 +334,7 @@ namespace Obvitix.Tools.Rhino
             NoiseSpec spec2 = set.Noise.Copy();
             spec2.Scale = spec2.ScaleFor(unitsPerMeter);
             double area = regions.Sum(g => g.Area);
-            int want2 = set.Copy ? (int)set.Count : units.Count;
+            int want2 = set.Copy ? set.Count : units.Count;
             double minDist2 = set.MinDistance > 0 ? set.MinDistance : 0.5 * Math.Sqrt(area / want2);
             if (!(minDist2 > tol)) minDist2 = tol;
             // Seeded exactly as in the preview job, so the placement committed is the one shown.
