@@ -131,7 +131,7 @@ public sealed class RankCommand : Command
 
             // Only dots pointing at an object ranked this time are replaced; dots for objects left
             // out of this pick stay on the layer.
-            var shelf = new HashSet<Guid>(ranked.Select(m => m.Obj.Id));
+            var rankedIds = new HashSet<Guid>(ranked.Select(m => m.Obj.Id));
 
             var old = new List<Guid>();
             int oldLayer = doc.Layers.FindByFullPath(LayerName, -1);
@@ -141,7 +141,7 @@ public sealed class RankCommand : Command
                     // A dot whose OfKey is missing or not a Guid is never treated as old and is
                     // left alone.
                     if (Guid.TryParse(o.Attributes.GetUserString(OfKey) ?? "", out var of)
-                        && shelf.Contains(of))
+                        && rankedIds.Contains(of))
                         old.Add(o.Id);
                 }
 
