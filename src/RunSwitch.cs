@@ -61,8 +61,8 @@ namespace Obvitix.Tools.Rhino
                 var doc = view?.Document;
                 if (doc == null) return;
 
-                RhinoObject whole;
-                string cmd = Under(doc, view, e.ViewportPoint, out whole);
+                RhinoObject hit;
+                string cmd = Under(doc, view, e.ViewportPoint, out hit);
                 if (string.IsNullOrEmpty(cmd) || !Command.IsValidCommandName(cmd)) return;
                 if (Command.LookupCommandId(cmd, true) == Guid.Empty) return;
 
@@ -71,7 +71,7 @@ namespace Obvitix.Tools.Rhino
                 // Cancelling here also keeps Rhino from starting a selection or window drag from
                 // this press.
                 e.Cancel = true;                         // No command may start on press
-                Press.Show(view, whole);
+                Press.Show(view, hit);
             }
             catch (Exception x) { RhinoApp.WriteLine($"{nameof(RunSwitch)}: {x.Message}"); }
         }
@@ -273,11 +273,11 @@ namespace Obvitix.Tools.Rhino
                 // drawn as it is.
                 if (!box.IsValid) return;
 
-                var size = box.Center;
+                var centre = box.Center;
                 // Scale about the centre is applied first and the drop second. Example: a box 10
                 // high with its centre at the origin sinks 4.5 and shrinks to 96 %.
                 one.push = Transform.Translation(0, 0, -Sink * (box.Max.Z - box.Min.Z))
-                         * Transform.Scale(size, Shrink);
+                         * Transform.Scale(centre, Shrink);
 
                 // Every pushable mesh in the button, with its material.
                 one.pressed.Clear();
