@@ -176,7 +176,7 @@ namespace Obvitix.Tools.Rhino
                     // Made is counted up across all objects, so this snapshot tells whether this
                     // object added anything: a box, any edge, or its dot. If nothing was added it
                     // is counted as skipped.
-                    int result = made;
+                    int madeBefore = made;
                     // A box whose smallest side is within the model tolerance has no volume, so it
                     // is drawn as a single rectangle, whatever Output is set to.
                     if (MinBox.Sides(bb)[2] <= tol)
@@ -200,7 +200,7 @@ namespace Obvitix.Tools.Rhino
                         string label = F(sides[0], prec) + " x " + F(sides[1], prec) + " x " + F(sides[2], prec);
                         if (doc.Objects.AddTextDot(new TextDot(label, center), attr) != System.Guid.Empty) made++;
                     }
-                    if (made > result) done++;
+                    if (made > madeBefore) done++;
                     else skipped++;
                 }
             }
