@@ -174,7 +174,7 @@ namespace Obvitix.Tools.Rhino
         // Each extra draw offsets the salt by a multiple of 0x9E3779B97F4A7C15 with ulong
         // wrap-around, so draw d never shares the first draw's stream. Keep this formula in step
         // with the apply path below, or the preview and the result will differ.
-        draws[d] = RandomCore.Draw(at, min, max, dist, s, Salt + 0x9E3779B97F4A7C15ul * (ulong)d);
+        draws[d] = RandomCore.Draw(at, min, max, dist, s, Salt + Noise.Gold * (ulong)d);
       }
       var by = new Dictionary<System.Guid, Transform>();
       for (int i = 0; i < units.Count; i++)
@@ -276,7 +276,7 @@ namespace Obvitix.Tools.Rhino
         // This must match Transforms exactly (seed + 7919*d and the same salt step); the preview
         // shows what this loop produces, so any change made to one path must be made to the other.
         if (d > 0) { s = noise.Copy(); s.Seed = noise.Seed + 7919 * d; }
-        drawn[d] = RandomCore.Draw(at, S.Min, S.Max, S.Distribution, s, Salt + 0x9E3779B97F4A7C15ul * (ulong)d);
+        drawn[d] = RandomCore.Draw(at, S.Min, S.Max, S.Distribution, s, Salt + Noise.Gold * (ulong)d);
       }
       var by2 = new Dictionary<System.Guid, Transform>();
       for (int i = 0; i < units.Count; i++)
