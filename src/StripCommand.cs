@@ -138,20 +138,20 @@ namespace Obvitix.Tools.Rhino
             // Output 1 is Curves. That mode creates no pieces here and never deletes the source.
             if (set.Output != 1)
             {
-                long pieces = 0;
+                long faceCount = 0;
                 foreach (Brep? br in breps)
-                    if (br != null) pieces += br.Faces.Count;
+                    if (br != null) faceCount += br.Faces.Count;
                 // The weight is faces times U times V. For example, 10 faces at 100 x 100 gives
                 // 100000 patches, which passes. At 200 x 100 it gives 200000, which is still
                 // allowed because the test is strictly greater. The counts are widened to long so
                 // the product cannot overflow int.
-                long total = pieces * set.U * set.V;
+                long total = faceCount * set.U * set.V;
                 if (total > 200000)
                     return Progress.TooHeavy("Strip", total, 200000);
                 cuts = new List<Brep>?[srcs.Count];
                 bool cancelled;
                 // Progress counts faces, not patches, and each face takes one step.
-                using (var pg = Progress.Start("Strip", (int)pieces, true))
+                using (var pg = Progress.Start("Strip", (int)faceCount, true))
                 {
                     for (int i = 0; i < srcs.Count && !pg.Cancelled; i++)
                     {
