@@ -29,7 +29,7 @@ namespace Obvitix.Tools.Rhino
             int laid = 0;
             bool first = true;
 
-            GetObject pick = null;
+            GetObject kept = null;
             // Each pass asks for faces again until Enter, an option-less cancel, or a non-object
             // result.
             while (true)
@@ -37,55 +37,55 @@ namespace Obvitix.Tools.Rhino
                 OptionToggle copy = new OptionToggle(set.Copy, "No", "Yes");
                 // A GetObject kept from an option click is reused, so the picks made so far
                 // survive the option change.
-                GetObject keep = pick;
+                GetObject go = kept;
                 // Multi-pick runs on the first pass and when resuming after an option; later
                 // passes take one face at a time.
-                bool carry = first || keep != null;
-                pick = null;
+                bool carry = first || go != null;
+                kept = null;
 
-                if (keep == null)
+                if (go == null)
                 {
-                    keep = new GetObject();
-                    keep.GeometryFilter = ObjectType.Surface | ObjectType.PolysrfFilter;
-                    keep.SubObjectSelect = true;
+                    go = new GetObject();
+                    go.GeometryFilter = ObjectType.Surface | ObjectType.PolysrfFilter;
+                    go.SubObjectSelect = true;
                     // Preselected objects are accepted only on the first pass.
-                    keep.EnablePreSelect(first, true);
-                    keep.DeselectAllBeforePostSelect = true;
-                    keep.AcceptNothing(true);
+                    go.EnablePreSelect(first, true);
+                    go.DeselectAllBeforePostSelect = true;
+                    go.AcceptNothing(true);
                     if (carry)
-                        Picks.Keep(keep);
+                        Picks.Keep(go);
                 }
                 else
-                    keep.ClearCommandOptions();
+                    go.ClearCommandOptions();
 
-                keep.SetCommandPrompt(laid == 0 ? Lang.T("下にする面", "Face to lay down")
+                go.SetCommandPrompt(laid == 0 ? Lang.T("下にする面", "Face to lay down")
                                                 : Lang.T("次に下にする面 (Enter で終了)", "Next face to lay down (Enter to finish)"));
-                keep.AddOptionToggle("Copy", ref copy);
+                go.AddOptionToggle("Copy", ref copy);
 
-                int ground = keep.AddOptionList("Ground", ToppleSettings.Grounds, set.Ground);
+                int ground = go.AddOptionList("Ground", ToppleSettings.Grounds, set.Ground);
 
-                SettingsOption.Add(keep);
+                SettingsOption.Add(go);
 
                 // GetMultiple(1, 0) asks for at least one object with no upper limit.
-                GetResult res = carry ? keep.GetMultiple(1, 0) : keep.Get();
+                GetResult res = carry ? go.GetMultiple(1, 0) : go.Get();
                 first = false;
                 if (res == GetResult.Option)
                 {
-                    if (keep.OptionIndex() == ground)
-                        set.Ground = keep.Option().CurrentListOptionIndex;
+                    if (go.OptionIndex() == ground)
+                        set.Ground = go.Option().CurrentListOptionIndex;
                     set.Copy = copy.CurrentValue;
                     set.Clean();
                     set.Save();
-                    SettingsOption.Picked(keep, EnglishName, mode);
+                    SettingsOption.Picked(go, EnglishName, mode);
                     if (carry)
                     {
-                        Picks.Option(keep);
-                        pick = keep;
+                        Picks.Option(go);
+                        kept = go;
                     }
                     continue;
                 }
                 if (carry)
-                    Picks.Release(keep);
+                    Picks.Release(go);
                 if (res == GetResult.Nothing)
                     break;
                 if (res != GetResult.Object)
@@ -93,9 +93,9 @@ namespace Obvitix.Tools.Rhino
 
                 set.Copy = copy.CurrentValue;
                 set.Save();
-                for (int i = 0; i < keep.ObjectCount; i++)
+                for (int i = 0; i < go.ObjectCount; i++)
                 {
-                    if (Lay(doc, keep.Object(i), set) != Guid.Empty)
+                    if (Lay(doc, go.Object(i), set) != Guid.Empty)
                         laid++;
                 }
                 doc.Objects.UnselectAll();
