@@ -37,7 +37,7 @@ public sealed class TraceCommand : Command
         {
             var detail = new OptionInteger(set.Detail, 16, 2000);
             var levels = new OptionInteger(set.Levels, 1, 8);
-            var level = new OptionInteger(set.Threshold, 1, 99);
+            var threshold = new OptionInteger(set.Threshold, 1, 99);
             var simplify = new OptionDouble(set.Simplify, 0, 10);
             var width = new OptionDouble(set.Width, 1e-6, 1e9);
 
@@ -45,7 +45,7 @@ public sealed class TraceCommand : Command
             pick.SetCommandPrompt(Lang.T("なぞる画像 (ピクチャ) を選択 (Enter = ファイルから)", "Picture to trace (Enter = from a file)"));
             pick.AddOptionInteger("Detail", ref detail, Lang.T("長辺の画素数", "Pixels on the long side"));
             pick.AddOptionInteger("Levels", ref levels, Lang.T("段階 (1 = しきい値で 1 本)", "Levels (1 = one outline at Threshold)"));
-            pick.AddOptionInteger("Threshold", ref level, Lang.T("しきい値 % (これより暗いと内側)", "Threshold % (darker is inside)"));
+            pick.AddOptionInteger("Threshold", ref threshold, Lang.T("しきい値 % (これより暗いと内側)", "Threshold % (darker is inside)"));
             pick.AddOptionDouble("Simplify", ref simplify, Lang.T("間引き (画素)", "Simplify (pixels)"));
             pick.AddOptionDouble("Width", ref width, Lang.T("ファイルの画像の幅", "Width of an image from a file"));
             SettingsOption.Add(pick);
@@ -53,7 +53,7 @@ public sealed class TraceCommand : Command
             gr = pick.Get();
             set.Detail = detail.CurrentValue;
             set.Levels = levels.CurrentValue;
-            set.Threshold = level.CurrentValue;
+            set.Threshold = threshold.CurrentValue;
             set.Simplify = simplify.CurrentValue;
             set.Width = width.CurrentValue;
             // Values are tidied before they are saved, so the stored settings always pass Clean.
