@@ -243,21 +243,21 @@ public sealed class TraceCommand : Command
                 int f = (In(x, y) ? 8 : 0) | (In(x + 1, y) ? 4 : 0) | (In(x + 1, y + 1) ? 2 : 0) | (In(x, y + 1) ? 1 : 0);
                 // A cell with all four corners inside or all four outside has no boundary.
                 if (f == 0 || f == 15) continue;
-                long b = Hz(x, y), r = Vt(x + 1, y), f2 = Hz(x, y + 1), l = Vt(x, y);
+                long b = Hz(x, y), r = Vt(x + 1, y), t = Hz(x, y + 1), l = Vt(x, y);
                 // Cases 5 and 10 have two opposite corners inside, so the boundary is ambiguous.
                 // The mean of the four corners decides whether the centre is inside, which picks
                 // whether the two inside corners are joined or kept apart.
                 bool c = (G(x, y) + G(x + 1, y) + G(x + 1, y + 1) + G(x, y + 1)) / 4 < cut;
                 switch (f)
                 {
-                    case 1: case 14: segs.Add((l, f2)); break;
-                    case 2: case 13: segs.Add((f2, r)); break;
+                    case 1: case 14: segs.Add((l, t)); break;
+                    case 2: case 13: segs.Add((t, r)); break;
                     case 3: case 12: segs.Add((l, r)); break;
                     case 4: case 11: segs.Add((b, r)); break;
-                    case 6: case 9: segs.Add((b, f2)); break;
+                    case 6: case 9: segs.Add((b, t)); break;
                     case 7: case 8: segs.Add((b, l)); break;
-                    case 5: if (c) { segs.Add((b, l)); segs.Add((f2, r)); } else { segs.Add((b, r)); segs.Add((l, f2)); } break;
-                    case 10: if (c) { segs.Add((b, r)); segs.Add((l, f2)); } else { segs.Add((b, l)); segs.Add((f2, r)); } break;
+                    case 5: if (c) { segs.Add((b, l)); segs.Add((t, r)); } else { segs.Add((b, r)); segs.Add((l, t)); } break;
+                    case 10: if (c) { segs.Add((b, r)); segs.Add((l, t)); } else { segs.Add((b, l)); segs.Add((t, r)); } break;
                 }
             }
 
