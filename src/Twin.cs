@@ -313,11 +313,11 @@ namespace Obvitix.Tools.Rhino
 
             var made = 0;
             var swapped = 0;
-            using (var step = Progress.Start("Twin", sets.Count, false))
+            using (var bar = Progress.Start("Twin", sets.Count, false))
             {
             foreach (var set in sets)
             {
-                step.Step();
+                bar.Step();
                 // set[0] is the reference and carries Transform.Identity.
                 var proto = set[0].shape;
                 var bb = proto.Box;
