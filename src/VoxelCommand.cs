@@ -132,11 +132,11 @@ public sealed class VoxelCommand : Command
         var done = new List<(RhinoObject src, List<Cell> cells, Mesh? mesh)>();
         bool cancelled = false;
         using (var prog = Progress.Start("Voxel", objs.Count))
-        foreach (var oref in objs)
+        foreach (var obj in objs)
         {
             prog.Step();
             if (prog.Cancelled) { cancelled = true; break; }
-            var src = ClosedMesh(oref.Geometry);
+            var src = ClosedMesh(obj.Geometry);
             if (src == null) { skipped++; continue; }
             if (size <= 0)
             {
@@ -162,7 +162,7 @@ public sealed class VoxelCommand : Command
             // The shell is built in the first pass, under the progress handle, so cancelling
             // leaves the document untouched; Boxes need only the cells.
             if (set.Output == 0 && !prog.Await(ct => Shell(cellsOfSrc, size), out shell)) { cancelled = true; break; }
-            done.Add((oref, cellsOfSrc, shell));
+            done.Add((obj, cellsOfSrc, shell));
         }
         if (cancelled) return Progress.CancelResult("Voxel");
 
