@@ -9,9 +9,9 @@ namespace Obvitix.Tools.Rhino {
       body = Pick(new[] { "Yes", "No" }, null, 0);
       // Presets and limits match the command's option ranges: eye 500–3000 mm, lens 12–200 mm,
       // speed 0.2–20 m/s.
-      eye = Number(new[] { 1100d, 1500, 1600, 1750 }, null, 500, 3000, true, 70);
-      lens = Number(new[] { 18d, 24, 35, 50, 85 }, null, 12, 200, true, 70);
-      speed = Number(new[] { 1d, 1.4, 3, 10 }, null, 0.2, 20, false, 70);
+      eye = Number(new[] { 1100d, 1500, 1600, 1750 }, null, WalkSettings.MinEye, WalkSettings.MaxEye, true, 70);
+      lens = Number(new[] { 18d, 24, 35, 50, 85 }, null, WalkSettings.MinLens, WalkSettings.MaxLens, true, 70);
+      speed = Number(new[] { 1d, 1.4, 3, 10 }, null, WalkSettings.MinSpeed, WalkSettings.MaxSpeed, false, 70);
       var l = Body();
       l.Rows.Add(new Eto.Forms.TableRow(Caption(T("モード", "Mode")), mode));
       l.Rows.Add(new Eto.Forms.TableRow(null, Note(T("歩くは地面から目の高さを保つ (目の高さの 4 割までの段は上る、壁と選んだ地面の端で止まる)。飛ぶは見ている方へ自由に動く。F キーで切り替え",

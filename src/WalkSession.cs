@@ -163,11 +163,11 @@ namespace Obvitix.Tools.Rhino {
         var modeOpt = gp.AddOptionList("Mode", (System.Collections.Generic.IEnumerable<string>)WalkSettings.Modes, set.Mode);
         var bodyOpt = new OptionToggle(set.Body, "No", "Yes");
         gp.AddOptionToggle("Body", ref bodyOpt);
-        var eyeOpt = new OptionDouble(Math.Round(set.EyeHeight), 500, 3000);
+        var eyeOpt = new OptionDouble(Math.Round(set.EyeHeight), WalkSettings.MinEye, WalkSettings.MaxEye);
         gp.AddOptionDouble("EyeHeight", ref eyeOpt, Kit.Lang.T("目の高さ (mm)", "Eye height (mm)"));
-        var lensOpt = new OptionDouble(Math.Round(set.Lens, 1), 12, 200);
+        var lensOpt = new OptionDouble(Math.Round(set.Lens, 1), WalkSettings.MinLens, WalkSettings.MaxLens);
         gp.AddOptionDouble("Lens", ref lensOpt, Kit.Lang.T("レンズ (mm)", "Lens (mm)"));
-        var speedOpt = new OptionDouble(Math.Round(set.Speed, 2), 0.2, 20);
+        var speedOpt = new OptionDouble(Math.Round(set.Speed, 2), WalkSettings.MinSpeed, WalkSettings.MaxSpeed);
         gp.AddOptionDouble("Speed", ref speedOpt, Kit.Lang.T("速さ (m/s)", "Speed (m/s)"));
         var viewOpt = gp.AddOption("SaveView");
         current = gp;
