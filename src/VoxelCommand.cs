@@ -152,9 +152,9 @@ public sealed class VoxelCommand : Command
             double est = cols * (Math.Ceiling(box.Max.Z / size) - Math.Floor(box.Min.Z / size));
             // Only refuse when the column count passes the Cells limit check; above 4e6 columns
             // Cells returns null and the object is skipped instead of stopping the whole run.
-            if (cols <= 4e6 && est > 5e7)
+            if (cols <= VoxelSettings.MaxColumns && est > VoxelSettings.MaxLattice)
                 return Progress.TooHeavy("Voxel", (long)Math.Min(est, (double)long.MaxValue),
-                    50_000_000, Lang.T("Size を大きくしてください", "Use a larger Size."));
+                    VoxelSettings.MaxLattice, Lang.T("Size を大きくしてください", "Use a larger Size."));
             var cellsOfSrc = Cells(src, size, out int ci, out int cj, out int ck, prog);
             if (prog.Cancelled) { cancelled = true; break; }
             if (cellsOfSrc == null || cellsOfSrc.Count == 0) { skipped++; continue; }
@@ -186,10 +186,10 @@ public sealed class VoxelCommand : Command
             {
                 // Each cube becomes its own Brep object, so large counts are refused per object
                 // rather than flooding the document.
-                if (cellsOfSrc.Count > 20000)
+                if (cellsOfSrc.Count > VoxelSettings.MaxBoxes)
                 {
                     RhinoApp.WriteLine(string.Format(Lang.T("Voxel: キューブ {0} 個は Boxes には多すぎる (上限 {1})。Mesh にするか Size を大きく",
-                                                            "Voxel: {0} cubes are too many for Boxes (limit {1}); use Mesh or a larger Size"), cellsOfSrc.Count, 20000));
+                                                            "Voxel: {0} cubes are too many for Boxes (limit {1}); use Mesh or a larger Size"), cellsOfSrc.Count, VoxelSettings.MaxBoxes));
                     skipped++;
                     continue;
                 }
@@ -261,7 +261,7 @@ public sealed class VoxelCommand : Command
         k0 = (int)Math.Floor(bb.Min.Z / s);
         int i1 = (int)Math.Ceiling(bb.Max.X / s), j1 = (int)Math.Ceiling(bb.Max.Y / s);
         // Caps the XY column count at four million; past that the caller treats null as skipped.
-        if ((long)(i1 - i0) * (j1 - j0) > 4_000_000) return null;
+        if ((long)(i1 - i0) * (j1 - j0) > VoxelSettings.MaxColumns) return null;
         var result = new List<Cell>();
         // The ray starts and ends one cell beyond the box so end points never sit on the surface.
         double z0 = bb.Min.Z - s, z1 = bb.Max.Z + s;
