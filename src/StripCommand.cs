@@ -48,8 +48,8 @@ namespace Obvitix.Tools.Rhino
             {
                 // The option objects are rebuilt on each pass so their current values follow set
                 // after Clean, which may have adjusted them.
-                OptionInteger u = new OptionInteger(set.U, 1, 1000);
-                OptionInteger v = new OptionInteger(set.V, 1, 1000);
+                OptionInteger u = new OptionInteger(set.U, 1, StripSettings.MaxCount);
+                OptionInteger v = new OptionInteger(set.V, 1, StripSettings.MaxCount);
                 go.ClearCommandOptions();
                 go.AddOptionInteger("U", ref u, Lang.T("U 方向の数", "Parts in U"));
                 go.AddOptionInteger("V", ref v, Lang.T("V 方向の数", "Parts in V"));
@@ -146,8 +146,8 @@ namespace Obvitix.Tools.Rhino
                 // allowed because the test is strictly greater. The counts are widened to long so
                 // the product cannot overflow int.
                 long total = faceCount * set.U * set.V;
-                if (total > 200000)
-                    return Progress.TooHeavy("Strip", total, 200000);
+                if (total > StripSettings.MaxPieces)
+                    return Progress.TooHeavy("Strip", total, StripSettings.MaxPieces);
                 cuts = new List<Brep>?[srcs.Count];
                 bool cancelled;
                 // Progress counts faces, not patches, and each face takes one step.
@@ -347,8 +347,8 @@ namespace Obvitix.Tools.Rhino
         protected override Control Create()
         {
             // The range 1..1000 matches the command-line option. The live sliders stop at 100.
-            u = Number(new double[] { 1, 2, 4, 8 }, null, 1, 1000, true, 70);
-            v = Number(new double[] { 1, 2, 4, 8 }, null, 1, 1000, true, 70);
+            u = Number(new double[] { 1, 2, 4, 8 }, null, 1, StripSettings.MaxCount, true, 70);
+            v = Number(new double[] { 1, 2, 4, 8 }, null, 1, StripSettings.MaxCount, true, 70);
             output = Pick(new string[] { "Pieces", "Curves" }, null, 0, null);
             output.Pictures(Thumbs.StripOutput, 0); // pieces / cut curves
 
