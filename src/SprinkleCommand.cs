@@ -150,10 +150,10 @@ namespace Obvitix.Tools.Rhino
                 // The options are rebuilt on each pass so they show the values saved last time
                 // round.
                 OptionToggle copy = new OptionToggle(set.Copy, "No", "Yes");
-                OptionInteger cnt = new OptionInteger(set.Count, 1, 100000);
+                OptionInteger cnt = new OptionInteger(set.Count, 1, SprinkleSettings.MaxCount);
                 OptionDouble min = new OptionDouble(set.MinDistance, 0, 1e12);
                 OptionDouble rot = new OptionDouble(set.RotationRange, 0, 360);
-                OptionDouble sca = new OptionDouble(set.ScaleVariation, 0, 0.95);
+                OptionDouble sca = new OptionDouble(set.ScaleVariation, 0, SprinkleSettings.MaxScaleVariation);
                 OptionDouble bias = new OptionDouble(set.Bias, 0, 1);
 
                 go.ClearCommandOptions();
@@ -270,7 +270,7 @@ namespace Obvitix.Tools.Rhino
                 return kn
                     .Slider(Lang.T("最小距離", "Min distance"), dR.Item1, dR.Item2, true, () => set.MinDistance > 0 ? set.MinDistance : autoD, v => set.MinDistance = v, v => v.ToString("0.###"))
                     .Slider(Lang.T("回転の幅 (度)", "Rotation range (deg)"), 0, 360, false, () => set.RotationRange, v => set.RotationRange = v, v => v.ToString("0") + "°")
-                    .Slider(Lang.T("スケールのばらつき", "Scale variation"), 0, 0.95, false, () => set.ScaleVariation, v => set.ScaleVariation = v, v => v.ToString("0.00"))
+                    .Slider(Lang.T("スケールのばらつき", "Scale variation"), 0, SprinkleSettings.MaxScaleVariation, false, () => set.ScaleVariation, v => set.ScaleVariation = v, v => v.ToString("0.00"))
                     .Choice(Lang.T("分布", "Distribution"), new[] { "Cluster", "Noise" }, () => set.Distribution, i => set.Distribution = i)
                     .Slider(Lang.T("偏り", "Bias"), 0, 1, false, () => set.Bias, v => set.Bias = v, v => v.ToString("0.00"));
             }

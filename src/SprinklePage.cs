@@ -28,10 +28,10 @@ namespace Obvitix.Tools.Rhino
 
         protected override Control Create()
         {
-            count = Number(new double[] { 10, 50, 100, 500 }, null, 1, 100000, true);
+            count = Number(new double[] { 10, 50, 100, 500 }, null, 1, SprinkleSettings.MaxCount, true);
             dist = Number(new double[] { 0 }, new[] { "Auto" }, 0, 1e12, false);
             rot = Number(new double[] { 0, 90, 180, 360 }, null, 0, 360, false);
-            sv = Number(new double[] { 0, 0.1, 0.3, 0.5 }, null, 0, 0.95, false);
+            sv = Number(new double[] { 0, 0.1, 0.3, 0.5 }, null, 0, SprinkleSettings.MaxScaleVariation, false);
             distribution = Pick(new[] { "Cluster", "Noise" }, new[]
             {
                 T("ランダムな種のまわりに塊をつくる (Bias)", "clumps around random seeds (Bias)"),
