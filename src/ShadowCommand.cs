@@ -89,7 +89,7 @@ namespace Obvitix.Tools.Rhino
             // Held so a cancel or an escape puts every setting back as it was before the run.
             var start = (set.Ground, set.Altitude, set.Azimuth, set.North, set.Hatch);
 
-            var alt = new OptionDouble(set.Altitude, 5, 90);
+            var alt = new OptionDouble(set.Altitude, ShadowSettings.MinAltitude, 90);
             var azi = new OptionDouble(set.Azimuth, -360, 360);
             var nor = new OptionDouble(set.North, -360, 360);
             var hatch = new OptionToggle(set.Hatch, "No", "Yes");
@@ -124,7 +124,7 @@ namespace Obvitix.Tools.Rhino
                             () => set.Azimuth, x => set.Azimuth = CompassDial.Wrap(x),
                             () => set.North, x => set.North = CompassDial.Wrap(x),
                             () => ShadowSettings.DocNorth(doc))
-                        .Slider(Lang.T("高度", "Altitude"), 5, 90, false,
+                        .Slider(Lang.T("高度", "Altitude"), ShadowSettings.MinAltitude, 90, false,
                             () => set.Altitude, x => set.Altitude = x, x => x.ToString("0.#") + "°")
                         .Choice(Lang.T("地面", "Ground"), ShadowSettings.Grounds,
                             () => set.Ground, i => set.Ground = i)

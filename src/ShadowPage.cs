@@ -25,7 +25,7 @@ namespace Obvitix.Tools.Rhino
         {
             // Index 0 is Bottom and 1 is Zero, matching the command's reading of Ground.
             ground = Pick(new[] { "Bottom", "Zero" }, null, 2, null);
-            alt = Number(new double[] { 90, 60, 45, 30 }, null, 5, 90, false, 70);
+            alt = Number(new double[] { 90, 60, 45, 30 }, null, ShadowSettings.MinAltitude, 90, false, 70);
 
             // The dial can read the active document's north, which may be null when nothing can be
             // read.
