@@ -18,7 +18,7 @@ namespace Obvitix.Tools.Rhino
 
         protected override Control Create ()
         {
-            tol = Number (new double[] { 0, 2, 8, 16 }, null, 0, 64, true, 70);
+            tol = Number (new double[] { 0, 2, 8, 16 }, null, 0, SelPrintColorSettings.MaxTolerance, true, 70);
             var layout = Body ();
             layout.Rows.Add (new TableRow (Caption (T ("色の許容差", "Tolerance")), tol));
             layout.Rows.Add (new TableRow (null, Note (T ("印刷色が同じものを全部選ぶ。許容差は R・G・B それぞれのずれ (0–64)", "selects everything that prints in the picked color; tolerance is the allowed difference in each of R, G, B (0–64)"))));
