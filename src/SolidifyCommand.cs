@@ -37,7 +37,7 @@ namespace Obvitix.Tools.Rhino
             go.GeometryFilter = ObjectType.PolysrfFilter | ObjectType.Surface;
             go.GeometryAttributeFilter = GeometryAttributeFilter.OpenSurface | GeometryAttributeFilter.OpenPolysrf;
             OptionToggle force = new OptionToggle(s.Force, "No", "Yes");
-            OptionDouble mult = new OptionDouble(s.MaxTolerance, 1.0, 1000.0);
+            OptionDouble mult = new OptionDouble(s.MaxTolerance, SolidifySettings.Min, SolidifySettings.Max);
             OptionToggle patch = new OptionToggle(s.Patch, "No", "Yes");
             go.AddOptionToggle("Force", ref force);
             go.AddOptionDouble("MaxTolerance", ref mult);
@@ -529,7 +529,7 @@ namespace Obvitix.Tools.Rhino
 
         protected override Eto.Forms.Control Create()
         {
-            mult = Number(new double[] { 2.0, 5.0, 10.0, 100.0 }, new string[] { "2", "5", "10", "100" }, 1.0, 1000.0, false, 70);
+            mult = Number(new double[] { 2.0, 5.0, 10.0, 100.0 }, new string[] { "2", "5", "10", "100" }, SolidifySettings.Min, SolidifySettings.Max, false, 70);
             var l = Body();
             l.Rows.Add(new Eto.Forms.TableRow(null,
                 Check(force, T("許容差を無視して閉じる (Force)", "close whatever the gap (Force)"))));
