@@ -102,7 +102,7 @@ namespace Obvitix.Tools.Rhino
 
             var col = new StackLayout { Orientation = Orientation.Vertical, Spacing = 3 };
             StackLayout row = null;
-            int rowStart = 0;
+            int rowWidth = 0;
             for (int i = 0; i < labels.Count; i++)
             {
                 // The loop variable is copied so each handler captures its own tile index.
@@ -180,17 +180,17 @@ namespace Obvitix.Tools.Rhino
 
                 // In auto mode a row breaks when the next tile plus 3 px spacing would pass the
                 // budget; otherwise every cols-th tile starts a row.
-                bool wrap = auto ? row == null || rowStart + 3 + seg.Width > budget : i % cols == 0;
+                bool wrap = auto ? row == null || rowWidth + 3 + seg.Width > budget : i % cols == 0;
                 if (wrap)
                 {
                     row = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 3 };
                     col.Items.Add(row);
                     // The count starts at -3 because the first tile in a row has no spacing before
                     // it.
-                    rowStart = -3;
+                    rowWidth = -3;
                 }
                 row.Items.Add(seg);
-                rowStart += 3 + seg.Width;
+                rowWidth += 3 + seg.Width;
             }
 
             Content = col;
