@@ -26,23 +26,23 @@ namespace Obvitix.Tools
             }
             Array.Sort(keys);
 
-            var p0 = new List<double[]>(n);
-            foreach (var key in keys) p0.Add(all[key.I]);
+            var sorted = new List<double[]>(n);
+            foreach (var key in keys) sorted.Add(all[key.I]);
             // With fewer than three points, or when all are one point, only copies next to each
             // other in sort order are dropped. That is enough because equal points sort together.
-            if (p0.Count < 3 || (p0[0][0] == p0[n - 1][0] && p0[0][1] == p0[n - 1][1]))
+            if (sorted.Count < 3 || (sorted[0][0] == sorted[n - 1][0] && sorted[0][1] == sorted[n - 1][1]))
             {
                 // One point is itself. Several can be one point, and any "around them"
                 // drawn through copies of the same point is no shape at all.
                 var unique = new List<double[]>();
-                foreach (var p in p0)
+                foreach (var p in sorted)
                     if (unique.Count == 0 || unique[unique.Count - 1][0] != p[0] || unique[unique.Count - 1][1] != p[1])
                         unique.Add(p);
                 return unique;
             }
 
             var low = new List<double[]>();
-            foreach (var p in p0)
+            foreach (var p in sorted)
             {
                 // Dropping on <= 0 also removes collinear points, so only corners are kept and the
                 // ring runs counter-clockwise.
@@ -51,9 +51,9 @@ namespace Obvitix.Tools
                 low.Add(p);
             }
             var upp = new List<double[]>();
-            for (var i = p0.Count - 1; i >= 0; i--)
+            for (var i = sorted.Count - 1; i >= 0; i--)
             {
-                var p = p0[i];
+                var p = sorted[i];
                 while (upp.Count >= 2 && Cross(upp[upp.Count - 2], upp[upp.Count - 1], p) <= 0)
                     upp.RemoveAt(upp.Count - 1);
                 upp.Add(p);
