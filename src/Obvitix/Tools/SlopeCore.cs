@@ -67,10 +67,10 @@ public static class SlopeCore
         if (run < 1e-9)
             return "flat (L=0)";
         // Sign is dropped, so rises and falls read alike.
-        double ratio = Math.Abs(dz);
-        if (ratio < 1e-9)
+        double rise = Math.Abs(dz);
+        if (rise < 1e-9)
             return "flat";
         return string.Format(CultureInfo.InvariantCulture,
-            "1:{0:0.0} ({1:0.0}%)", run / ratio, ratio / run * 100);
+            "1:{0:0.0} ({1:0.0}%)", run / rise, rise / run * 100);
     }
 }
