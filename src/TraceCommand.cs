@@ -37,7 +37,7 @@ public sealed class TraceCommand : Command
         {
             var detail = new OptionInteger(set.Detail, 16, 2000);
             var levels = new OptionInteger(set.Levels, 1, 8);
-            var level = new OptionInteger(set.Threshold, 1, 99);
+            var threshold = new OptionInteger(set.Threshold, 1, 99);
             var simplify = new OptionDouble(set.Simplify, 0, 10);
             var width = new OptionDouble(set.Width, 1e-6, 1e9);
 
@@ -45,7 +45,7 @@ public sealed class TraceCommand : Command
             pick.SetCommandPrompt(Lang.T("なぞる画像 (ピクチャ) を選択 (Enter = ファイルから)", "Picture to trace (Enter = from a file)"));
             pick.AddOptionInteger("Detail", ref detail, Lang.T("長辺の画素数", "Pixels on the long side"));
             pick.AddOptionInteger("Levels", ref levels, Lang.T("段階 (1 = しきい値で 1 本)", "Levels (1 = one outline at Threshold)"));
-            pick.AddOptionInteger("Threshold", ref level, Lang.T("しきい値 % (これより暗いと内側)", "Threshold % (darker is inside)"));
+            pick.AddOptionInteger("Threshold", ref threshold, Lang.T("しきい値 % (これより暗いと内側)", "Threshold % (darker is inside)"));
             pick.AddOptionDouble("Simplify", ref simplify, Lang.T("間引き (画素)", "Simplify (pixels)"));
             pick.AddOptionDouble("Width", ref width, Lang.T("ファイルの画像の幅", "Width of an image from a file"));
             SettingsOption.Add(pick);
@@ -53,7 +53,7 @@ public sealed class TraceCommand : Command
             gr = pick.Get();
             set.Detail = detail.CurrentValue;
             set.Levels = levels.CurrentValue;
-            set.Threshold = level.CurrentValue;
+            set.Threshold = threshold.CurrentValue;
             set.Simplify = simplify.CurrentValue;
             set.Width = width.CurrentValue;
             // Values are tidied before they are saved, so the stored settings always pass Clean.
@@ -243,21 +243,21 @@ public sealed class TraceCommand : Command
                 int f = (In(x, y) ? 8 : 0) | (In(x + 1, y) ? 4 : 0) | (In(x + 1, y + 1) ? 2 : 0) | (In(x, y + 1) ? 1 : 0);
                 // A cell with all four corners inside or all four outside has no boundary.
                 if (f == 0 || f == 15) continue;
-                long b = Hz(x, y), r = Vt(x + 1, y), f2 = Hz(x, y + 1), l = Vt(x, y);
+                long b = Hz(x, y), r = Vt(x + 1, y), t = Hz(x, y + 1), l = Vt(x, y);
                 // Cases 5 and 10 have two opposite corners inside, so the boundary is ambiguous.
                 // The mean of the four corners decides whether the centre is inside, which picks
                 // whether the two inside corners are joined or kept apart.
                 bool c = (G(x, y) + G(x + 1, y) + G(x + 1, y + 1) + G(x, y + 1)) / 4 < cut;
                 switch (f)
                 {
-                    case 1: case 14: segs.Add((l, f2)); break;
-                    case 2: case 13: segs.Add((f2, r)); break;
+                    case 1: case 14: segs.Add((l, t)); break;
+                    case 2: case 13: segs.Add((t, r)); break;
                     case 3: case 12: segs.Add((l, r)); break;
                     case 4: case 11: segs.Add((b, r)); break;
-                    case 6: case 9: segs.Add((b, f2)); break;
+                    case 6: case 9: segs.Add((b, t)); break;
                     case 7: case 8: segs.Add((b, l)); break;
-                    case 5: if (c) { segs.Add((b, l)); segs.Add((f2, r)); } else { segs.Add((b, r)); segs.Add((l, f2)); } break;
-                    case 10: if (c) { segs.Add((b, r)); segs.Add((l, f2)); } else { segs.Add((b, l)); segs.Add((f2, r)); } break;
+                    case 5: if (c) { segs.Add((b, l)); segs.Add((t, r)); } else { segs.Add((b, r)); segs.Add((l, t)); } break;
+                    case 10: if (c) { segs.Add((b, r)); segs.Add((l, t)); } else { segs.Add((b, l)); segs.Add((t, r)); } break;
                 }
             }
 
