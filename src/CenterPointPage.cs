@@ -20,7 +20,7 @@ namespace Obvitix.Tools.Rhino
             var p = Body();
             p.Rows.Add(new TableRow(Caption(T("置く場所", "At")), at));
             p.Rows.Add(new TableRow(null, Check(each, T("ひとつずつ点を置く", "one point per object"))));
-            p.Rows.Add(new TableRow(null, (Control)Note(T("オフなら選んだもの全体の中心にひとつ", "off: one point for the whole selection"))));
+            p.Rows.Add(new TableRow(null, Note(T("オフなら選んだもの全体の中心にひとつ", "off: one point for the whole selection"))));
             return p;
         }
 
