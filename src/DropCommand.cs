@@ -54,12 +54,12 @@ public sealed class DropCommand : Command
 
         // One shift per group: each group falls as one rigid body.
         var groups = new Dictionary<string, List<RhinoObject>>();
+        var keyOf = Mover.GroupKeys(objects, settings.Groups);
         foreach (RhinoObject o in objects)
         {
-            int[] list = settings.Groups ? o.GetGroupList() : null;
-            // An object in several groups is keyed by its lowest group index, so it always joins
-            // the same rigid body; without Groups each object is its own key.
-            string key = list != null && list.Length > 0 ? "g" + list.Min() : o.Id.ToString();
+            // Objects sharing a group, also through a nested group, are keyed alike, so they
+            // join one rigid body; without Groups each object is its own key.
+            string key = keyOf(o);
             if (!groups.TryGetValue(key, out List<RhinoObject> members))
                 groups[key] = members = new List<RhinoObject>();
             members.Add(o);

@@ -104,29 +104,13 @@ namespace Obvitix.Tools.Rhino
             // The whole group is pulled by the same anchor, so nothing inside it
             // moves relative to anything else.
             var byRoot = new Dictionary<string, List<RhinoObject>>();
-            var groupKey = new Dictionary<int, string>();
+            var keyOf = Mover.GroupKeys(objs, move.Groups);
             foreach (var o in objs)
             {
-                int[] groups = move.Groups ? o.GetGroupList() : null;
                 // Grouped objects that share any group are joined under one key, so a nested
                 // group and its outer group move as one. The "g" prefix keeps these keys apart
                 // from the Guid strings.
-                var key = o.Id.ToString();
-                if (groups != null && groups.Length > 0)
-                {
-                    key = groups.Where(groupKey.ContainsKey).Select(x => groupKey[x]).FirstOrDefault() ?? "g" + groups.Min();
-                    foreach (var g in groups)
-                    {
-                        if (groupKey.TryGetValue(g, out var other) && other != key && byRoot.TryGetValue(other, out var moved))
-                        {
-                            if (!byRoot.TryGetValue(key, out var merged)) byRoot[key] = merged = new List<RhinoObject>();
-                            merged.AddRange(moved);
-                            byRoot.Remove(other);
-                            foreach (var k in groupKey.Keys.Where(k => groupKey[k] == other).ToList()) groupKey[k] = key;
-                        }
-                        groupKey[g] = key;
-                    }
-                }
+                var key = keyOf(o);
                 if (!byRoot.TryGetValue(key, out var list)) byRoot[key] = list = new List<RhinoObject>();
                 list.Add(o);
             }

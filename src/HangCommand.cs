@@ -79,13 +79,12 @@ namespace Obvitix.Tools.Rhino
                     return global::Rhino.Commands.Result.Nothing;
                 }
                 var groups = new Dictionary<string, List<RhinoObject>>();
+                var keyOf = Mover.GroupKeys(objects, moveSettings.Groups);
                 foreach (RhinoObject o in objects)
                 {
-                    int[] ids = moveSettings.Groups ? o.GetGroupList() : null;
-                    // Grouped objects share a key built from their lowest group index, so a whole
-                    // group moves as one block by a single offset. Ungrouped objects key on their
-                    // own id.
-                    string key = ids != null && ids.Length > 0 ? "g" + ids.Min() : o.Id.ToString();
+                    // Grouped objects share a key, also through a nested group, so a whole group
+                    // moves as one block by a single offset. Ungrouped objects key on their own id.
+                    string key = keyOf(o);
                     List<RhinoObject> block;
                     if (!groups.TryGetValue(key, out block)) groups[key] = block = new List<RhinoObject>();
                     block.Add(o);

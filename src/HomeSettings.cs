@@ -112,12 +112,12 @@ namespace Obvitix.Tools.Rhino
       else
       {
         var groups = new Dictionary<string, List<RhinoObject>>();
+        var keyOf = Mover.GroupKeys(objs, g.Groups);
         foreach (var o in objs)
         {                                                                                       // グループごとにまとまって一つずつ
-          var ids = g.Groups ? o.GetGroupList() : null;
-          // The key is the object's lowest group index, so all members sharing it move as one
+          // Objects sharing a group, also through a nested group, share a key and move as one
           // unit. An ungrouped object is keyed by its own Id.
-          string key = ids != null && ids.Length > 0 ? "g" + ids.Min() : o.Id.ToString();
+          string key = keyOf(o);
           if (!groups.TryGetValue(key, out var gg)) groups[key] = gg = new List<RhinoObject>();
           gg.Add(o);
         }

@@ -53,6 +53,25 @@ static class Mover
     return all.ToArray();
   }
 
+  /// <summary>オブジェクトごとの塊のキー。グループを共有するもの (入れ子のグループを通しても) は同じキー</summary>
+  public static Func<RhinoObject, string> GroupKeys(IEnumerable<RhinoObject> objs, bool groups) {
+    // Groups that share a member are joined, so a nested group and its outer group give one key:
+    // "g" and the lowest group index of the joined set. Without groups, or ungrouped, an object
+    // is keyed by its own Id.
+    var root = new Dictionary<int, int>();
+    int Root(int g) { while (root.TryGetValue(g, out var r) && r != g) g = r; return g; }
+    foreach (var o in objs) {
+      var ids = groups ? o.GetGroupList() : null;
+      if (ids == null || ids.Length == 0) continue;
+      int a = Root(ids.Min());
+      foreach (var g in ids) { int b = Root(g); root[Math.Max(a, b)] = a = Math.Min(a, b); }
+    }
+    return o => {
+      var ids = groups ? o.GetGroupList() : null;
+      return ids != null && ids.Length > 0 ? "g" + Root(ids.Min()) : o.Id.ToString();
+    };
+  }
+
   public static BoundingBox Box(IEnumerable<RhinoObject> objs) {
     var bb = BoundingBox.Empty;
     foreach (var o in objs) bb.Union(o.Geometry.GetBoundingBox(false));

@@ -81,12 +81,12 @@ namespace Obvitix.Tools.Rhino
 
             // one item per object, or per group when groups are on
             Dictionary<string, List<RhinoObject>> items = new Dictionary<string, List<RhinoObject>>();
+            Func<RhinoObject, string> keyOf = Mover.GroupKeys(picked, ms.Groups);
             foreach (RhinoObject o in picked)
             {
-                int[] ix = ms.Groups ? o.GetGroupList() : null;
-                // Objects sharing a group are keyed by the lowest group index, so an object in
-                // several groups joins only one item.
-                string key = ix != null && ix.Length > 0 ? "g" + ix.Min() : o.Id.ToString();
+                // Objects sharing a group, also through a nested group, are keyed alike, so an
+                // object in several groups joins only one item.
+                string key = keyOf(o);
                 List<RhinoObject> lst;
                 if (!items.TryGetValue(key, out lst)) { items[key] = lst = new List<RhinoObject>(); }
                 lst.Add(o);

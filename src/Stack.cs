@@ -123,13 +123,12 @@ namespace Obvitix.Tools.Rhino
             // 1 つの固まりとして扱う。
             var units = new List<(List<RhinoObject> items, BoundingBox box, int order)>();
             var keys = new Dictionary<string, int>();
+            var keyOf = Mover.GroupKeys(objs, mv.Groups);
             foreach (var o in objs)
             {
-                // Objects sharing a group merge into one unit keyed by the smallest group index.
+                // Objects sharing a group, also through a nested group, merge into one unit.
                 // Without Groups each object is its own unit.
-                int[] groups = mv.Groups ? o.GetGroupList() : null;
-                string key = (groups != null && groups.Length > 0)
-                    ? "g" + groups.Min() : o.Id.ToString();
+                string key = keyOf(o);
 
                 var bb = o.Geometry.GetBoundingBox(true);
                 // Objects with an invalid box have no height to stack, so they are skipped.
